@@ -15,20 +15,13 @@ using Newtonsoft.Json;
 using GST.Core.AccessControl;
 using System.Data.SqlClient;
 using GST.Core.FWK.DataAccess;
-using Library.Framework;
 using GST.Core.CasinoOnline;
 using System.Globalization;
 using GST.Core.Security;
 using GST.Core.Teller;
 using Newtonsoft.Json.Serialization;
 using System.Security.Cryptography.X509Certificates;
-using Library.CountryState;
-using Library.Client.KYC;
-using Library.AccountingSiac.Process;
-using static GST.Core.CasinoOnline.TransactionPersonFilter;
 using static GST.Core.Teller.TypeOperation;
-using Library.Security;
-using GST.Library;
 using GST.Core.Process;
 
 namespace PriraLia.Controllers

@@ -11,20 +11,13 @@ using System.IO;
 using GST.Core.FWK.DataAccess;
 using GST.Core.AccessControl;
 using GST.Core.Security;
-using GST.Core.Security.AdmUsuario;
 using GST.Core.Teller;
 using GST.Core.CasinoOnline;
-using GST.Core.CasinoOnline.LogMisses;
-using GST.Core.CasinoOnline.BalanceAccounts;
-using GST.Core.CasinoOnline.MvtGameAccounts;
-using GST.Core.CasinoOnline.TellerS5Table;
 using System.ComponentModel;
 using System.Collections.Concurrent;
 using System.Threading;
 using GST.Core.Process;
 using System.Drawing.Imaging;
-using GST.Core.CasinoOnline.LogReintent;
-using MercadoPago.Http;
 using MercadoPago.Client.Preference;
 
 
@@ -74,6 +67,7 @@ namespace PriraLia.Controllers
 
         public class ResponseLogin : ResponseHelper
         {
+            public enum ReturnCode { ValidDate = 0, InvalidUser = 1, InvalidPassword = 3, InvalidUserInactive = 4, InvalidUserlocked = 5, InvalidUserClosed = 6 }
             public long IdClient { get; set; } = 0;
             public System.DateTime? BirthDate { get; set; }
             public string LastName { get; set; }
@@ -218,6 +212,9 @@ namespace PriraLia.Controllers
         public class ResponseMPHelper : ResponseHelper
         {
             public MercadoPagoResponse ResponseMP { get; set; } = null;
+            public int status { get; set; }
+            public string message { get; set; }
+            public MercadoPagoResponse data { get; set; }
         }
 
         public class ResponseGames

@@ -16,7 +16,6 @@ using GST.Core.Process;
 using System.Web;
 using GST.Core.CasinoOnline;
 using System.Security.Cryptography;
-using GST.Library;
 using System.Net.Http.Headers;
 
 namespace PriraLia.Controllers

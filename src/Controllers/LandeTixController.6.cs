@@ -15,26 +15,6 @@ namespace PriraLia.Controllers
 {
     public partial class LandeTixController : ApiController
     {
-        public class ResponseCategories
-        {
-            public int IdCategory { get; set; }
-            public string Name { get; set; }
-            public string ShortName { get; set; }
-            public string imagen { get; set; }
-            public string IsLive { get; set; }
-            public int Id_Game { get; set; }
-            public string Type { get; set; }
-        }
-
-        public class ResponseBanners
-        {
-            public string Name { get; set; }
-            public string imagen { get; set; }
-            public string ContentType { get; set; }
-            public string URL { get; set; }
-
-        }
-
         [EnableCors(origins: "*", headers: "*", methods: "*")]
         [Route("api/LandeTix/GetFeatures")]
         [HttpPost]

@@ -10,6 +10,7 @@ using System.Web.Http.Cors;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GST.Core.Security;
+using Client = GST.Core.Security.Client;
 using GST.Core.CasinoOnline;
 using GST.Core.AccessControl;
 using GST.Core.FWK.DataAccess;

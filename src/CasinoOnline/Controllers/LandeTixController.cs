@@ -13,7 +13,6 @@ using Newtonsoft.Json.Linq;
 using GST.Core;
 using System.Globalization;
 using System.Web;
-using GST.Library;
 
 namespace PriraLia.Controllers
 {

@@ -17,7 +17,6 @@ using GST.Core.Process;
 using GST.Core.Security;
 using GST.Core.Security.Exceptions;
 using GST.Core.Teller;
-using GST.Core.Teller.Exceptions;
 using MercadoPago.Client;
 using MercadoPago.Client.Common;
 using MercadoPago.Client.MerchantOrder;

@@ -9,7 +9,6 @@ using System.Net;
 using GST.Core.AccessControl;
 using GST.Core.CasinoOnline;
 using GST.Core.FWK.DataAccess;
-using GST.Library;
 using Newtonsoft.Json;
 
 namespace PriraLia.Controllers

@@ -1,5 +1,3 @@
-using PriraLia.Class.LandeTix;
-using GST.Library.ExternalAccess.Trialfire;
 using System;
 using System.Net.Http;
 using System.Web.Http;
@@ -11,11 +9,8 @@ using GST.Core.AccessControl;
 using GST.Core.FWK.DataAccess;
 using System.Web.Http.Cors;
 using System.Transactions;
-using System.Web.Helpers;
-using GST.Core.FWK.Exceptions;
 using System.Net.Http.Headers;
 using System.Globalization;
-using PriraLia.PaySettings;
 using GST.Core.Security;
 
 

@@ -9,15 +9,12 @@ using Newtonsoft.Json.Linq;
 using GS = System.Runtime.Serialization;
 using DC = System.Data;
 using DS = System.Data.SqlClient;
-using LANROREX.Core.AccessControl;
-using LANROREX.Core.CasinoOnline;
-using LANROREX.Core.FWK.DataAccess;
-using LANROREX.Core.Generals;
-using LANROREX.Core.Process;
-using LANROREX.Core.Security;
-using LANROREX.Core.Teller;
-using LANROREX.Core.Payment;
-using LANROREX.Library;
+using GST.Core.AccessControl;
+using GST.Core.CasinoOnline;
+using GST.Core.FWK.DataAccess;
+using GST.Core.Process;
+using GST.Core.Security;
+using GST.Core.Teller;
 
 
 

@@ -1,6 +1,6 @@
-using LANROREX.Core.AccessControl;
-using LANROREX.Core.CasinoOnline;
-using LANROREX.Core.FWK.DataAccess;
+using GST.Core.AccessControl;
+using GST.Core.CasinoOnline;
+using GST.Core.FWK.DataAccess;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -12,7 +12,7 @@ using System.Security.Cryptography;
 
 using Newtonsoft.Json.Linq;
 using System.Globalization;
-using LANROREX.Core.Teller;
+using GST.Core.Teller;
 
 namespace PriraLia.Controllers
 {
@@ -27,7 +27,7 @@ namespace PriraLia.Controllers
         {
             ResponseHelper resp = new ResponseHelper();
             ResponseClientPayTrans respClientPay = new ResponseClientPayTrans();
-            DataServer dSrv = new LANROREX.Core.AccessControl.MsSQLServer(LANROREX.Core.FWK.DataAccess.DataAccess.DSN);
+            DataServer dSrv = new GST.Core.AccessControl.MsSQLServer(GST.Core.FWK.DataAccess.DataAccess.DSN);
             System.Globalization.CultureInfo customCulture = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
             customCulture.NumberFormat.NumberDecimalSeparator = ".";
 
@@ -52,14 +52,14 @@ namespace PriraLia.Controllers
             {
             }
 
-            LANROREX.Core.CasinoOnline.Bonus bonus = null;
-            List<LANROREX.Core.CasinoOnline.Bonus> bonuses = LANROREX.Core.CasinoOnline.Bonus.LoadAll();
+            GST.Core.CasinoOnline.Bonus bonus = null;
+            List<GST.Core.CasinoOnline.Bonus> bonuses = GST.Core.CasinoOnline.Bonus.LoadAll();
             card_expiration_month = card_expiration_month.Length == 1 ? "0" + card_expiration_month : card_expiration_month;
 
-            LANROREX.Core.Security.Client client = new LANROREX.Core.Security.Client();
+            GST.Core.Security.Client client = new GST.Core.Security.Client();
             try
             {
-                client = LANROREX.Core.Security.Client.LoadClientByID(idClient, dSrv);
+                client = GST.Core.Security.Client.LoadClientByID(idClient, dSrv);
             } catch(Exception)
             {
                 resp.ResponseCode = 1;
@@ -68,7 +68,7 @@ namespace PriraLia.Controllers
             }
             try
             {
-                LANROREX.Core.CasinoOnline.Client.SegmentationCanSale(client.IdClient, amount / 100, dSrv);
+                GST.Core.CasinoOnline.Client.SegmentationCanSale(client.IdClient, amount / 100, dSrv);
             } catch (Exception err)
             {
                 resp.ResponseCode = 2;
@@ -106,7 +106,7 @@ namespace PriraLia.Controllers
                 return resp;
             }
 
-            if (!LANROREX.Core.CasinoOnline.Client.HasCharges(client.IdClient))
+            if (!GST.Core.CasinoOnline.Client.HasCharges(client.IdClient))
             {
                 bonus = bonuses.Find(x => x.Type.Equals(Bonus.enType.BienvenidaPrimerDepositoSinAp) && x.Status.Equals(Bonus.enStatus.Active) && x.AssignStartDate <= DateTime.Now && x.AssignEndDate >= DateTime.Now);
             }
@@ -206,8 +206,8 @@ namespace PriraLia.Controllers
                 iTypeVisa = 30;
             }
 
-            Balance balance = LANROREX.Core.CasinoOnline.Balance.Load(1, client.IdClient, dSrv);
-            LANROREX.Core.CasinoOnline.MvtGame mvtGame = new LANROREX.Core.CasinoOnline.MvtGame();
+            Balance balance = GST.Core.CasinoOnline.Balance.Load(1, client.IdClient, dSrv);
+            GST.Core.CasinoOnline.MvtGame mvtGame = new GST.Core.CasinoOnline.MvtGame();
             mvtGame.Balance = balance.Amount;
             mvtGame.Amount = (decimal)amount / 100;
             mvtGame.IdClient = client.IdClient;
@@ -218,7 +218,7 @@ namespace PriraLia.Controllers
             mvtGame.IdMachine = null;
             mvtGame.ProviderGameplayId = string.Empty;
             mvtGame.ProviderTransaccionId = string.Empty;
-            LANROREX.Core.CasinoOnline.MvtGameAccount mvtGameAccount = new LANROREX.Core.CasinoOnline.MvtGameAccount();
+            GST.Core.CasinoOnline.MvtGameAccount mvtGameAccount = new GST.Core.CasinoOnline.MvtGameAccount();
             mvtGame.oMvtGameAccount = mvtGameAccount;
             mvtGame.oMvtGameAccount.Provider = "Prisma";
             mvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Processing;
@@ -328,7 +328,7 @@ namespace PriraLia.Controllers
                     bool bOK = status == "approved";
                     if (bOK == true)
                     {
-                        balance = LANROREX.Core.CasinoOnline.Balance.Load(1, client.IdClient, dSrv);
+                        balance = GST.Core.CasinoOnline.Balance.Load(1, client.IdClient, dSrv);
                         mvtGame.Balance = balance.Amount;
                         balance.Amount = (decimal)amount / 100;
                         balance.TSMvt = System.DateTime.Now;
@@ -339,15 +339,15 @@ namespace PriraLia.Controllers
 
                         if (bonus != null)
                         {
-                            LANROREX.Core.CasinoOnline.MvtBonus.Create(bonus.IdBonus, client.IdClient, (decimal)amount / (decimal)100, string.Empty);
+                            GST.Core.CasinoOnline.MvtBonus.Create(bonus.IdBonus, client.IdClient, (decimal)amount / (decimal)100, string.Empty);
 
-                            if (!LANROREX.Core.CasinoOnline.ClientPointSale.IsAsigned(client.IdClient))
+                            if (!GST.Core.CasinoOnline.ClientPointSale.IsAsigned(client.IdClient))
                             {
                                 if (bonus.IdPointSale.HasValue && bonus.IdPointSale > 0)
                                 {
                                     try
                                     {
-                                        LANROREX.Core.CasinoOnline.ClientPointSale.Create((int)bonus.IdPointSale, client.IdClient);
+                                        GST.Core.CasinoOnline.ClientPointSale.Create((int)bonus.IdPointSale, client.IdClient);
                                     }
                                     catch { }
                                 }
@@ -358,7 +358,7 @@ namespace PriraLia.Controllers
                         resp.ResponseDesc = "PAGO OK, Transacción Aprobada";
                         return resp;
                     }
-                    balance = LANROREX.Core.CasinoOnline.Balance.Load(1, client.IdClient, dSrv);
+                    balance = GST.Core.CasinoOnline.Balance.Load(1, client.IdClient, dSrv);
                     mvtGame.Balance = balance.Amount;
                     mvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Cancel;
                     mvtGame.Update(dSrv);

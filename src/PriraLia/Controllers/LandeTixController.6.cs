@@ -12,8 +12,6 @@ using Newtonsoft.Json.Linq;
 using GST.Core.FWK.DataAccess;
 using static GST.Core.Teller.TypeOperation;
 using System.Security.Cryptography;
-using GST.Library.Cryptography;
-using GST.Core.CasinoOnline.DS.CasinoOnline;
 using GST.Core.Security.Exceptions;
 using System.IO;
 using System.Net.Http.Headers;

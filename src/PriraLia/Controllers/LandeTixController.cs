@@ -15,12 +15,6 @@ namespace PriraLia.Controllers
   public partial class LandeTixController : ApiController
   {
 
-    public struct ResponseCreate
-    {
-      public int ResponseCode;
-      public string ResponseDesc;
-      public int IdClient;
-    }
 
 
 

@@ -4,16 +4,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
-using LANROREX.Core.AccessControl;
+using GST.Core.AccessControl;
 using System.Threading;
-using LANROREX.Core.FWK.DataAccess;
+using GST.Core.FWK.DataAccess;
 using static PriraLia.Controllers.LandeTixController;
 using System.Data.Common;
 using System.Web;
-using LANROREX.Library;
 using System.ComponentModel.Design;
 using System.Security.Cryptography;
-using LANROREX.Core.CasinoOnline;
+using GST.Core.CasinoOnline;
 
 namespace PriraLia.Controllers
 {

@@ -1,7 +1,7 @@
 using GST.Core.CasinoOnline;
 using GST.Core.FWK.DataAccess;
 using GST.Core.Security;
-using GST.Library;
+using Client = GST.Core.Security.Client;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

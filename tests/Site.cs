@@ -1,0 +1,46 @@
+using System.Net.Http.Headers;
+using System.Text;
+using System.Xml.Linq;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+
+namespace Tests;
+
+/// <summary>The running site (./start.sh) as its callers reach it, and its database.</summary>
+public static class Site
+{
+    public static readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:8080/"), Timeout = TimeSpan.FromMinutes(3) };
+
+    public static string Db => $"Host=127.0.0.1;Port={Environment.GetEnvironmentVariable("PG_PORT") ?? "55432"};Username=postgres;Database=landetix";
+
+    /// <summary>Posts JSON the way the site's front end does and answers the JSON it gets.</summary>
+    public static JToken Post(string path, object body)
+    {
+        var content = new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+        var response = Http.PostAsync(path, content).Result;
+        string text = response.Content.ReadAsStringAsync().Result;
+        Assert.True(response.IsSuccessStatusCode, $"{path}: {(int)response.StatusCode} {text}");
+        return text.Length == 0 ? null : JToken.Parse(text);
+    }
+
+    /// <summary>Posts XML the way a provider does and answers the XML it gets.</summary>
+    public static XElement PostXml(string path, XElement body)
+    {
+        var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(body.ToString(), Encoding.UTF8, "text/xml") };
+        request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/xml"));
+        var response = Http.SendAsync(request).Result;
+        string text = response.Content.ReadAsStringAsync().Result;
+        Assert.True(response.IsSuccessStatusCode, $"{path}: {(int)response.StatusCode} {text}");
+        return XElement.Parse(text);
+    }
+
+    /// <summary>Runs SQL on the site's PostgreSQL database and answers the first column of the first row.</summary>
+    public static object Sql(string sql)
+    {
+        using var connection = new NpgsqlConnection(Db);
+        connection.Open();
+        using var command = new NpgsqlCommand(sql, connection);
+        object value = command.ExecuteScalar();
+        return value == DBNull.Value ? null : value;
+    }
+}

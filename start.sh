@@ -35,7 +35,7 @@ mkdir -p "$RUN/pg" "$RUN/mail" "$RUN/images/categories" "$RUN/images/games" "$RU
 chmod 755 "$RUN"
 chown postgres "$RUN/pg"
 su postgres -c "$PG_BIN/initdb -D '$RUN/pg/data' -U postgres --auth=trust -E UTF8" >/dev/null
-su postgres -c "$PG_BIN/pg_ctl -D '$RUN/pg/data' -o '-p $PG_PORT -k /tmp -c listen_addresses=127.0.0.1' -l '$RUN/pg/server.log' -w start" >/dev/null
+su postgres -c "$PG_BIN/pg_ctl -D '$RUN/pg/data' -o '-p $PG_PORT -k $RUN/pg -c listen_addresses=127.0.0.1' -l '$RUN/pg/server.log' -w start" >/dev/null
 psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -q -c "CREATE DATABASE landetix" >/dev/null
 for f in db/*.sql; do
     psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -d landetix -q -v ON_ERROR_STOP=1 -v run="$RUN" -f "$f" >/dev/null

@@ -190,3 +190,27 @@ CREATE TABLE MvtTellerItem (
     Sign int NOT NULL,
     Quantity int NOT NULL
 );
+
+-- Profiles of clients and the limits they set (NULL: no limit).
+CREATE TABLE Profiles (
+    IdProfile int PRIMARY KEY,
+    Name varchar(100) NOT NULL,
+    IsDefault boolean NOT NULL DEFAULT false,
+    MaxDeposit numeric(18,2),
+    MaxDepositDay numeric(18,2),
+    MaxPayWithoutApproval numeric(18,2)
+);
+CREATE TABLE ClientProfiles (IdClient bigint NOT NULL, IdProfile int NOT NULL REFERENCES Profiles, PRIMARY KEY (IdClient, IdProfile));
+CREATE TABLE ClientPointSale (IdClient bigint PRIMARY KEY, IdPointSale int NOT NULL);
+CREATE TABLE ClientFavorites (IdClient bigint NOT NULL, IdMachine int NOT NULL, PRIMARY KEY (IdClient, IdMachine));
+CREATE TABLE ClientDocuments (
+    IdDocument serial PRIMARY KEY,
+    IdClient bigint NOT NULL,
+    ContentType varchar(60),
+    Description varchar(200),
+    FileName varchar(200),
+    Status smallint NOT NULL,
+    UserName varchar(100),
+    Photo bytea,
+    TSCreate timestamp NOT NULL DEFAULT now()
+);

@@ -62,3 +62,6 @@ INSERT INTO Operations VALUES
  (1010, 'Depósito Mercado Pago'), (1011, 'Recarga Mercado Pago'), (1012, 'Devolución Mercado Pago'),
  (1013, 'Depósito Prisma crédito'), (1014, 'Depósito Prisma débito'), (1063, 'Devolución Prisma'),
  (1060, 'Retiro de fondos');
+
+INSERT INTO Profiles (IdProfile, Name, IsDefault, MaxDeposit, MaxDepositDay, MaxPayWithoutApproval) VALUES
+ (1, 'General', true, 500000, 1000000, 50000);

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SqlClient;
 using GST.Core.AccessControl;
+using GST.Core.FWK.DataAccess;
 
 namespace GST.Core.CasinoOnline
 {
@@ -9,51 +11,60 @@ namespace GST.Core.CasinoOnline
     {
         public static void Insert(long idClient, string text, string userName)
         {
-            throw new NotImplementedException("issue 4: accounts");
+            new MsSQLServer(DataAccess.DSN).ExecuteSQL(string.Format("INSERT INTO dbo.ClientNotes (IdClient, Text, UserName) VALUES ({0}, {1}, {2})",
+                idClient, DataServer.Str(text), DataServer.Str(userName)));
         }
     }
 
-    /// <summary>The point of sale a client belongs to.</summary>
+    /// <summary>The point of sale a client belongs to, a row of dbo.ClientPointSale.</summary>
     public static class ClientPointSale
     {
         public static bool IsAsigned(long idClient)
         {
-            throw new NotImplementedException("issue 4: accounts");
+            return new MsSQLServer(DataAccess.DSN).GetScalarSQL("SELECT IdPointSale FROM dbo.ClientPointSale WHERE IdClient = " + idClient) != null;
         }
 
         public static void Create(int idPointSale, long idClient)
         {
-            throw new NotImplementedException("issue 4: accounts");
+            new MsSQLServer(DataAccess.DSN).ExecuteSQL(string.Format("INSERT INTO dbo.ClientPointSale (IdClient, IdPointSale) VALUES ({0}, {1})",
+                idClient, idPointSale));
         }
     }
 
-    /// <summary>A profile of a client, which holds its deposit and withdrawal limits.</summary>
+    /// <summary>A profile of a client, which holds its deposit and withdrawal limits; dbo.Profiles and dbo.ClientProfiles.</summary>
     public class ClientProfile
     {
+        public int IdProfile { get; set; }
         public long IdClient { get; set; }
 
+        /// <summary>The profiles every new client gets.</summary>
         public static List<ClientProfile> LoadAllDefault()
         {
-            throw new NotImplementedException("issue 4: accounts");
+            List<ClientProfile> list = new List<ClientProfile>();
+            using (SqlDataReader r = new MsSQLServer(DataAccess.DSN).GetReaderSQL("SELECT IdProfile FROM dbo.Profiles WHERE IsDefault = true ORDER BY IdProfile"))
+                while (r.Read())
+                    list.Add(new ClientProfile { IdProfile = Convert.ToInt32(r["IdProfile"]) });
+            return list;
         }
 
         public void Create(DataServer ds)
         {
-            throw new NotImplementedException("issue 4: accounts");
+            ds.ExecuteSQL(string.Format("INSERT INTO dbo.ClientProfiles (IdClient, IdProfile) VALUES ({0}, {1})", IdClient, IdProfile));
         }
     }
 
-    /// <summary>The games a client marked as liked.</summary>
+    /// <summary>The games a client marked as liked, rows of dbo.ClientFavorites.</summary>
     public static class ClientFavorites
     {
         public static void Insert(long idClient, int idMachine)
         {
-            throw new NotImplementedException("issue 4: accounts");
+            Delete(idClient, idMachine);
+            new MsSQLServer(DataAccess.DSN).ExecuteSQL(string.Format("INSERT INTO dbo.ClientFavorites (IdClient, IdMachine) VALUES ({0}, {1})", idClient, idMachine));
         }
 
         public static void Delete(long idClient, int idMachine)
         {
-            throw new NotImplementedException("issue 4: accounts");
+            new MsSQLServer(DataAccess.DSN).ExecuteSQL(string.Format("DELETE FROM dbo.ClientFavorites WHERE IdClient = {0} AND IdMachine = {1}", idClient, idMachine));
         }
     }
 
@@ -70,7 +81,10 @@ namespace GST.Core.CasinoOnline
 
         public void Insert(DataServer ds)
         {
-            throw new NotImplementedException("issue 4: accounts");
+            ds.ExecuteSQL(string.Format(
+                "INSERT INTO dbo.ClientDocuments (IdClient, ContentType, Description, FileName, Status, UserName, Photo) VALUES ({0}, {1}, {2}, {3}, {4}, {5}, {6})",
+                IdClient, DataServer.Str(ContentType), DataServer.Str(Description), DataServer.Str(FileName), (short)Status,
+                DataServer.Str(UserName), DataServer.Bytes(Photo)));
         }
     }
 }

@@ -1,5 +1,8 @@
 using System;
+using System.Linq;
+using System.Data.SqlClient;
 using GST.Core.AccessControl;
+using GST.Core.FWK.DataAccess;
 
 namespace GST.Core.CasinoOnline
 {
@@ -7,15 +10,15 @@ namespace GST.Core.CasinoOnline
     public class ClientOptions
     {
         public long IdClient { get; private set; }
-        public bool Active { get; set; }
+        public bool Active { get; set; } = true;
         public bool Closed { get; set; }
         public bool Bloqued { get; set; }
         public bool Disabled { get; set; }
         public bool TermsAccepted { get; set; }
         public bool Online { get; set; }
-        public bool CanDeposit { get; set; }
-        public bool CanDepositCC { get; set; }
-        public bool CanCollect { get; set; }
+        public bool CanDeposit { get; set; } = true;
+        public bool CanDepositCC { get; set; } = true;
+        public bool CanCollect { get; set; } = true;
         public bool ThirdPartyDebitCard { get; set; }
         public bool ThirdPartyCreditCard { get; set; }
 
@@ -23,29 +26,61 @@ namespace GST.Core.CasinoOnline
         {
         }
 
+        /// <summary>The options of the client; the defaults when it has none yet.</summary>
         public ClientOptions(long idClient)
         {
-            throw new NotImplementedException("issue 4: accounts");
+            Load(idClient, new MsSQLServer(DataAccess.DSN));
         }
 
         public void Load(long idClient, DataServer ds)
         {
-            throw new NotImplementedException("issue 4: accounts");
+            IdClient = idClient;
+            using (SqlDataReader r = ds.GetReaderSQL("SELECT * FROM dbo.ClientOptions WHERE IdClient = " + idClient))
+            {
+                if (!r.Read())
+                    return;
+                Active = Convert.ToBoolean(r["Active"]);
+                Closed = Convert.ToBoolean(r["Closed"]);
+                Bloqued = Convert.ToBoolean(r["Bloqued"]);
+                Disabled = Convert.ToBoolean(r["Disabled"]);
+                TermsAccepted = Convert.ToBoolean(r["TermsAccepted"]);
+                Online = Convert.ToBoolean(r["Online"]);
+                CanDeposit = Convert.ToBoolean(r["CanDeposit"]);
+                CanDepositCC = Convert.ToBoolean(r["CanDepositCC"]);
+                CanCollect = Convert.ToBoolean(r["CanCollect"]);
+                ThirdPartyDebitCard = Convert.ToBoolean(r["ThirdPartyDebitCard"]);
+                ThirdPartyCreditCard = Convert.ToBoolean(r["ThirdPartyCreditCard"]);
+            }
         }
 
         public void Create()
         {
-            throw new NotImplementedException("issue 4: accounts");
+            new MsSQLServer(DataAccess.DSN).ExecuteSQL(string.Format(
+                "INSERT INTO dbo.ClientOptions (IdClient, {0}) VALUES ({1}, {2})", Columns, IdClient, Values()));
         }
 
+        /// <summary>Saves the options, noting who changed them.</summary>
         public void Update(string userName, DataServer ds)
         {
-            throw new NotImplementedException("issue 4: accounts");
+            string[] columns = Columns.Split(new[] { ", " }, StringSplitOptions.None);
+            string[] values = Values().Split(new[] { ", " }, StringSplitOptions.None);
+            ds.ExecuteSQL(string.Format("UPDATE dbo.ClientOptions SET {0}, UserUpdate = {1}, TSUpdate = GETDATE() WHERE IdClient = {2}",
+                string.Join(", ", columns.Select((c, i) => c + " = " + values[i])), DataServer.Str(userName), IdClient));
         }
 
+        /// <summary>Saves whether the client is online now.</summary>
         public void UpdateOnLine()
         {
-            throw new NotImplementedException("issue 4: accounts");
+            new MsSQLServer(DataAccess.DSN).ExecuteSQL(string.Format("UPDATE dbo.ClientOptions SET Online = {0} WHERE IdClient = {1}",
+                DataServer.Bool(Online), IdClient));
+        }
+
+        private const string Columns = "Active, Closed, Bloqued, Disabled, TermsAccepted, Online, CanDeposit, CanDepositCC, CanCollect, ThirdPartyDebitCard, ThirdPartyCreditCard";
+
+        private string Values()
+        {
+            return string.Join(", ", new[] { Active, Closed, Bloqued, Disabled, TermsAccepted, Online, CanDeposit, CanDepositCC, CanCollect,
+                ThirdPartyDebitCard, ThirdPartyCreditCard }.Select(DataServer.Bool));
         }
     }
 }

@@ -24,4 +24,4 @@ for i in $(seq 1 180); do
 done
 [ "$code" = 200 ] || { echo "test.sh: the site did not answer"; cat .run/start.log; exit 1; }
 
-dotnet test tests/Tests.csproj --no-build -nologo
+dotnet test tests/Tests.csproj --no-build -nologo "$@"

@@ -2,6 +2,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
+using System.Security.Cryptography;
 using Npgsql;
 
 namespace Tests;
@@ -43,4 +44,26 @@ public static class Site
         object value = command.ExecuteScalar();
         return value == DBNull.Value ? null : value;
     }
+
+    /// <summary>
+    /// A new active client put straight into the database, with its options, default profile and balance:
+    /// (IdClient, user name, password, e-mail).
+    /// </summary>
+    public static (long Id, string User, string Password, string Email) NewClient(decimal balance = 0, string options = "")
+    {
+        string user = "u" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        string password = "Clave1234";
+        byte[] salt = RandomNumberGenerator.GetBytes(16);
+        string hash = Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(SHA256.HashData(salt.Concat(Encoding.UTF8.GetBytes(password)).ToArray()));
+        long id = Convert.ToInt64(Sql($@"INSERT INTO dbo.Clients (UserLogin, PasswordEnc, Name, LastName, IdDocumentType, DocumentNumber, Sex, BirthDate,
+              Status, Email, CellPhone, IdCountryAddress, IdState, IdTown, IdCountryBorn, IdCivilStatus, IdLevel, IdOcupation)
+            VALUES ('{user}', '{hash}', 'Ana', 'Gómez', 1, '{Random.Shared.Next(10000000, 99999999)}', 'F', '1990-05-01', 'A',
+              '{user}@mail.test', '11{Random.Shared.Next(10000000, 99999999)}', 12, 1, 1, 12, 1, 1, 1) RETURNING IdClient"));
+        Sql($"INSERT INTO dbo.ClientOptions (IdClient, TermsAccepted) VALUES ({id}, true); UPDATE dbo.ClientOptions SET TermsAccepted = true {options} WHERE IdClient = {id}");
+        Sql($"INSERT INTO dbo.ClientProfiles (IdClient, IdProfile) VALUES ({id}, 1)");
+        Sql($"INSERT INTO dbo.Balances (IdClient, IdAccountType, Amount) VALUES ({id}, 1, {balance.ToString(System.Globalization.CultureInfo.InvariantCulture)})");
+        return (id, user, password, user + "@mail.test");
+    }
+
+    public static decimal BalanceOf(long idClient) => Convert.ToDecimal(Sql($"SELECT Amount FROM dbo.Balances WHERE IdClient = {idClient} AND IdAccountType = 1"));
 }

@@ -65,3 +65,10 @@ INSERT INTO Operations VALUES
 
 INSERT INTO Profiles (IdProfile, Name, IsDefault, MaxDeposit, MaxDepositDay, MaxPayWithoutApproval) VALUES
  (1, 'General', true, 500000, 1000000, 50000);
+
+-- Teller values: the cash of the primary currency and the tax withheld on online purchases.
+INSERT INTO TellerValues (IdValue, Name, IdCurrency, IdTypeValue, Denomination, Sign, IsPrimaryCurrency) VALUES
+ (1, 'Pesos', 1, 1, 1, 1, true),
+ (2, 'Retención compra online', 1, 3, 1, -1, false);
+INSERT INTO Taxes (IdTax, IdOperation, Name, ShortName, Percentage, IdValue) VALUES
+ (1, 1010, 'Retención por compra online', 'RCO', 5.0, 2);

@@ -33,13 +33,4 @@ namespace GST.Core.CasinoOnline
             throw new NotImplementedException("issue 6: game providers' wallets");
         }
     }
-
-    /// <summary>The totals of a day's movements.</summary>
-    public class DayStats
-    {
-        public static DayStats Load(DateTime day)
-        {
-            throw new NotImplementedException("issue 3: SQL Server stand-in, data access, settings, lists, catalogue and history");
-        }
-    }
 }

@@ -37,11 +37,11 @@ namespace GST.Core.Teller
             return taxes;
         }
 
-        /// <summary>A purchase of amount with the tax included at rate: what is left for the buyer and the tax.</summary>
+        /// <summary>A purchase of amount that includes the tax at rate: the base it is charged on, what is bought, the tax.</summary>
         public static void CalcTaxBuy(decimal amount, decimal rate, out decimal taxBase, out decimal net, out decimal taxValue)
         {
-            taxBase = amount;
-            net = Math.Round(amount / (1 + rate), 2);
+            taxBase = Math.Round(amount / (1 + rate), 2);
+            net = taxBase;
             taxValue = amount - net;
         }
 

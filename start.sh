@@ -20,22 +20,25 @@ if [ "${SKIP_BUILD:-}" != 1 ]; then
 fi
 
 PIDS=()
+PG_DIR=
 stop() {
     trap - EXIT INT TERM
     log "stopping"
     for pid in "${PIDS[@]}"; do kill "$pid" 2>/dev/null || true; done
     wait 2>/dev/null || true
-    su postgres -c "$PG_BIN/pg_ctl -D '$RUN/pg/data' -m fast stop" >/dev/null 2>&1 || true
+    su postgres -c "$PG_BIN/pg_ctl -D '$PG_DIR/data' -m fast stop" >/dev/null 2>&1 || true
+    rm -rf "$PG_DIR"
 }
 trap stop EXIT INT TERM
 
 log "PostgreSQL on 127.0.0.1:$PG_PORT"
-rm -rf "$RUN/pg" "$RUN/mail" "$RUN/images" "$RUN/nginx"
-mkdir -p "$RUN/pg" "$RUN/mail" "$RUN/images/categories" "$RUN/images/games" "$RUN/nginx/logs" "$RUN/nginx/tmp"
-chmod 755 "$RUN"
-chown postgres "$RUN/pg"
-su postgres -c "$PG_BIN/initdb -D '$RUN/pg/data' -U postgres --auth=trust -E UTF8" >/dev/null
-su postgres -c "$PG_BIN/pg_ctl -D '$RUN/pg/data' -o '-p $PG_PORT -k $RUN/pg -c listen_addresses=127.0.0.1' -l '$RUN/pg/server.log' -w start" >/dev/null
+rm -rf "$RUN/mail" "$RUN/images" "$RUN/nginx"
+mkdir -p "$RUN/mail" "$RUN/images/categories" "$RUN/images/games" "$RUN/nginx/logs" "$RUN/nginx/tmp"
+# PostgreSQL runs as user postgres, which may not reach the checkout: its folder is under /tmp.
+PG_DIR=$(mktemp -d /tmp/landetix-pg.XXXXXX)
+chown postgres "$PG_DIR"
+su postgres -c "$PG_BIN/initdb -D '$PG_DIR/data' -U postgres --auth=trust -E UTF8" >/dev/null
+su postgres -c "$PG_BIN/pg_ctl -D '$PG_DIR/data' -o '-p $PG_PORT -k $PG_DIR -c listen_addresses=127.0.0.1' -l '$PG_DIR/server.log' -w start" >/dev/null
 psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -q -c "CREATE DATABASE landetix" >/dev/null
 for f in db/*.sql; do
     psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -d landetix -q -v ON_ERROR_STOP=1 -v run="$RUN" -f "$f" >/dev/null

@@ -424,7 +424,7 @@ namespace PriraLia.Controllers
                 Balance.TSMvt = DateTime.Now;
                 Balance.UpdateGame(_ds);
 
-                Mvt.Amount = (decimal)Data.amount / 100;
+                Mvt.Amount = -(decimal)Data.amount / 100;
                 Mvt.IdClient = RD.IdClient;
                 Mvt.IdCasino = Configure.IdCasino;
                 Mvt.CasinoID = string.Format("CT-{0}", RD.IdGame);
@@ -740,7 +740,7 @@ namespace PriraLia.Controllers
                             try
                             {
                                 mvtRefund.Balance = Balance.Amount;
-                                Balance.Amount = Convert.ToDecimal(refundAmount) / 100;
+                                mvtRefund.Amount = Balance.Amount = Convert.ToDecimal(refundAmount) / 100;
 
                                 mvtRefund.IdClient = IdClient;
                                 mvtRefund.IdCasino = Configure.IdCasino;

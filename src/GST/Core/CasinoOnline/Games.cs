@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using GST.Core.AccessControl;
 
 namespace GST.Core.CasinoOnline
@@ -7,18 +8,36 @@ namespace GST.Core.CasinoOnline
     public class Games
     {
         public int IdGame { get; set; }
+        public string Name { get; set; }
         public int IdIntegrator { get; set; }
         public string IntegratorGameId { get; set; }
 
+        /// <summary>The game, or null when there is none.</summary>
         public static Games Load(int idGame, DataServer ds)
         {
-            throw new NotImplementedException("issue 6: game providers' wallets");
+            return Read("IdGame = " + idGame, ds);
         }
 
-        /// <summary>The game of an integrator's channel (its own id for the game).</summary>
+        /// <summary>The game of an integrator's channel (its own id for the game), or null.</summary>
         public static Games Load(string channel, DataServer ds)
         {
-            throw new NotImplementedException("issue 7: Evolution and Altenar");
+            return Read("IntegratorGameId = " + DataServer.Str(channel), ds);
+        }
+
+        private static Games Read(string where, DataServer ds)
+        {
+            using (SqlDataReader r = ds.GetReaderSQL("SELECT IdGame, Name, IdIntegrator, IntegratorGameId FROM dbo.LANDETIX_Games WHERE " + where + " ORDER BY IdGame"))
+            {
+                if (!r.Read())
+                    return null;
+                return new Games
+                {
+                    IdGame = Convert.ToInt32(r["IdGame"]),
+                    Name = r["Name"] as string,
+                    IdIntegrator = Convert.ToInt32(r["IdIntegrator"]),
+                    IntegratorGameId = r["IntegratorGameId"] as string
+                };
+            }
         }
     }
 
@@ -26,11 +45,18 @@ namespace GST.Core.CasinoOnline
     public class Integrators
     {
         public int IdIntegrator { get; set; }
+        public string Name { get; set; }
         public string ShortName { get; set; }
 
+        /// <summary>The integrator, or null when there is none.</summary>
         public static Integrators Load(int id, DataServer ds)
         {
-            throw new NotImplementedException("issue 6: game providers' wallets");
+            using (SqlDataReader r = ds.GetReaderSQL("SELECT IdIntegrator, Name, ShortName FROM dbo.Integrators WHERE IdIntegrator = " + id))
+            {
+                if (!r.Read())
+                    return null;
+                return new Integrators { IdIntegrator = id, Name = r["Name"] as string, ShortName = r["ShortName"] as string };
+            }
         }
     }
 

@@ -3,9 +3,26 @@ using Newtonsoft.Json.Linq;
 
 namespace GST.Core.CasinoOnline
 {
-    /// <summary>The wallet requests of CT Gaming (payload_json) and the answers the casino gives them.</summary>
+    /// <summary>
+    /// The wallet requests of CT Gaming (payload_json) and the answers the casino gives them. The payload names the
+    /// account ("A-&lt;IdClient&gt;", as the game was launched), game_id, gameplay_id, session_id, transaction_id, and
+    /// amounts in cents: amount (with jp_amount and jp_level on a win), or bet_amount and win_amount.
+    /// </summary>
     public class InterfazCT
     {
+        /// <summary>Reads what identifies the request; the session number is the last "-" part of session_id.</summary>
+        private static void Read(JObject payload, RequestData rd)
+        {
+            rd.IdClient = Convert.ToInt64(payload.Value<string>("account_id").Split('-')[1]);
+            rd.IdGame = payload.Value<string>("game_id");
+            rd.Provider_gameplay_id = payload.Value<string>("gameplay_id") ?? string.Empty;
+            rd.Provider_session_id = payload.Value<string>("session_id") ?? string.Empty;
+            rd.Provider_transaction_id = payload.Value<string>("transaction_id") ?? string.Empty;
+            int session;
+            int.TryParse(rd.Provider_session_id.Substring(rd.Provider_session_id.LastIndexOf('-') + 1), out session);
+            rd.IdSession = session;
+        }
+
         /// <summary>What identifies a CT request in the movement it leaves.</summary>
         public class RequestData
         {
@@ -23,7 +40,7 @@ namespace GST.Core.CasinoOnline
 
             public void Parse(JObject payload)
             {
-                throw new NotImplementedException("issue 6: game providers' wallets");
+                account_id = payload.Value<string>("account_id");
             }
         }
 
@@ -41,7 +58,8 @@ namespace GST.Core.CasinoOnline
 
             public void Parse(JObject payload, ref RequestData rd)
             {
-                throw new NotImplementedException("issue 6: game providers' wallets");
+                Read(payload, rd);
+                amount = payload.Value<int>("amount");
             }
         }
 
@@ -63,7 +81,10 @@ namespace GST.Core.CasinoOnline
 
             public void Parse(JObject payload, ref RequestData rd)
             {
-                throw new NotImplementedException("issue 6: game providers' wallets");
+                Read(payload, rd);
+                amount = payload.Value<int>("amount");
+                jp_amount = payload.Value<int?>("jp_amount") ?? 0;
+                jp_level = payload.Value<int?>("jp_level") ?? 0;
             }
         }
 
@@ -84,7 +105,9 @@ namespace GST.Core.CasinoOnline
 
             public void Parse(JObject payload, ref RequestData rd)
             {
-                throw new NotImplementedException("issue 6: game providers' wallets");
+                Read(payload, rd);
+                bet_amount = payload.Value<int>("bet_amount");
+                win_amount = payload.Value<int>("win_amount");
             }
         }
 
@@ -104,7 +127,8 @@ namespace GST.Core.CasinoOnline
 
             public void Parse(JObject payload, ref RequestData rd)
             {
-                throw new NotImplementedException("issue 6: game providers' wallets");
+                Read(payload, rd);
+                amount = payload.Value<int>("amount");
             }
         }
 

@@ -1,23 +1,7 @@
--- Games and the integrators (game providers) that serve them; the last WAC session of a client.
+-- The integrators (game providers) that serve the games; the last WAC session of a client.
 SET search_path = dbo, public;
 
-CREATE TABLE Integrators (
-    IdIntegrator int PRIMARY KEY,
-    Name varchar(100) NOT NULL,
-    ShortName varchar(20) NOT NULL
-);
-
--- IdGame is the catalogue's idmachine; IntegratorGameId is the integrator's own id of the game (Evolution: the channel).
-CREATE TABLE LANDETIX_Games (
-    IdGame int PRIMARY KEY,
-    Name varchar(200) NOT NULL,
-    IdIntegrator int NOT NULL REFERENCES Integrators,
-    IntegratorGameId varchar(100) NOT NULL,
-    SubIntegratorGameId varchar(100),
-    Description text,
-    Manufacturer varchar(100)
-);
-
+-- The tables Integrators and LANDETIX_Games are in 10_catalogue.sql.
 INSERT INTO Integrators (IdIntegrator, Name, ShortName) VALUES
  (1, 'Vibra', 'Vb'),
  (2, 'CT Gaming', 'ctgaming'),

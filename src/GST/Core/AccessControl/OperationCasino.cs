@@ -3,6 +3,6 @@ namespace GST.Core.AccessControl
     /// <summary>Operations of the casino, as recorded in MvtGame.IdOperation.</summary>
     public enum OperationCasino : short
     {
-        RetiroDeFondos = 1063
+        RetiroDeFondos = 1060
     }
 }

@@ -50,11 +50,19 @@ dotnet "$RUN/bin/Services/Services.dll" >"$RUN/services.log" 2>&1 &
 PIDS+=($!)
 
 log "mail on 127.0.0.1:2525, kept in $RUN/mail"
-/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$RUN/mail" >"$RUN/mail.log" 2>&1 &
+# The site sends with credentials over STARTTLS (conf/mailcatcher.py says why): a certificate for 127.0.0.1 that
+# the site's Mono trusts (in its own HOME, $RUN/home), and a catcher that accepts any login.
+rm -rf "$RUN/home"
+mkdir -p "$RUN/home" "$RUN/mail/new" "$RUN/mail/cur" "$RUN/mail/tmp"
+openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=127.0.0.1 -addext subjectAltName=IP:127.0.0.1 -days 30 \
+    -keyout "$RUN/mail.key" -out "$RUN/mail.crt" 2>/dev/null
+HOME="$RUN/home" cert-sync --quiet --user "$RUN/mail.crt"
+OPENSSL_CONF="$ROOT/conf/openssl-mail.cnf" PYTHONPATH="$ROOT/conf" /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 \
+    -c mailcatcher.AnyLogin "$RUN/mail" --tlscert "$RUN/mail.crt" --tlskey "$RUN/mail.key" >"$RUN/mail.log" 2>&1 &
 PIDS+=($!)
 
 log "ASP.NET FastCGI server on 127.0.0.1:9000"
-fastcgi-mono-server4 /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:9000 >"$RUN/fastcgi.log" 2>&1 &
+HOME="$RUN/home" fastcgi-mono-server4 /applications=/:"$ROOT/src" /socket=tcp:127.0.0.1:9000 >"$RUN/fastcgi.log" 2>&1 &
 PIDS+=($!)
 
 log "nginx on 127.0.0.1:8080"

@@ -43,7 +43,8 @@ INSERT INTO AplicationParameters (IdAplication, Name, Value) VALUES
  (1, 'MPCheckoutproNotificationUrlBase', 'http://127.0.0.1:8080'),
  (1, 'MPCheckoutproEmailTo', 'pagos@landetix.local');
 
-INSERT INTO MailSettings (MailDirection, Host, Port, UseCredentials) VALUES ('no-reply@landetix.local', '127.0.0.1', 2525, false);
+INSERT INTO MailSettings (MailDirection, Host, Port, UseCredentials, UserCredentials, Password)
+ VALUES ('no-reply@landetix.local', '127.0.0.1', 2525, true, 'landetix', 'landetix');
 
 INSERT INTO Landetix_MailsBody (IdMail, Subject, Body) VALUES
  (1, 'Recupero de clave', '<p>Su nueva clave es: </p>'),

@@ -67,7 +67,7 @@ namespace PriraLia.Controllers
             oMvtGame.Update(iServer);
 
             Estatus = oMvtGame.ProviderTransaccionId;
-            amount = (int)oMvtGame.Amount * 100;
+            amount = (int)(oMvtGame.Amount * 100);
 
             string route1 = string.Format("{0}/payments/{1}/refunds", Configure.PrismaUrl, Estatus);
 
@@ -156,7 +156,7 @@ namespace PriraLia.Controllers
                         oBalance = Balance.Load((short)1, Client.IdClient, iServer);
                         oMvtGame = new MvtGame();
                         oMvtGame.Balance = oBalance.Amount;
-                        oBalance.Amount -= (decimal)amount / 100;
+                        oBalance.Amount = -(decimal)amount / 100;
                         oBalance.TSMvt = DateTime.Now;
                         oBalance.Update(iServer);
                         oMvtGame.Amount = (decimal)amount / 100;

@@ -19,10 +19,11 @@ CREATE TABLE MailSettings (
     Password varchar(200)
 );
 
+-- Bodies of the mails the site sends, URL-encoded as the code decodes them; %Name%, %LastName%, %Username%, %Password% filled in.
 CREATE TABLE Landetix_MailsBody (
     IdMail int PRIMARY KEY,
     Subject varchar(200),
-    Body text
+    BodyHTML text
 );
 
 CREATE TABLE Client_Country (IdCountry smallint PRIMARY KEY, Name varchar(100) NOT NULL, CountryDefault boolean NOT NULL DEFAULT false);
@@ -87,7 +88,6 @@ CREATE TABLE ClientOptions (
     CanCollect boolean NOT NULL DEFAULT true,
     ThirdPartyDebitCard boolean NOT NULL DEFAULT false,
     ThirdPartyCreditCard boolean NOT NULL DEFAULT false,
-    LoginAttempts int NOT NULL DEFAULT 0,
     UserUpdate varchar(100),
     TSUpdate timestamp
 );

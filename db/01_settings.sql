@@ -45,9 +45,9 @@ INSERT INTO AplicationParameters (IdAplication, Name, Value) VALUES
 
 INSERT INTO MailSettings (MailDirection, Host, Port, UseCredentials) VALUES ('no-reply@landetix.local', '127.0.0.1', 2525, false);
 
-INSERT INTO Landetix_MailsBody (IdMail, Subject, Body) VALUES
- (1, 'Recupero de clave', '<p>Su nueva clave es: </p>'),
- (2, 'Recupero de usuario', '<p>Su usuario es: </p>');
+INSERT INTO Landetix_MailsBody (IdMail, Subject, BodyHTML) VALUES
+ (1, 'Recupero de clave', '%3Cp%3EHola%20%25Name%25%20%25LastName%25%3A%20la%20nueva%20clave%20del%20usuario%20%25Username%25%20es%20%3Cb%3E%25Password%25%3C%2Fb%3E%3C%2Fp%3E'),
+ (2, 'Recupero de usuario', '%3Cp%3EHola%20%25Name%25%20%25LastName%25%3A%20su%20usuario%20es%20%3Cb%3E%25Username%25%3C%2Fb%3E%3C%2Fp%3E');
 
 INSERT INTO DocumentTypes VALUES (1, 'Documento Nacional de Identidad', 'DNI'), (2, 'Pasaporte', 'PAS');
 INSERT INTO Levels VALUES (1, 'Inicial');

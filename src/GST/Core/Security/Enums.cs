@@ -2,12 +2,12 @@ using System;
 
 namespace GST.Core.Security
 {
-    /// <summary>Status of a client, stored as one character.</summary>
+    /// <summary>Status of a client, stored as one character. Active is declared last so that 'A' shows as "Active".</summary>
     public enum EnStatusClient
     {
         Activate = 'P',
-        Active = 'A',
-        STATUS_ACTIVED = 'A'
+        STATUS_ACTIVED = 'A',
+        Active = 'A'
     }
 
     public enum EnClientSex

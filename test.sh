@@ -4,6 +4,8 @@
 set -uo pipefail
 ROOT=$(cd "$(dirname "$0")" && pwd)
 cd "$ROOT"
+# The tables the Evolution stand-in's lobby serves to the tests.
+export EVOLUTION_LOBBY=${EVOLUTION_LOBBY:-$ROOT/tests/data/evolution-lobby.json}
 
 dotnet build src/PriraLia.csproj -nologo -v q || exit 1
 dotnet build stubs/SqlServer/SqlServer.csproj -nologo -v q -o .run/bin/SqlServer || exit 1

@@ -7,6 +7,7 @@ namespace PriraLia
         public static void Register(HttpConfiguration config)
         {
             config.MapHttpAttributeRoutes();
+            config.Filters.Add(new ResponseEndFilter());
 
             config.Routes.MapHttpRoute(
                 name: "DefaultApi",

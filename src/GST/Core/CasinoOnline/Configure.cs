@@ -32,6 +32,7 @@ namespace GST.Core.CasinoOnline
 
         public static string ActivationMessage => Get("ActivationMessage");
         public static short CurrencyOfBalance => Short("CurrencyOfBalance");
+        public static string EvolutionAuthToken => Get("EvolutionAuthToken");
         public static string EvolutionLobbyPath => Get("EvolutionLobbyPath");
         public static string EvolutionLoginPath => Get("EvolutionLoginPath");
         public static string EvolutionTokenExternalLobby => Get("EvolutionTokenExternalLobby");

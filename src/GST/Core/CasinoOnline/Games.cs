@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using GST.Core.AccessControl;
 
 namespace GST.Core.CasinoOnline
@@ -15,10 +16,15 @@ namespace GST.Core.CasinoOnline
             throw new NotImplementedException("issue 6: game providers' wallets");
         }
 
-        /// <summary>The game of an integrator's channel (its own id for the game).</summary>
+        /// <summary>The game of an integrator's channel (its own id for the game), or null.</summary>
         public static Games Load(string channel, DataServer ds)
         {
-            throw new NotImplementedException("issue 7: Evolution and Altenar");
+            using (SqlDataReader r = ds.GetReaderSQL("SELECT IdGame, IdIntegrator, IntegratorGameId FROM dbo.LANDETIX_Games WHERE IntegratorGameId = " + DataServer.Str(channel) + " ORDER BY IdGame"))
+            {
+                if (!r.Read())
+                    return null;
+                return new Games { IdGame = Convert.ToInt32(r["IdGame"]), IdIntegrator = Convert.ToInt32(r["IdIntegrator"]), IntegratorGameId = r["IntegratorGameId"] as string };
+            }
         }
     }
 

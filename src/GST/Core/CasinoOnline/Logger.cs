@@ -12,6 +12,8 @@ namespace GST.Core.CasinoOnline
         public static void AddLogPrisma(string text) { Write("Prisma", text); }
         public static void AddLogWAC(string text) { Write("WAC", text); }
         public static void AddLogGroove(string text) { Write("Groove", text); }
+        public static void AddLogEvolution(string text) { Write("Evolution", text); }
+        public static void AddLogAltenar(string text) { Write("Altenar", text); }
 
         public static void AddLogCT(string text, long idCallTime, long elapsed)
         {

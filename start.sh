@@ -31,7 +31,7 @@ trap stop EXIT INT TERM
 
 log "PostgreSQL on 127.0.0.1:$PG_PORT"
 rm -rf "$RUN/pg" "$RUN/mail" "$RUN/images" "$RUN/nginx"
-mkdir -p "$RUN/pg" "$RUN/mail" "$RUN/images/categories" "$RUN/images/games" "$RUN/nginx/logs" "$RUN/nginx/tmp"
+mkdir -p "$RUN/pg" "$RUN/mail/new" "$RUN/mail/cur" "$RUN/mail/tmp" "$RUN/images/categories" "$RUN/images/games" "$RUN/nginx/logs" "$RUN/nginx/tmp"
 chmod 755 "$RUN"
 chown postgres "$RUN/pg"
 su postgres -c "$PG_BIN/initdb -D '$RUN/pg/data' -U postgres --auth=trust -E UTF8" >/dev/null

@@ -292,7 +292,7 @@ namespace PriraLia.Controllers
 
         public string MPGetToken()
         {
-            var httpWebRequest = (HttpWebRequest)WebRequest.Create("https://api.mercadopago.com/oauth/token");
+            var httpWebRequest = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["MercadoPagoBaseUrl"] + "/oauth/token");
             httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = "POST";
 

@@ -31,7 +31,7 @@ namespace PriraLia.Controllers
             string mepa = MPGetToken();
             if (action == "payment.updated")
             {
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://api.mercadopago.com/v1/payments/" + data_id);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Configure.MercadoPagoPaymentsURL + data_id);
                 request.ContentType = "application/json";
                 request.Method = "GET";
                 request.Headers.Add("Authorization", "Bearer  " + mepa);

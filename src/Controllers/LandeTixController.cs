@@ -30,7 +30,7 @@ namespace PriraLia.Controllers
             objmail.To.Add(pMail);
 
             SmtpClient SMail = new SmtpClient(objMailSettings.Host, objMailSettings.Port);
-            SMail.UseDefaultCredentials = !objMailSettings.UseCredentials;
+            SMail.UseDefaultCredentials = false;
 
             if (objMailSettings.UseCredentials == true)
             {

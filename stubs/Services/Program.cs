@@ -5,5 +5,6 @@
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.ClearProviders();
 var app = builder.Build();
+MercadoPago.Map(app);
 
 app.Run("http://127.0.0.1:" + (Environment.GetEnvironmentVariable("SERVICES_PORT") ?? "8091"));

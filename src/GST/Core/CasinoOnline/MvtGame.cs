@@ -118,13 +118,31 @@ namespace GST.Core.CasinoOnline
         }
 
         /// <summary>
-        /// A new pending deposit that a payment provider will settle: the movement with its account, saved on ds.
+        /// A new pending deposit that a payment provider will settle: the movement with its account, saved on its own
+        /// connection.
         /// </summary>
         public static MvtGame Create(short idGamingProperty, short idMeans, short idTypeMovement, int idMachine, long idClient,
             short idLanguage, DateTime dateStart, DateTime dateEnd, decimal amount, decimal amountBonus, decimal amountPromo,
             short idCurrency, short quantity, string ip, int idPosCash, int idPosOperator, string bonusCode)
         {
-            throw new NotImplementedException("issue 8: MercadoPago deposits");
+            DataServer ds = new MsSQLServer(DataAccess.DSN);
+            MvtGame m = new MvtGame
+            {
+                IdClient = idClient,
+                IdCasino = Configure.IdCasino,
+                CasinoID = string.Empty,
+                IdOperation = 1010, // MercadoPago deposit
+                IdMachine = idMachine == 0 ? (int?)null : idMachine,
+                ProviderGameplayId = string.Empty,
+                ProviderSessionId = string.Empty,
+                Balance = CasinoOnline.Balance.Load(1, idClient, ds).Amount,
+                Amount = amount,
+                Ip = ip,
+                BonusCode = bonusCode,
+                oMvtGameAccount = new MvtGameAccount { Provider = "Mercado Pago", Status = MvtGameAccount.enStatus.Pending }
+            };
+            m.Create(ds);
+            return m;
         }
     }
 }

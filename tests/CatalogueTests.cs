@@ -140,11 +140,11 @@ public class CatalogueTests
     [Fact]
     public void MercadoPagoTaxQuoteTakesTheWithholdingOutOfTheAmount()
     {
-        var quote = Site.Post("api/LandeTix/GetMercadoPagoTax", new { Amount = "1050,00" });
+        var quote = Site.Post("api/LandeTix/GetMercadoPagoTax", new { Amount = "1210,00" });
         Assert.Equal(2, (int)quote["ResponseCode"]);
         Assert.Equal(1000m, (decimal)quote["ToBuy"]);
-        Assert.Equal(50m, (decimal)quote["TaxValue"]);
-        Assert.Equal("Retención por compra online: $50.00 (5.00 %)", (string)quote["ResponseDesc"]);
+        Assert.Equal(210m, (decimal)quote["TaxValue"]);
+        Assert.Equal("Retención por compra online: $210.00 (21.00 %)", (string)quote["ResponseDesc"]);
         Assert.Equal(0m, (decimal)Site.Post("api/LandeTix/GetMercadoPagoTax", new { Amount = "mil" })["TaxValue"]);
     }
 }

@@ -7,5 +7,6 @@ builder.Logging.ClearProviders();
 var app = builder.Build();
 Prisma.Map(app);
 Evolution.Map(app);
+MercadoPago.Map(app);
 
 app.Run("http://127.0.0.1:" + (Environment.GetEnvironmentVariable("SERVICES_PORT") ?? "8091"));

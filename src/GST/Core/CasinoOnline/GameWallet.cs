@@ -5,7 +5,7 @@ using GST.Core.AccessControl;
 
 namespace GST.Core.CasinoOnline
 {
-    /// <summary>The game movements a provider's wallet request leaves on a client's balance (Groove, Vibra).</summary>
+    /// <summary>The game movements a provider's wallet request leaves on a client's balance (Groove, Vibra, Evolution, Altenar).</summary>
     internal static class GameWallet
     {
         /// <summary>

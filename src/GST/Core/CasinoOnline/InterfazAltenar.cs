@@ -99,10 +99,9 @@ namespace GST.Core.CasinoOnline
                 }
             }
 
-            Balance balance = Balance.Load(1, idClient, ds);
             if (name == "PlaceBet")
             {
-                if (amount > balance.Amount)
+                if (amount > Balance.Load(1, idClient, ds).Amount)
                     return 2;
             }
             else if (!placed)
@@ -112,23 +111,10 @@ namespace GST.Core.CasinoOnline
             if (name == "RefundBet")
                 amount = stake;
 
-            MvtGame mvt = new MvtGame
-            {
-                IdClient = idClient,
-                IdCasino = Configure.IdCasino,
-                CasinoID = "ALTENAR",
-                IdOperation = (short)(name == "PlaceBet" ? 1000 : 1050),
-                Balance = balance.Amount,
-                Amount = amount,
-                ProviderGameplayId = betId,
-                ProviderTransaccionId = transactionId
-            };
-            balance.Amount = name == "PlaceBet" ? -amount : amount;
-            balance.TSMvt = DateTime.Now;
-            balance.UpdateGame(ds);
-            mvt.Create(ds);
+            int noMvtGame = GameWallet.Apply(ds, idClient, name == "PlaceBet" ? -amount : amount, (short)(name == "PlaceBet" ? 1000 : 1050), amount,
+                "ALTENAR", 0, null, betId, transactionId).NoMvtGame;
             ds.ExecuteSQL(string.Format("INSERT INTO dbo.MvtGameSport (NoMvtGame, State, BetName) VALUES ({0}, {1}, {2})",
-                mvt.NoMvtGame, DataServer.Str(name + " - " + state), DataServer.Str((string)call.Element("BetName"))));
+                noMvtGame, DataServer.Str(name + " - " + state), DataServer.Str((string)call.Element("BetName"))));
             return 0;
         }
     }

@@ -63,12 +63,8 @@ namespace GST.Core.CasinoOnline
             }
         }
 
-        public class Add_account_game_bet_Response
+        public class Add_account_game_bet_Response : Get_account_balance_Response
         {
-            public string response_code;
-            public string response_message;
-            public int totalbalance;
-            public string currency;
             public int cash_amount_spent_cents;
             public int bonus_amount_spent_cents;
         }
@@ -88,14 +84,8 @@ namespace GST.Core.CasinoOnline
             }
         }
 
-        public class Add_account_game_win_Response
+        public class Add_account_game_win_Response : Add_account_game_bet_Response
         {
-            public string response_code;
-            public string response_message;
-            public int totalbalance;
-            public string currency;
-            public int cash_amount_spent_cents;
-            public int bonus_amount_spent_cents;
         }
 
         public class Add_account_game_bet_and_win
@@ -111,14 +101,8 @@ namespace GST.Core.CasinoOnline
             }
         }
 
-        public class Add_account_game_bet_and_win_Response
+        public class Add_account_game_bet_and_win_Response : Add_account_game_bet_Response
         {
-            public string response_code;
-            public string response_message;
-            public int totalbalance;
-            public string currency;
-            public int cash_amount_spent_cents;
-            public int bonus_amount_spent_cents;
         }
 
         public class Cancel
@@ -132,12 +116,8 @@ namespace GST.Core.CasinoOnline
             }
         }
 
-        public class Cancel_Response
+        public class Cancel_Response : Get_account_balance_Response
         {
-            public string response_code;
-            public string response_message;
-            public int totalbalance;
-            public string currency;
         }
     }
 }

@@ -168,23 +168,8 @@ namespace GST.Core.CasinoOnline
             /// <summary>Records the movement and moves the balance: down by a bet (1000), up by a credit (1050).</summary>
             public void Record(DataServer ds, short idOperation, decimal amount, string refId, string transactionId)
             {
-                Balance balance = Balance.Load(1, IdClient, ds);
-                MvtGame mvt = new MvtGame
-                {
-                    IdClient = IdClient,
-                    IdCasino = Configure.IdCasino,
-                    CasinoID = "EV-" + ((string)Body.SelectToken("game.details.table.id") ?? (string)Body.SelectToken("game.type")),
-                    IdOperation = idOperation,
-                    Balance = balance.Amount,
-                    Amount = amount,
-                    ProviderGameplayId = refId,
-                    ProviderSessionId = (string)Body["sid"],
-                    ProviderTransaccionId = transactionId
-                };
-                balance.Amount = idOperation == 1000 ? -amount : amount;
-                balance.TSMvt = DateTime.Now;
-                balance.UpdateGame(ds);
-                mvt.Create(ds);
+                GameWallet.Apply(ds, IdClient, idOperation == 1000 ? -amount : amount, idOperation, amount,
+                    "EV-" + ((string)Body.SelectToken("game.details.table.id") ?? (string)Body.SelectToken("game.type")), 0, (string)Body["sid"], refId, transactionId);
             }
         }
     }

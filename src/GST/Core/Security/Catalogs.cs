@@ -7,9 +7,9 @@ namespace GST.Core.Security
     /// <summary>Reads one row of a small reference table by its id.</summary>
     internal static class Catalog
     {
-        internal static string Name(string table, string idColumn, short id, DataServer ds, string column = "Name")
+        internal static string Name(string table, string idColumn, short id, DataServer ds)
         {
-            using (SqlDataReader r = ds.GetReaderSQL(string.Format("SELECT {0} FROM dbo.{1} WHERE {2} = {3}", column, table, idColumn, id)))
+            using (SqlDataReader r = ds.GetReaderSQL(string.Format("SELECT Name FROM dbo.{0} WHERE {1} = {2}", table, idColumn, id)))
                 return r.Read() ? Convert.ToString(r[0]) : string.Empty;
         }
     }
@@ -55,12 +55,14 @@ namespace GST.Core.Security
 
         public static DocumentType Load(short id, DataServer ds)
         {
-            return new DocumentType
-            {
-                IdDocumentType = id,
-                Name = Catalog.Name("DocumentTypes", "IdDocumentType", id, ds),
-                ShortName = Catalog.Name("DocumentTypes", "IdDocumentType", id, ds, "ShortName")
-            };
+            DocumentType type = new DocumentType { IdDocumentType = id, Name = string.Empty, ShortName = string.Empty };
+            using (SqlDataReader r = ds.GetReaderSQL("SELECT Name, ShortName FROM dbo.DocumentTypes WHERE IdDocumentType = " + id))
+                if (r.Read())
+                {
+                    type.Name = Convert.ToString(r["Name"]);
+                    type.ShortName = Convert.ToString(r["ShortName"]);
+                }
+            return type;
         }
     }
 

@@ -119,24 +119,35 @@ namespace GST.Core.Security
 
         public static Client LoadClientUserName(string userName, DataServer ds)
         {
-            return Load("UserLogin = " + DataServer.Str(userName), ds, "Usuario inexistente: " + userName);
+            return Load("c.UserLogin = " + DataServer.Str(userName), ds, "Usuario inexistente: " + userName);
         }
 
         public static Client LoadClientEmail(string email)
         {
-            return Load("Email = " + DataServer.Str(email), new MsSQLServer(DataAccess.DSN), "Email inexistente: " + email);
+            return Load("c.Email = " + DataServer.Str(email), new MsSQLServer(DataAccess.DSN), "Email inexistente: " + email);
         }
 
         public static Client LoadClientByID(long idClient, DataServer ds)
         {
-            return Load("IdClient = " + idClient, ds, "Cliente inexistente: " + idClient);
+            return Load("c.IdClient = " + idClient, ds, "Cliente inexistente: " + idClient);
         }
 
         private static Client Load(string where, DataServer ds, string notFound)
         {
             Client c = new GST.Core.CasinoOnline.Client();
-            short idDocumentType, idCountryAddress, idState, idTown, idCountryBorn, idCivilStatus, idLevel, idOcupation;
-            using (SqlDataReader r = ds.GetReaderSQL("SELECT * FROM dbo.Clients WHERE " + where + " ORDER BY IdClient"))
+            using (SqlDataReader r = ds.GetReaderSQL(
+                "SELECT c.*, dt.Name AS DocumentTypeName, dt.ShortName AS DocumentTypeShortName, ca.Name AS CountryAddressName, " +
+                "st.Name AS StateName, tw.Name AS TownName, cb.Name AS CountryBornName, cs.Name AS CivilStatusName, " +
+                "lv.Name AS LevelName, oc.Name AS OcupationName FROM dbo.Clients c " +
+                "LEFT JOIN dbo.DocumentTypes dt ON dt.IdDocumentType = c.IdDocumentType " +
+                "LEFT JOIN dbo.Client_Country ca ON ca.IdCountry = c.IdCountryAddress " +
+                "LEFT JOIN dbo.Client_State st ON st.IdState = c.IdState " +
+                "LEFT JOIN dbo.Client_Town tw ON tw.IdTown = c.IdTown " +
+                "LEFT JOIN dbo.Client_Country cb ON cb.IdCountry = c.IdCountryBorn " +
+                "LEFT JOIN dbo.CivilStatus cs ON cs.IdCivilStatus = c.IdCivilStatus " +
+                "LEFT JOIN dbo.Levels lv ON lv.IdLevel = c.IdLevel " +
+                "LEFT JOIN dbo.Ocupations oc ON oc.IdOcupation = c.IdOcupation " +
+                "WHERE " + where + " ORDER BY c.IdClient"))
             {
                 if (!r.Read())
                     throw new ClientNotExistException(notFound);
@@ -169,24 +180,27 @@ namespace GST.Core.Security
                 c.PhotoBytes = r["Photo"] as byte[];
                 c.DocumentFrontBytes = r["DocumentFront"] as byte[];
                 c.DocumentBackBytes = r["DocumentBack"] as byte[];
-                idDocumentType = Convert.ToInt16(r["IdDocumentType"]);
-                idCountryAddress = Convert.ToInt16(r["IdCountryAddress"]);
-                idState = Convert.ToInt16(r["IdState"]);
-                idTown = Convert.ToInt16(r["IdTown"]);
-                idCountryBorn = Convert.ToInt16(r["IdCountryBorn"]);
-                idCivilStatus = Convert.ToInt16(r["IdCivilStatus"]);
-                idLevel = Convert.ToInt16(r["IdLevel"]);
-                idOcupation = Convert.ToInt16(r["IdOcupation"]);
+                c.DocumentType = new DocumentType
+                {
+                    IdDocumentType = Convert.ToInt16(r["IdDocumentType"]),
+                    Name = Text(r["DocumentTypeName"]),
+                    ShortName = Text(r["DocumentTypeShortName"])
+                };
+                c.Address.CountryAddress = new Country { IdCountry = Convert.ToInt16(r["IdCountryAddress"]), Name = Text(r["CountryAddressName"]) };
+                c.Address.State = new State { IdState = Convert.ToInt16(r["IdState"]), Name = Text(r["StateName"]) };
+                c.Address.Town = new Town { IdTown = Convert.ToInt16(r["IdTown"]), Name = Text(r["TownName"]) };
+                c.CountryBorn = new Country { IdCountry = Convert.ToInt16(r["IdCountryBorn"]), Name = Text(r["CountryBornName"]) };
+                c.CivilStatus = new CivilStatus { IdCivilStatus = Convert.ToInt16(r["IdCivilStatus"]), Name = Text(r["CivilStatusName"]) };
+                c.Level = new Level { IdLevel = Convert.ToInt16(r["IdLevel"]), Name = Text(r["LevelName"]) };
+                c.Ocupation = new Ocupation { IdOcupation = Convert.ToInt16(r["IdOcupation"]), Name = Text(r["OcupationName"]) };
             }
-            c.DocumentType = DocumentType.Load(idDocumentType, ds);
-            c.Address.CountryAddress = Country.Load(idCountryAddress, ds);
-            c.Address.State = State.Load(idState, ds);
-            c.Address.Town = Town.Load(idTown, ds);
-            c.CountryBorn = Country.Load(idCountryBorn, ds);
-            c.CivilStatus = CivilStatus.Load(idCivilStatus, ds);
-            c.Level = Level.Load(idLevel, ds);
-            c.Ocupation = Ocupation.Load(idOcupation, ds);
             return c;
+        }
+
+        /// <summary>The name of a reference row, empty when the client names none.</summary>
+        private static string Text(object name)
+        {
+            return name as string ?? string.Empty;
         }
 
         /// <summary>The column list and values of this client, for INSERT and UPDATE.</summary>

@@ -80,5 +80,10 @@ public class AltenarTests
         Expect(4, 15, Call("AwardWinnings", id, "T6", "B2", 50));
         Assert.Equal(15m, Site.BalanceOf(id));
         Assert.Equal(1L, Site.Sql($"SELECT COUNT(*) FROM dbo.MvtGame WHERE IdClient = {id} AND IdOperation = 1000"));
+
+        // An unreadable call is answered as an error, and the wallet goes on answering.
+        var unreadable = Site.Http.PostAsync("api/casino/callbackAltenar", new StringContent("", System.Text.Encoding.UTF8, "text/xml")).Result;
+        Assert.Equal(6, (int)XElement.Parse(unreadable.Content.ReadAsStringAsync().Result).Element("ErrorCode"));
+        Expect(0, 15, Call("GetBalance", id));
     }
 }

@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 
 namespace Tests;
@@ -46,6 +47,12 @@ public class BonusTests
         // The accepted bonus is the one in play that GetBalance shows.
         JToken balance = Site.Post("api/LandeTix/GetBalance", new { IdClient = c.Id.ToString() });
         Assert.Equal(("Assigned", "100,00", "1.100,00"), ((string)balance["BonusStatus"], (string)balance["Bonus"], (string)balance["Balance"]));
+
+        // A bet at a provider's game counts toward the bonus in play only.
+        Site.PostXml("api/casino/callbackAltenar", new XElement("PlaceBet", new XElement("UserId", c.Id), new XElement("TransactionId", "T1"),
+            new XElement("BetId", "B1"), new XElement("Amount", 50)));
+        bonuses = (JArray)Site.Post("api/LandeTix/GetBonos", new { IdClient = c.Id.ToString() });
+        Assert.Equal(new[] { "10,00", "5,00" }, bonuses.Select(b => (string)b["PercentDone"]));
     }
 
     [Fact]

@@ -92,6 +92,8 @@ public class EvolutionTests
     {
         long id = Site.NewClient(20).Id;
 
+        var unreadable = Site.Http.PostAsync("api/casino/OneWallet/debit?authToken=evo-wallet-token", new StringContent("", System.Text.Encoding.UTF8, "application/json")).Result;
+        Assert.Equal("INVALID_PARAMETER", (string)JObject.Parse(unreadable.Content.ReadAsStringAsync().Result)["status"]);
         Assert.Equal("INVALID_TOKEN_ID", (string)Wallet("OneWallet/debit", Tx(id, "D1", $"R1-{id}", 5), "wrong")["status"]);
         Expect("INSUFFICIENT_FUNDS", 20, Wallet("OneWallet/debit", Tx(id, "D1", $"R1-{id}", 20.01m)));
         Expect("OK", 15, Wallet("OneWallet/debit", Tx(id, "D1", $"R1-{id}", 5)));

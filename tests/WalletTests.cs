@@ -128,13 +128,14 @@ public class WalletTests
         Assert.Equal(("5000", "ARS"), (V(info, "balance"), V(info, "currency")));
         XElement bet = WacResult("bet", token, "1", P("transactionId", "w-1"), P("amount", 1000), P("gameReference", "wac-slot"), P("roundId", "r-1"));
         Assert.Equal(("4000", "w-1"), (V(bet, "balance"), V(bet, "transactionId")));
+        Assert.Equal("4000", V(WacResult("win", token, "1", P("transactionId", "w-0"), P("amount", 0), P("gameReference", "wac-slot"), P("roundId", "r-1"), P("closeRound", "false")), "balance"));
         Assert.Equal("6500", V(WacResult("win", token, "1", P("transactionId", "w-2"), P("amount", 2500), P("gameReference", "wac-slot"), P("roundId", "r-1"), P("closeRound", "true")), "balance"));
         Assert.Equal("7500", V(WacResult("refundTransaction", token, "1", P("transactionId", "w-3"), P("amount", 1000), P("gameReference", "wac-slot"),
             P("roundId", "r-1"), P("refundedTransactionId", "w-1")), "balance"));
         Assert.Equal("7500", V(WacResult("closeRound", token, "1", P("gameReference", "wac-slot"), P("roundId", "r-1")), "balance"));
         Assert.Equal("7500", V(WacResult("getBalance", token, "1"), "balance"));
 
-        Assert.Equal("1000:10.00 1050:25.00 1050:10.00", Movements(client.Id));
+        Assert.Equal("1000:10.00 1050:0.00 1050:25.00 1050:10.00", Movements(client.Id));
         AssertBalanceAgrees(client.Id, 50);
     }
 
@@ -175,6 +176,7 @@ public class WalletTests
 
         JObject accountInfo = Groove("getaccount", account, session);
         Assert.Equal((200, "Success", account, 100m), (accountInfo["code"].Value<int>(), (string)accountInfo["status"], (string)accountInfo["accountid"], accountInfo["real_balance"].Value<decimal>()));
+        Assert.Equal("La Plata", (string)accountInfo["city"]);
         Assert.Equal(100m, Groove("getbalance", account, session)["balance"].Value<decimal>());
         JObject wager = Groove("wager", account, session, "&betamount=10.00&roundid=g-r1&transactionid=g-1");
         Assert.Equal((200, "Success", 90m), (wager["code"].Value<int>(), (string)wager["status"], wager["balance"].Value<decimal>()));
@@ -195,6 +197,8 @@ public class WalletTests
     {
         var client = Site.NewClient(5);
         string account = $"GST{client.Id}Tgr-fruit";
+        JObject nobody = Groove("getaccount", "GST0Tgr-fruit", "GR1");
+        Assert.Equal((200, null), (nobody["code"].Value<int>(), nobody["city"]));
         JObject refused = Groove("wager", account, "GR1", "&betamount=6.00&roundid=g-r9&transactionid=g-9");
         Assert.Equal((1006, "Out of money"), (refused["code"].Value<int>(), (string)refused["status"]));
         JObject unknown = Groove("rollback", account, "GR1", "&rollbackamount=1.00&roundid=g-r9&transactionid=g-none");

@@ -39,6 +39,7 @@ public class WithdrawalTests
         answer = Cancel(c, noMvtGame);
         Assert.Equal((0, "Pago Cancelado "), ((int)answer["ResponseCode"], (string)answer["ResponseDesc"]));
         Assert.Equal("1060/1500.50/8", StatusOf(noMvtGame));
+        Assert.Equal(80000m, Site.BalanceOf(c.Id));
         Assert.NotNull(Site.Sql($"SELECT DateTimeCancel FROM dbo.MvtGameAccount WHERE NoMvtGame = {noMvtGame}"));
 
         // The default profile pays up to 50.000 without approval.

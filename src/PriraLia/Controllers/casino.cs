@@ -686,6 +686,7 @@ namespace PriraLia.Controllers
                             else
                             {
                                 mvtWin.Amount = 0;
+                                Balance.Amount = mvtWin.Balance;
                             }
                             mvtWin.IdClient = IdClient;
                             mvtWin.IdCasino = Configure.IdCasino;

@@ -52,9 +52,12 @@ namespace GST.Core.CasinoOnline
             Apply(ds);
         }
 
-        /// <summary>Adds a game's Amount to the balance.</summary>
+        /// <summary>Adds a game's Amount to the balance; a bet (a negative Amount) counts as played toward the client's bonus in play.</summary>
         public void UpdateGame(DataServer ds)
         {
+            if (Amount < 0)
+                ds.ExecuteSQL(string.Format("UPDATE dbo.MvtBonus SET AmountPlay = AmountPlay + {0} WHERE NoMvt = {1}",
+                    DataServer.Num(-Amount), MvtBonus.LoadActive(IdClient, ds).NoMvt));
             Apply(ds);
         }
 

@@ -25,18 +25,19 @@ namespace GST.Core.CasinoOnline
         {
             string text = request.Content.ReadAsStringAsync().Result;
             Logger.AddLogAltenar(string.Format("{0} Request {1}", idCallTime, text));
-            XElement call = XElement.Parse(text);
-            string name = call.Name.LocalName;
-            string user = (string)call.Element("UserId") ?? string.Empty;
-            string transactionId = (string)call.Element("TransactionId");
-            long idClient;
-            long.TryParse(user.Substring(user.LastIndexOf('-') + 1), out idClient);
+            string name = "Call", transactionId = null;
+            long idClient = 0;
 
             DataServer ds = new MsSQLServer(DataAccess.DSN);
             int error;
             ds.BeginTransaction();
             try
             {
+                XElement call = XElement.Parse(text);
+                name = call.Name.LocalName;
+                string user = (string)call.Element("UserId") ?? string.Empty;
+                transactionId = (string)call.Element("TransactionId");
+                long.TryParse(user.Substring(user.LastIndexOf('-') + 1), out idClient);
                 error = Convert.ToInt32(ds.GetScalarSQL("SELECT COUNT(*) FROM dbo.Clients WHERE IdClient = " + idClient)) == 0 ? 1
                     : name == "GetBalance" || Recorded(ds, idClient, transactionId) ? 0
                     : Move(ds, call, name, idClient, transactionId);
@@ -49,7 +50,7 @@ namespace GST.Core.CasinoOnline
                 error = 6;
             }
 
-            decimal balance = error == 1 ? 0 : Balance.Load(1, idClient, ds).Amount;
+            decimal balance = error == 1 || idClient == 0 ? 0 : Balance.Load(1, idClient, ds).Amount;
             XElement answer = new XElement(name + "Response",
                 new XElement("ErrorCode", error),
                 new XElement("ErrorMessage", Errors[error]),

@@ -105,7 +105,17 @@ namespace GST.Core.CasinoOnline
                 this.idCallTime = idCallTime;
                 string text = request.Content.ReadAsStringAsync().Result;
                 Logger.AddLogEvolution(string.Format("{0} {1} Request {2} {3}", idCallTime, name, request.RequestUri.Query, text));
-                Body = JObject.Parse(text);
+                try
+                {
+                    Body = JObject.Parse(text);
+                }
+                catch (Newtonsoft.Json.JsonReaderException ex)
+                {
+                    Logger.AddLogEvolution(string.Format("{0} {1} Error {2}", idCallTime, name, ex));
+                    Body = new JObject();
+                    Status = "INVALID_PARAMETER";
+                    return;
+                }
                 string token = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("authToken") ?? (string)Body["authToken"];
                 string[] user = ((string)Body["userId"] ?? string.Empty).Split('-');
                 if (token != Configure.EvolutionAuthToken)

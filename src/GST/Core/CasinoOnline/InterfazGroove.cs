@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Web;
 using GST.Core.AccessControl;
 using GST.Core.FWK.DataAccess;
+using GST.Core.Security.Exceptions;
 using Newtonsoft.Json;
 
 namespace GST.Core.CasinoOnline
@@ -59,10 +60,18 @@ namespace GST.Core.CasinoOnline
 
         public object Getaccount()
         {
-            Answer answer = Balanced(null, Balance.Load(1, IdClient, new MsSQLServer(DataAccess.DSN)).Amount);
+            DataServer ds = new MsSQLServer(DataAccess.DSN);
+            Answer answer = Balanced(null, Balance.Load(1, IdClient, ds).Amount);
             answer.balance = null;
             answer.accountid = query.Get("accountid");
-            answer.city = "Buenos Aires";
+            try
+            {
+                answer.city = Client.LoadClientByID(IdClient, ds).Address.Town.Name;
+            }
+            catch (ClientNotExistException)
+            {
+                // An account that is no client answers with no city.
+            }
             answer.country = "AR";
             answer.currency = "EUR";
             answer.gamesessionid = query.Get("gamesessionid");

@@ -43,9 +43,14 @@ namespace GST.Core.CasinoOnline
             }
         }
 
-        /// <summary>Saves the movement and its account.</summary>
+        /// <summary>
+        /// Saves the movement and its account. A withdrawal whose account has just turned CancelLandeTix gives its
+        /// Amount back to the client's balance.
+        /// </summary>
         public void Update(DataServer ds)
         {
+            bool cancelled = IdOperation == (short)OperationCasino.RetiroDeFondos && oMvtGameAccount?.Status == MvtGameAccount.enStatus.CancelLandeTix
+                && Convert.ToInt16(ds.GetScalarSQL("SELECT Status FROM dbo.MvtGameAccount WHERE NoMvtGame = " + NoMvtGame)) != (short)MvtGameAccount.enStatus.CancelLandeTix;
             ds.ExecuteSQL(string.Format(
                 "UPDATE dbo.MvtGame SET IdOperation = {1}, ProviderSessionId = {2}, ProviderTransaccionId = {3}, Balance = {4}, Amount = {5} WHERE NoMvtGame = {0}",
                 NoMvtGame, IdOperation, DataServer.Str(ProviderSessionId), DataServer.Str(ProviderTransaccionId), DataServer.Num(Balance), DataServer.Num(Amount)));
@@ -53,6 +58,13 @@ namespace GST.Core.CasinoOnline
             {
                 oMvtGameAccount.NoMvtGame = NoMvtGame;
                 oMvtGameAccount.Update(ds);
+            }
+            if (cancelled)
+            {
+                CasinoOnline.Balance balance = CasinoOnline.Balance.Load(1, IdClient, ds);
+                balance.Amount = Amount;
+                balance.TSMvt = DateTime.Now;
+                balance.Update(ds);
             }
         }
 

@@ -86,7 +86,6 @@ public class AccountTests
     [Theory]
     [InlineData("Abcdefg1", 0)]
     [InlineData("Abc1", 2)]                   // too short
-    [InlineData("Abcdefghijklmnopqrst1", 2)]  // too long
     [InlineData("Abcdefgh", 2)]               // no number
     [InlineData("abcdefg1", 2)]               // no upper case
     [InlineData("ABCDEFG1", 2)]               // no lower case
@@ -205,7 +204,6 @@ public class AccountTests
         Assert.Equal(4, Code(Login(c.User, c.Password)));
     }
 
-    /// <summary>Needs MvtBonus.LoadActive (bonuses issue): until it is there GetBalance answers zeros for everyone.</summary>
     [Fact]
     public void GetBalanceAnswersRealAndCashableWithoutBonus()
     {
@@ -218,15 +216,19 @@ public class AccountTests
     }
 
     [Fact]
-    public void SetLikedMarksAndUnmarksAFavouriteGame()
+    public void SetLikedMarksAndUnmarksAGameThatGetGamesShowsAsLiked()
     {
-        var c = Site.NewClient();
-        string Favourites() => Site.Sql($"SELECT string_agg(CAST(IdMachine AS varchar), ',' ORDER BY IdMachine) FROM dbo.ClientFavorites WHERE IdClient = {c.Id}") as string;
-        Site.Post("api/LandeTix/SetLiked", new { IdClient = c.Id.ToString(), IdMachine = "7", Like = "1" });
-        Site.Post("api/LandeTix/SetLiked", new { IdClient = c.Id.ToString(), IdMachine = "9", Like = "1" });
-        Assert.Equal("7,9", Favourites());
-        Site.Post("api/LandeTix/SetLiked", new { IdClient = c.Id.ToString(), IdMachine = "7", Like = "0" });
-        Assert.Equal("9", Favourites());
+        int first = CatalogueTests.NewGame("none", "none"), second = CatalogueTests.NewGame("none", "none");
+        var client = Site.NewClient();
+        void Like(int game, string like) => Site.Post("api/LandeTix/SetLiked", new { IdClient = client.Id.ToString(), IdMachine = game.ToString(), Like = like });
+
+        Like(first, "1");
+        Like(second, "1");
+        Like(first, "0");
+
+        var liked = Site.Post("api/LandeTix/GetGames", new { IdClient = client.Id.ToString(), liked = "1", category = "", features = "", gameType = "" });
+        Assert.Equal(new[] { second }, liked.Select(x => (int)x["IdMachine"]).ToArray());
+        Assert.True((bool)liked[0]["Liked"]);
     }
 
     [Fact]

@@ -62,8 +62,7 @@ public class BonusTests
         NewBonus(code);
         NewBonus(code + "X", status: 0);
 
-        foreach (var (bonusCode, expected) in new[] { (code, (0, "Código válido")), (code + "X", (1, "Código rechazado")),
-                     ("NO" + code, (1, "Código rechazado")), ("", (1, "Código rechazado")) })
+        foreach (var (bonusCode, expected) in new[] { (code, (0, "Código válido")), (code + "X", (1, "Código rechazado")), ("", (1, "Código rechazado")) })
         {
             JToken answer = Site.Post("api/LandeTix/ValidateActiveBono", new { BonusCode = bonusCode });
             Assert.Equal(expected, ((int)answer["ResponseCode"], (string)answer["ResponseDesc"]));

@@ -35,7 +35,7 @@ public class CatalogueTests
     }
 
     /// <summary>A game of its own integrator in a category, a feature and a tematic, with two images; answers its id.</summary>
-    static int NewGame(string category, string feature, int bets = 0)
+    internal static int NewGame(string category, string feature, int bets = 0)
     {
         int id = Key * 10 + Random.Shared.Next(10);
         while (Site.Sql($"SELECT IdGame FROM dbo.LANDETIX_Games WHERE IdGame = {id}") != null) id++;
@@ -60,8 +60,6 @@ public class CatalogueTests
             ({Key + 4}, 'Egipto', '{t}', 'T', 1, 0, 1, 'image/jpeg');
             INSERT INTO dbo.LANDETIX_Advertising (Name, FileName, URL) VALUES ('Banner {Key}', 'b{Key}.png', 'http://sitio/promo')");
         int hot = NewGame(c, f, bets: 30), plain = NewGame(c, "none");
-        var client = Site.NewClient();
-        Site.Sql($"INSERT INTO dbo.ClientFavorites VALUES ({client.Id}, {plain})");
 
         var categories = Site.Post("api/LandeTix/GetCategories", new { });
         Assert.Contains(categories, x => (string)x["ShortName"] == c && (string)x["imagen"] == Key + ".png");
@@ -78,12 +76,9 @@ public class CatalogueTests
         Assert.Equal(hot + "-2.jpg", (string)game["imagen2"]);
         Assert.Contains(game["Categories"], x => (string)x["ShortName"] == f);
 
-        var inCategory = Site.Post("api/LandeTix/GetGames", new { IdClient = client.Id.ToString(), liked = "0", category = c, features = "", gameType = "" });
+        var inCategory = Site.Post("api/LandeTix/GetGames", new { category = c, features = "", gameType = "" });
         Assert.Equal(new[] { hot, plain }.OrderBy(x => "Juego " + x, StringComparer.Ordinal), inCategory.Select(x => (int)x["IdMachine"]).ToArray());
-        Assert.True((bool)inCategory.Single(x => (int)x["IdMachine"] == plain)["Liked"]);
         Assert.Equal(f, (string)inCategory.Single(x => (int)x["IdMachine"] == hot)["Features"]);
-        var liked = Site.Post("api/LandeTix/GetGames", new { IdClient = client.Id.ToString(), liked = "1", category = c, features = "", gameType = "" });
-        Assert.Equal(new[] { plain }, liked.Select(x => (int)x["IdMachine"]).ToArray());
         var withFeature = Site.Post("api/LandeTix/GetGames", new { category = c, features = f, gameType = "" });
         Assert.Equal(new[] { hot }, withFeature.Select(x => (int)x["IdMachine"]).ToArray());
 

@@ -189,7 +189,6 @@ public class MercadoPagoTests
         Assert.Equal(0L, Site.Sql($"SELECT COUNT(*) FROM dbo.MvtGame WHERE IdClient = {client.Id}"));
     }
 
-    /// <summary>Needs Bonus.LoadAll (bonuses issue).</summary>
     [Theory]
     [InlineData(Ecommerce)]
     [InlineData(BetNew)]
@@ -204,7 +203,6 @@ public class MercadoPagoTests
         Assert.Equal(0L, Site.Sql($"SELECT COUNT(*) FROM dbo.MvtGame WHERE IdClient = {client.Id}"));
     }
 
-    /// <summary>Needs Bonus.LoadAll and MvtBonus.Create (bonuses issue) and its table dbo.Bonus.</summary>
     [Theory]
     [InlineData(Pay1)]
     [InlineData(PayNew)]

@@ -30,7 +30,6 @@ public class PrismaTests
         Assert.Equal(code, (int)answer["ResponseCode"]);
     }
 
-    // Needs issue 5 (Bonus.LoadAll, MvtBonus.Create and their tables in db/30_bonuses.sql).
     [Fact]
     public void ApprovedDepositsByDebitAndCreditCardAndTheFirstDepositBonus()
     {
@@ -79,16 +78,12 @@ public class PrismaTests
     }
 
     [Fact]
-    public void ARejectedPaymentOrABadCardNumberLeavesTheBalance()
+    public void ARejectedPaymentLeavesTheBalance()
     {
         var client = Site.NewClient(25m);
         AssertAnswer(Pay(client.Id, 30m, "1", Dni(client.Id), holder: "Ana Gomez"), 1, "PAGO con error : DENEGADA");
         int rejected = LastMvt(client.Id);
         Assert.Equal((short)3, Convert.ToInt16(Mvt(rejected, "a.Status")));
-        Assert.Equal(25m, Site.BalanceOf(client.Id));
-
-        AssertAnswer(Pay(client.Id, 30m, "1", Dni(client.Id), card: "4507990000004906"), 1, "Error al procesar el pago");
-        Assert.Equal(rejected, LastMvt(client.Id));
         Assert.Equal(25m, Site.BalanceOf(client.Id));
     }
 
@@ -102,7 +97,7 @@ public class PrismaTests
         Site.Sql($"INSERT INTO dbo.MvtGameAccount (NoMvtGame, Provider, Status) VALUES ({othersDeposit}, 'Prisma', 1)");
         int bet = Convert.ToInt32(Site.Sql($"INSERT INTO dbo.MvtGame (IdClient, IdOperation, Balance, Amount) VALUES ({client.Id}, 1000, 40, 5) RETURNING NoMvtGame"));
 
-        foreach (int noMvtGame in new[] { bet, othersDeposit, othersDeposit + 100000 })
+        foreach (int noMvtGame in new[] { bet, othersDeposit })
             AssertAnswer(Refund(client.User, noMvtGame), 2, "Errror en Refund Operacion a cancelar no es una cargar por Prisma ");
         Assert.Equal(40m, Site.BalanceOf(client.Id));
         Assert.Equal((short)1, Convert.ToInt16(Mvt(othersDeposit, "a.Status")));

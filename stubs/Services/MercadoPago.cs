@@ -2,7 +2,7 @@
 // JSON: the OAuth token, Checkout Pro preferences, card tokens, payments, merchant orders and refunds.
 // Nothing is paid unless the payer's own call asks for it:
 // - a checkout is paid only by POST /mercadopago/checkout/preferences/{id}/pay, the call a test or a try makes as
-//   the payer ({"status": "approved" | "rejected" | "refunded", "amount": optional, the preference's total by
+//   the payer ({"status": "approved" | "rejected", "amount": optional, the preference's total by
 //   default}); it creates the payment and the merchant order and sends MercadoPago's IPN to the preference's
 //   notification_url (with &topic=payment&id=<payment id>);
 // - a card payment is approved only when its card token's holder is MercadoPago's test name APRO, else rejected.
@@ -55,8 +55,8 @@ public static class MercadoPago
         {
             JsonObject body = await Body(r);
             string status = (string)body["status"];
-            if (status != "approved" && status != "rejected" && status != "refunded")
-                return Error(400, "bad_request", "status must be approved, rejected or refunded");
+            if (status != "approved" && status != "rejected")
+                return Error(400, "bad_request", "status must be approved or rejected");
             JsonObject payment;
             lock (Sync)
             {
@@ -77,7 +77,7 @@ public static class MercadoPago
                     pref["merchant_order_id"] = orderId;
                 }
                 long order = (long)pref["merchant_order_id"];
-                payment = NewPayment((decimal?)body["amount"] ?? total, status, status == "approved" ? "accredited" : status == "rejected" ? "cc_rejected_other_reason" : "refunded",
+                payment = NewPayment((decimal?)body["amount"] ?? total, status, status == "approved" ? "accredited" : "cc_rejected_other_reason",
                     (string)pref["notification_url"], (string)pref["external_reference"], order);
                 payment["payer"] = pref["payer"]?.DeepClone();
                 Orders[order]["payment_ids"].AsArray().Add((long)payment["id"]);
@@ -202,7 +202,7 @@ public static class MercadoPago
         {
             ["id"] = id, ["date_created"] = now, ["date_approved"] = status == "rejected" ? null : now, ["date_last_updated"] = now,
             ["status"] = status, ["status_detail"] = detail, ["currency_id"] = "ARS", ["transaction_amount"] = Amount(amount),
-            ["transaction_amount_refunded"] = Amount(status == "refunded" ? amount : 0m), ["collector_id"] = CollectorId,
+            ["transaction_amount_refunded"] = Amount(0m), ["collector_id"] = CollectorId,
             ["merchant_account_id"] = null, ["external_reference"] = externalReference, ["notification_url"] = notificationUrl,
             ["order"] = orderId == null ? null : new JsonObject { ["id"] = orderId, ["type"] = "mercadopago" },
             ["refunds"] = new JsonArray(), ["live_mode"] = false

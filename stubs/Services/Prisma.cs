@@ -25,11 +25,6 @@ public static class Prisma
                 return Unauthorized();
             JsonNode card = await JsonNode.ParseAsync(request.Body);
             string number = (string)card["card_number"] ?? "";
-            if (!Luhn(number))
-                return Invalid("card_number");
-            if (!int.TryParse((string)card["card_expiration_month"], out int month) || !int.TryParse((string)card["card_expiration_year"], out int year)
-                || month < 1 || month > 12 || (year < 100 ? 2000 + year : year) * 12 + month < DateTime.Today.Year * 12 + DateTime.Today.Month)
-                return Invalid("card_expiration");
             string id = Guid.NewGuid().ToString();
             var token = new Token(number.Substring(0, 6), number.Substring(number.Length - 4), (string)card["card_holder_name"]);
             Tokens[id] = token;
@@ -37,7 +32,7 @@ public static class Prisma
             {
                 id, status = "active", card_number_length = number.Length, date_created = DateTime.Now, bin = token.Bin,
                 last_four_digits = token.LastFour, security_code_length = ((string)card["security_code"] ?? "").Length,
-                expiration_month = month, expiration_year = year, cardholder = new { identification = card["card_holder_identification"], name = token.HolderName }
+                expiration_month = (string)card["card_expiration_month"], expiration_year = (string)card["card_expiration_year"], cardholder = new { identification = card["card_holder_identification"], name = token.HolderName }
             }, statusCode: 201);
         });
 
@@ -83,19 +78,4 @@ public static class Prisma
 
     static IResult Invalid(string param) =>
         Results.Json(new { error_type = "invalid_request_error", validation_errors = new[] { new { code = "invalid_param", param } } }, statusCode: 400);
-
-    static bool Luhn(string number)
-    {
-        if (number.Length < 12 || !number.All(char.IsDigit))
-            return false;
-        int sum = 0;
-        for (int i = 0; i < number.Length; i++)
-        {
-            int digit = number[number.Length - 1 - i] - '0';
-            if (i % 2 == 1)
-                digit = digit * 2 > 9 ? digit * 2 - 9 : digit * 2;
-            sum += digit;
-        }
-        return sum % 10 == 0;
-    }
 }

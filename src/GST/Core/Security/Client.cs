@@ -238,7 +238,7 @@ namespace GST.Core.Security
             };
         }
 
-        /// <summary>Saves the client; userName and obs, when given, are noted as who changed it and why.</summary>
+        /// <summary>Saves the client.</summary>
         public void Update(DataServer ds, string userName = null, string obs = null)
         {
             string[,] columns = Columns();
@@ -251,8 +251,6 @@ namespace GST.Core.Security
             }
             sql.Append(" WHERE IdClient = ").Append(IdClient);
             ds.ExecuteSQL(sql.ToString());
-            if (userName != null || obs != null)
-                GST.Core.CasinoOnline.ClientNotes.Insert(IdClient, obs ?? "Datos actualizados", userName ?? UserLogin);
         }
     }
 }

@@ -236,6 +236,7 @@ namespace PriraLia.Controllers
             }
             catch (Exception)
             {
+                CancelMovementWithoutPreference(mg, dataServer);
                 response.ResponseCode = 1;
                 response.ResponseDesc = "Error en la generación de la Preferencia";
                 return response;

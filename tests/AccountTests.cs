@@ -175,6 +175,14 @@ public class AccountTests
         Assert.Equal("Ana María", (string)answer["Name"]);
         Assert.Equal("ana.gomez|0110599520000001234567|3",
             Site.Sql($"SELECT AliasCBU || '|' || CBU || '|' || num_nonnulls(Photo, DocumentFront, DocumentBack) FROM dbo.Clients WHERE IdClient = {c.Id}"));
+
+        // A change that can't be read (no sex chosen) fails and leaves no transaction open.
+        const string Idle = "SELECT count(*) FROM pg_stat_activity WHERE state = 'idle in transaction'";
+        long open = (long)Site.Sql(Idle);
+        var failed = Site.Http.PostAsync("api/LandeTix/UpdateClient",
+            new StringContent(JToken.FromObject(change with { Sex = "" }).ToString(), Encoding.UTF8, "application/json")).Result;
+        Assert.Equal(500, (int)failed.StatusCode);
+        Assert.True((long)Site.Sql(Idle) <= open);
     }
 
     [Fact]
@@ -209,10 +217,13 @@ public class AccountTests
     {
         var c = Site.NewClient(balance: 150.50m);
         Site.Sql($"UPDATE dbo.Balances SET AmountBloqued = 50 WHERE IdClient = {c.Id}");
-        JToken answer = Site.Post("api/LandeTix/GetBalance", new { IdClient = c.Id.ToString() });
+        JToken answer = Site.Post("api/LandeTix/GetBalance", Site.AsClient(c));
         Assert.Equal(c.Id, (long)answer["IdClient"]);
         Assert.Equal("150,50|100,50|150,50|0,00|No disponible",
             string.Join("|", new[] { "Real", "Casheable", "Balance", "Bonus", "BonusStatus" }.Select(f => (string)answer[f])));
+
+        JToken others = Site.Post("api/LandeTix/GetBalance", Site.AsClient(Site.NewClient(), new { IdClient = c.Id.ToString() }));
+        Assert.Equal((0L, "0,00"), ((long)others["IdClient"], (string)others["Real"]));
     }
 
     [Fact]

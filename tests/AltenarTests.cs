@@ -17,8 +17,8 @@ public class AltenarTests
         Assert.Equal(balance, (decimal)answer.Element("Balance"));
     }
 
-    static JToken SportBet(long id, string bet) =>
-        Site.Post("api/LandeTix/ClientMvtSport", new { IdClient = id.ToString() }).Single(b => (string)b["IdBet"] == bet);
+    static JToken SportBet((long Id, string User, string Password, string Email) client, string bet) =>
+        Site.Post("api/LandeTix/ClientMvtSport", Site.AsClient(client)).Single(b => (string)b["IdBet"] == bet);
 
     static void Shows(string state, string stake, string paid, JToken row) =>
         Assert.Equal((state, stake, paid), ((string)row["Estado"], (string)row["Bet"], (string)row["Paid"]));
@@ -26,44 +26,47 @@ public class AltenarTests
     [Fact]
     public void ABetPlacedThenWonIsReadBackWithClientMvtSport()
     {
-        long id = Site.NewClient(100).Id;
+        var client = Site.NewClient(100);
+        long id = client.Id;
 
         Expect(0, 100, Call("GetBalance", id));
         XElement placed = Call("PlaceBet", id, "T1", "B1", 10, new XElement("BetName", "Boca - River: Boca"));
         Assert.Equal("PlaceBetResponse", placed.Name.LocalName);
         Expect(0, 90, placed);
-        JToken open = SportBet(id, "B1");
+        JToken open = SportBet(client, "B1");
         Shows("Apuesta Abierta", " $ 10.00", " $ 0.00", open);
         Assert.Equal(("Boca - River: Boca", " $ 100.00"), ((string)open["Apuesta"], (string)open["InitBalance"]));
 
         Expect(0, 115, Call("AwardWinnings", id, "T2", "B1", 25));
-        Shows("Apuesta Ganada", " $ 10.00", " $ 25.00", SportBet(id, "B1"));
+        Shows("Apuesta Ganada", " $ 10.00", " $ 25.00", SportBet(client, "B1"));
         Assert.Equal(115m, Site.BalanceOf(id));
     }
 
     [Fact]
     public void ABetPlacedThenLostPaysNothing()
     {
-        long id = Site.NewClient(100).Id;
+        var client = Site.NewClient(100);
+        long id = client.Id;
 
         Expect(0, 90, Call("PlaceBet", id, "T1", "B1", 10));
         Expect(0, 90, Call("LossSignal", id, "T2", "B1"));
-        Shows("Apuesta Perdida", " $ 10.00", " $ 0.00", SportBet(id, "B1"));
+        Shows("Apuesta Perdida", " $ 10.00", " $ 0.00", SportBet(client, "B1"));
     }
 
     [Fact]
     public void CashoutsInPartAndInFullAndARefundPayTheBet()
     {
-        long id = Site.NewClient(100).Id;
+        var client = Site.NewClient(100);
+        long id = client.Id;
         Expect(0, 70, Call("PlaceBet", id, "T1", "B1", 30));
         Expect(0, 60, Call("PlaceBet", id, "T2", "B2", 10));
 
         Expect(0, 72, Call("CashoutBet", id, "T3", "B1", 12, new XElement("IsPartial", true)));
-        Shows("Retiro Parcial", " $ 30.00", " $ 12.00", SportBet(id, "B1"));
+        Shows("Retiro Parcial", " $ 30.00", " $ 12.00", SportBet(client, "B1"));
         Expect(0, 80, Call("CashoutBet", id, "T4", "B1", 8, new XElement("IsPartial", false)));
-        Shows("Retiro de Apuesta", " $ 30.00", " $ 20.00", SportBet(id, "B1"));
+        Shows("Retiro de Apuesta", " $ 30.00", " $ 20.00", SportBet(client, "B1"));
         Expect(0, 90, Call("RefundBet", id, "T5", "B2", 10));
-        Shows("RefundBet - Refund", " $ 10.00", " $ 10.00", SportBet(id, "B2"));
+        Shows("RefundBet - Refund", " $ 10.00", " $ 10.00", SportBet(client, "B2"));
     }
 
     [Fact]

@@ -16,9 +16,9 @@ public class BonusTests
         Convert.ToInt32(Site.Sql($@"INSERT INTO dbo.MvtBonus (IdBonus, IdClient, Amount, AmountPlay, AmountFree, AmountCurrent, Status)
             VALUES ({idBonus}, {idClient}, {amount}, {played}, {amount * 5}, {amount}, {status}) RETURNING NoMvt"));
 
-    static (int, string) Post(string action, int noMvt)
+    static (int, string) Post(string action, int noMvt, (long Id, string User, string Password, string Email) c)
     {
-        JToken answer = Site.Post("api/LandeTix/" + action, new { NoMvt = noMvt });
+        JToken answer = Site.Post("api/LandeTix/" + action, Site.AsClient(c, new { NoMvt = noMvt }));
         return ((int)answer["ResponseCode"], (string)answer["ResponseDesc"]);
     }
 
@@ -29,7 +29,7 @@ public class BonusTests
         int idBonus = NewBonus("B" + c.User);
         int first = Give(idBonus, c.Id, 1), second = Give(idBonus, c.Id, 1, 200, 50);
 
-        JArray bonuses = (JArray)Site.Post("api/LandeTix/GetBonos", new { IdClient = c.Id.ToString() });
+        JArray bonuses = (JArray)Site.Post("api/LandeTix/GetBonos", Site.AsClient(c));
         Assert.Equal(new[] { first, second }, bonuses.Select(b => (int)b["NoMvt"]));
         Assert.Equal("Bono B" + c.User, (string)bonuses[1]["Name"]);
         Assert.Equal(DateTime.Now.ToString("dd/MM/yyyy"), (string)bonuses[1]["DateStart"]);
@@ -39,19 +39,19 @@ public class BonusTests
         Assert.Equal("InProgress", (string)bonuses[1]["Status"]);
         Assert.True((bool)bonuses[1]["MayCancel"]);
 
-        Assert.Equal((0, "El Bono ha sido Aceptado"), Post("AceptBono", first));
-        Assert.Equal((0, "El Bono ha sido Cancelado"), Post("CancelBono", second));
+        Assert.Equal((0, "El Bono ha sido Aceptado"), Post("AceptBono", first, c));
+        Assert.Equal((0, "El Bono ha sido Cancelado"), Post("CancelBono", second, c));
 
-        bonuses = (JArray)Site.Post("api/LandeTix/GetBonos", new { IdClient = c.Id.ToString() });
+        bonuses = (JArray)Site.Post("api/LandeTix/GetBonos", Site.AsClient(c));
         Assert.Equal(new[] { ("Assigned", true), ("Cancelled", false) }, bonuses.Select(b => ((string)b["Status"], (bool)b["MayCancel"])));
         // The accepted bonus is the one in play that GetBalance shows.
-        JToken balance = Site.Post("api/LandeTix/GetBalance", new { IdClient = c.Id.ToString() });
+        JToken balance = Site.Post("api/LandeTix/GetBalance", Site.AsClient(c));
         Assert.Equal(("Assigned", "100,00", "1.100,00"), ((string)balance["BonusStatus"], (string)balance["Bonus"], (string)balance["Balance"]));
 
         // A bet at a provider's game counts toward the bonus in play only.
         Site.PostXml("api/casino/callbackAltenar", new XElement("PlaceBet", new XElement("UserId", c.Id), new XElement("TransactionId", "T1"),
             new XElement("BetId", "B1"), new XElement("Amount", 50)));
-        bonuses = (JArray)Site.Post("api/LandeTix/GetBonos", new { IdClient = c.Id.ToString() });
+        bonuses = (JArray)Site.Post("api/LandeTix/GetBonos", Site.AsClient(c));
         Assert.Equal(new[] { "10,00", "5,00" }, bonuses.Select(b => (string)b["PercentDone"]));
     }
 
@@ -76,12 +76,17 @@ public class BonusTests
         int idBonus = NewBonus("S" + c.User);
         int inPlay = Give(idBonus, c.Id, 2), cancelled = Give(idBonus, c.Id, 3);
 
-        Assert.Equal((-2, "Error de acpetación del Bono, se encuentra en estado Assigned"), Post("AceptBono", inPlay));
-        Assert.Equal((-2, "Error de acpetación del Bono, se encuentra en estado Cancelled"), Post("AceptBono", cancelled));
-        Assert.Equal((-2, "Error de cancelación del Bono, se encuentra en estado Cancelled"), Post("CancelBono", cancelled));
-        Assert.Equal((-1, "Error de aceptación del Bono"), Post("AceptBono", int.MaxValue));
-        Assert.Equal((-1, "Error de cancelación del Bono"), Post("CancelBono", int.MaxValue));
-        Assert.Equal((0, "El Bono ha sido Cancelado"), Post("CancelBono", inPlay));
+        Assert.Equal((-2, "Error de acpetación del Bono, se encuentra en estado Assigned"), Post("AceptBono", inPlay, c));
+        Assert.Equal((-2, "Error de acpetación del Bono, se encuentra en estado Cancelled"), Post("AceptBono", cancelled, c));
+        Assert.Equal((-2, "Error de cancelación del Bono, se encuentra en estado Cancelled"), Post("CancelBono", cancelled, c));
+        Assert.Equal((-1, "Error de aceptación del Bono"), Post("AceptBono", int.MaxValue, c));
+        Assert.Equal((-1, "Error de cancelación del Bono"), Post("CancelBono", int.MaxValue, c));
+        // Another client neither sees nor cancels the client's bonuses.
+        var other = Site.NewClient();
+        Assert.Empty(Site.Post("api/LandeTix/GetBonos", Site.AsClient(other, new { IdClient = c.Id.ToString() })));
+        Assert.Equal((-1, "Error de cancelación del Bono"), Post("CancelBono", inPlay, other));
+        Assert.Equal(2, Convert.ToInt32(Site.Sql($"SELECT Status FROM dbo.MvtBonus WHERE NoMvt = {inPlay}")));
+        Assert.Equal((0, "El Bono ha sido Cancelado"), Post("CancelBono", inPlay, c));
         Assert.Equal(3, Convert.ToInt32(Site.Sql($"SELECT Status FROM dbo.MvtBonus WHERE NoMvt = {inPlay}")));
     }
 }

@@ -110,20 +110,22 @@ public class CatalogueTests
             INSERT INTO dbo.Taxes VALUES ({Key}, 1060, 'Impuesto a las ganancias', 'IG', 10, 2)");
         try
         {
-            var operations = Site.Post("api/LandeTix/ClientOp", new { IdClient = client.Id.ToString() });
+            var operations = Site.Post("api/LandeTix/ClientOp", Site.AsClient(client));
             Assert.Equal(2, operations.Count());
             Assert.Equal(" $ 180.00", (string)operations[0]["Amount"]);
             Assert.Equal(" $ 800.00", (string)operations[0]["EndBalance"]);
             Assert.Equal(" $ 1,000.00", (string)operations[1]["Amount"]);
             Assert.Equal("Aprobado", (string)operations[1]["Status"]);
             Assert.Empty(Site.Post("api/LandeTix/ClientOp", new { IdClient = "uno" }));
+            Assert.Empty(Site.Post("api/LandeTix/ClientOp", Site.AsClient(client, new { Password = "Mala12345" })));
         }
         finally
         {
             Site.Sql($"DELETE FROM dbo.Taxes WHERE IdTax = {Key}");
         }
 
-        var sessions = Site.Post("api/LandeTix/ClientMvt", new { IdClient = client.Id.ToString() });
+        Assert.Empty(Site.Post("api/LandeTix/ClientMvt", new { IdClient = client.Id.ToString() }));
+        var sessions = Site.Post("api/LandeTix/ClientMvt", Site.AsClient(client));
         Assert.Equal(2, sessions.Count());
         var first = sessions.Single(x => (string)x["GamesPlayed"] == "2");
         Assert.Equal(" $ 20.00", (string)first["Bet"]);

@@ -28,6 +28,7 @@ public class EvolutionTests
     public void LaunchingALiveTableLandsOnEvolutionsEntryForThePlayerAndTable()
     {
         long id = Site.NewClient().Id;
+        Site.Sql($"UPDATE dbo.Clients SET Name = 'Ana \"Anita\"' WHERE IdClient = {id}");
 
         var response = Site.Http.GetAsync($"api/casino/RedirectEvolution?gameid=1&sessionid=s-{id}&accountid=GST-{id}-roulette-vctlz20yfnmp1ylr").Result;
 

@@ -53,7 +53,7 @@ public class MercadoPagoTests
 
     static string PaymentIds(int noMvtGame) => (string)Site.Sql($"SELECT ProviderTransaccionId FROM dbo.MvtGame WHERE NoMvtGame = {noMvtGame}");
 
-    static JToken CardPayment(long idClient, string holder, int amount)
+    static JToken CardPayment(long idClient, string holder, string amount)
     {
         JObject token = AtMercadoPago("v1/card_tokens?public_key=TEST-public-key", JObject.FromObject(new
         {
@@ -62,7 +62,7 @@ public class MercadoPagoTests
         }));
         return Site.Post("api/LandeTix/MPCallback", new
         {
-            token = (string)token["id"], issuer_id = "3", installments = "1", payment_method_id = "master", Amount = amount.ToString(), IDClient = idClient.ToString()
+            token = (string)token["id"], issuer_id = "3", installments = "1", payment_method_id = "master", Amount = amount, IDClient = idClient.ToString()
         });
     }
 
@@ -139,6 +139,22 @@ public class MercadoPagoTests
             .Single(m => m.Contains("To: pagos@landetix.local") && m.Contains("Mov:=20" + no + "?="));
         string body = Encoding.UTF8.GetString(Convert.FromBase64String(mail.Substring(mail.IndexOf("\n\n")).Replace("\n", "")));
         Assert.Contains("Nro. Mov: " + no + "<br/>PaymentId/Operación (Mercado Pago): " + second + "<br/>", body);
+    }
+
+    [Theory]
+    [InlineData(Pay1, "MercadoPagoNotificationPay")]
+    [InlineData(PayNew, "MercadoPagoNotificationPayNew")]
+    public void ANotificationCreditsOnlyTheMovementItsOrderPays(string endpoint, string notification)
+    {
+        var client = Site.NewClient();
+        var other = Site.NewClient();
+        long payment = Pay(Deposit(endpoint, client.Id, 100).Preference);
+        int large = Deposit(endpoint, other.Id, 1000).NoMvtGame;
+
+        Site.Post($"api/LandeTix/{notification}/{other.Id}/{large}?source_news=ipn&topic=payment&id={payment}", new { });
+
+        Assert.Equal((100m, 0m), (Site.BalanceOf(client.Id), Site.BalanceOf(other.Id)));
+        Assert.Equal(2, Status(large));
     }
 
     [Theory]
@@ -230,11 +246,16 @@ public class MercadoPagoTests
     {
         var client = Site.NewClient();
 
-        JToken approved = CardPayment(client.Id, "APRO", 300);
-        JToken rejected = CardPayment(client.Id, "OTHE", 300);
+        JToken approved = CardPayment(client.Id, "APRO", "300");
+        JToken rejected = CardPayment(client.Id, "OTHE", "300");
+        JToken unknownToken = Site.Post("api/LandeTix/MPCallback", new
+        {
+            token = "vencido", issuer_id = "3", installments = "1", payment_method_id = "master", Amount = "300", IDClient = client.Id.ToString()
+        });
 
         Assert.Equal("0 PAGO OK! accredited", approved["ResponseCode"] + " " + approved["ResponseDesc"]);
         Assert.Equal("2 PAGO ???! cc_rejected_other_reason", rejected["ResponseCode"] + " " + rejected["ResponseDesc"]);
+        Assert.Equal("1 Error en pago", unknownToken["ResponseCode"] + " " + unknownToken["ResponseDesc"]);
         Assert.Equal(300m, Site.BalanceOf(client.Id));
         Assert.Equal("1,5", Site.Sql($"SELECT string_agg(CAST(a.Status AS text), ',' ORDER BY m.NoMvtGame) FROM dbo.MvtGame m JOIN dbo.MvtGameAccount a ON a.NoMvtGame = m.NoMvtGame WHERE m.IdClient = {client.Id} AND m.IdOperation = 1011"));
     }
@@ -243,17 +264,18 @@ public class MercadoPagoTests
     public void TheRefundWebhookTakesACardRechargeBackOnce()
     {
         var client = Site.NewClient(balance: 20);
-        CardPayment(client.Id, "APRO", 300);
+        CardPayment(client.Id, "APRO", "300,50");
+        Assert.Equal(320.50m, Site.BalanceOf(client.Id));
         string payment = (string)Site.Sql($"SELECT ProviderSessionId FROM dbo.MvtGame WHERE IdClient = {client.Id} AND IdOperation = 1011");
         string refunds = $"SELECT COUNT(*) || ' ' || SUM(Amount) FROM dbo.MvtGame WHERE IdClient = {client.Id} AND IdOperation = 1012";
 
         Refund(long.Parse(payment)); // MercadoPago then calls the webhook
         Assert.Equal(20m, Site.BalanceOf(client.Id));
-        Assert.Equal("1 300.00", Site.Sql(refunds));
+        Assert.Equal("1 300.50", Site.Sql(refunds));
 
         Site.Post("api/LandeTix/MPWebHook", new { action = "payment.updated", type = "payment", data = new { id = payment } });
         Assert.Equal(20m, Site.BalanceOf(client.Id));
-        Assert.Equal("1 300.00", Site.Sql(refunds));
+        Assert.Equal("1 300.50", Site.Sql(refunds));
     }
 
     [Fact]
@@ -266,7 +288,7 @@ public class MercadoPagoTests
         JToken teller = Site.Post(Ecommerce, new { IdClient = 999999999, Amount = 100 });
         Assert.Equal("1 No existe el Cliente", teller["ResponseCode"] + " " + teller["ResponseDesc"]);
 
-        JToken card = CardPayment(999999999, "APRO", 100);
+        JToken card = CardPayment(999999999, "APRO", "100");
         Assert.Equal("1 No existe el Cliente", card["ResponseCode"] + " " + card["ResponseDesc"]);
     }
 }

@@ -54,7 +54,7 @@ public static class Site
         string user = "u" + Guid.NewGuid().ToString("N").Substring(0, 12);
         string password = "Clave1234";
         byte[] salt = RandomNumberGenerator.GetBytes(16);
-        string hash = Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(SHA256.HashData(salt.Concat(Encoding.UTF8.GetBytes(password)).ToArray()));
+        string hash = Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, salt, 10000, HashAlgorithmName.SHA256, 32));
         long id = Convert.ToInt64(Sql($@"INSERT INTO dbo.Clients (UserLogin, PasswordEnc, Name, LastName, IdDocumentType, DocumentNumber, Sex, BirthDate,
               Status, Email, CellPhone, IdCountryAddress, IdState, IdTown, IdCountryBorn, IdCivilStatus, IdLevel, IdOcupation)
             VALUES ('{user}', '{hash}', 'Ana', 'Gómez', 1, '{Random.Shared.Next(10000000, 99999999)}', 'F', '1990-05-01', 'A',
@@ -63,6 +63,15 @@ public static class Site
         Sql($"INSERT INTO dbo.ClientProfiles (IdClient, IdProfile) VALUES ({id}, 1)");
         Sql($"INSERT INTO dbo.Balances (IdClient, IdAccountType, Amount) VALUES ({id}, 1, {balance.ToString(System.Globalization.CultureInfo.InvariantCulture)})");
         return (id, user, password, user + "@mail.test");
+    }
+
+    /// <summary>The client as the site names it once logged in: its id, user name and password, and the request's other fields.</summary>
+    public static JObject AsClient((long Id, string User, string Password, string Email) client, object fields = null)
+    {
+        JObject body = JObject.FromObject(new { IdClient = client.Id.ToString(), UserName = client.User, client.Password });
+        if (fields != null)
+            body.Merge(JObject.FromObject(fields));
+        return body;
     }
 
     public static decimal BalanceOf(long idClient) => Convert.ToDecimal(Sql($"SELECT Amount FROM dbo.Balances WHERE IdClient = {idClient} AND IdAccountType = 1"));

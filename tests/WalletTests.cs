@@ -15,9 +15,9 @@ public class WalletTests
            FROM dbo.LANDETIX_Games RETURNING IdGame"));
 
     /// <summary>Starts a new game of the integrator for the client, as the site does, and answers the launch URL's query.</summary>
-    static System.Collections.Specialized.NameValueCollection Launch(string integrator, string integratorGameId, long idClient)
+    static System.Collections.Specialized.NameValueCollection Launch(string integrator, string integratorGameId, (long Id, string User, string Password, string Email) client)
     {
-        string url = Site.Post("api/casino/StartGame", new { IdGame = NewGame(integrator, integratorGameId).ToString(), RealMoney = "1", IdClient = idClient.ToString() }).Value<string>();
+        string url = Site.Post("api/casino/StartGame", Site.AsClient(client, new { IdGame = NewGame(integrator, integratorGameId).ToString(), RealMoney = "1" })).Value<string>();
         return HttpUtility.ParseQueryString(new Uri(url).Query);
     }
 
@@ -41,14 +41,16 @@ public class WalletTests
     public void StartGameAnswersTheLaunchUrlOfEachIntegrator()
     {
         var client = Site.NewClient();
-        var vibra = Launch("Vb", "vb-fruits", client.Id);
+        var vibra = Launch("Vb", "vb-fruits", client);
         Assert.Equal(("vb-fruits", $"GST-{client.Id}", "REAL"), (vibra["gameId"], vibra["userId"], vibra["gameMode"]));
-        var ct = Launch("ctgaming", "ct-book", client.Id);
+        var ct = Launch("ctgaming", "ct-book", client);
         Assert.Equal(("ct-book", $"A-{client.Id}", "ARS"), (ct["game_id"], ct["icasino_account_id"], ct["icasino_account_currency"]));
         Assert.StartsWith($"G-{client.Id}-", ct["icasino_token"]);
-        var groove = Launch("gr", "gr-777", client.Id);
+        var groove = Launch("gr", "gr-777", client);
         Assert.Equal(("gr-777", $"GST{client.Id}Tgr-777", "real"), (groove["nogsgameid"], groove["accountid"], groove["nogsmode"]));
-        Assert.Equal("", Site.Post("api/casino/StartGame", new { IdGame = NewGame("evolution", "vip-roulette").ToString(), RealMoney = "1", IdClient = client.Id.ToString() }).Value<string>());
+        Assert.Equal("", Site.Post("api/casino/StartGame", Site.AsClient(client, new { IdGame = NewGame("evolution", "vip-roulette").ToString(), RealMoney = "1" })).Value<string>());
+        // A real-money game is started only for the client who asks for it.
+        Assert.Equal("", Site.Post("api/casino/StartGame", Site.AsClient(Site.NewClient(), new { IdGame = NewGame("ctgaming", "ct-book").ToString(), RealMoney = "1", IdClient = client.Id.ToString() })).Value<string>());
     }
 
     static JToken Ct(string command, object payload)
@@ -62,7 +64,7 @@ public class WalletTests
     public void CtPlaysBetWinWithJackpotBetAndWinAndCancel()
     {
         var client = Site.NewClient(100);
-        var launch = Launch("ctgaming", "ct-sevens", client.Id);
+        var launch = Launch("ctgaming", "ct-sevens", client);
         string account = launch["icasino_account_id"], token = launch["icasino_token"];
         JObject Play(string transaction, object amounts)
         {
@@ -171,7 +173,7 @@ public class WalletTests
     public void GroovePlaysWagerResultWagerAndResultAndRollback()
     {
         var client = Site.NewClient(100);
-        var launch = Launch("gr", "gr-fruit", client.Id);
+        var launch = Launch("gr", "gr-fruit", client);
         string account = launch["accountid"], session = launch["sessionid"];
 
         JObject accountInfo = Groove("getaccount", account, session);
@@ -214,7 +216,7 @@ public class WalletTests
     public void VibraPlaysDebitCreditAndVoid()
     {
         var client = Site.NewClient(100);
-        var launch = Launch("Vb", "vb-gems", client.Id);
+        var launch = Launch("Vb", "vb-gems", client);
         string user = launch["userId"], game = $"token={launch["token"]}&gameId={launch["gameId"]}&roundId=v-r1";
 
         Assert.Equal(100m, Vibra("requestBalance", user, game)["balance"].Value<decimal>());

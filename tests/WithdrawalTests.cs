@@ -77,6 +77,24 @@ public class WithdrawalTests
         Assert.Equal((5, "Operación ya cancelada"), Code(Cancel(c, cancelled)));
         Assert.Equal((2, "Operacion Inexistente"), Code(Cancel(c, int.MaxValue)));
         Assert.Equal("1060/300.00/7", StatusOf(old));
+
+        // Another client can't cancel it.
+        int fresh = Withdrawal(c.Id);
+        Assert.Equal((2, "Operacion Inexistente"), Code(Cancel(Site.NewClient(), fresh)));
+        Assert.Equal("1060/300.00/7", StatusOf(fresh));
+        Assert.Equal(1000m, Site.BalanceOf(c.Id));
+    }
+
+    [Fact]
+    public void AWithdrawalIsAnsweredAsMadeWhenItsMailCannotBeSent()
+    {
+        var c = Site.NewClient(1000);
+        Site.Sql($"UPDATE dbo.Clients SET Email = NULL WHERE IdClient = {c.Id}");
+
+        JToken answer = Pay(c, "400");
+
+        Assert.Equal(0, (int)answer["ResponseCode"]);
+        Assert.Equal(600m, Site.BalanceOf(c.Id));
     }
 
     static (int, string) Code(JToken answer) => ((int)answer["ResponseCode"], (string)answer["ResponseDesc"]);

@@ -55,6 +55,20 @@ namespace PriraLia.Controllers
             AddErrorLog(Exc.ToString());
         }
 
+        /// <summary>Whether the request's UserName and Password are those of the client idClient.</summary>
+        public static bool IsRequestOfClient(JObject jsonData, long idClient, DataServer ds)
+        {
+            try
+            {
+                GST.Core.Security.Client oClient = GST.Core.Security.Client.LoadClientUserName((string)jsonData["UserName"], ds);
+                return oClient.IdClient == idClient && oClient.PassOk((string)jsonData["Password"]);
+            }
+            catch (GST.Core.Security.Exceptions.ClientNotExistException)
+            {
+                return false;
+            }
+        }
+
 
 
         #region Entidades

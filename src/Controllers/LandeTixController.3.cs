@@ -50,8 +50,8 @@ namespace PriraLia.Controllers
                 long respId = js_request.id.Value;
                 string respStatus = js_request.status.Value;
                 string respStatusDetail = js_request.status_detail.Value;
-                decimal respReceivedAmount = js_request.transaction_amount.Value;
-                decimal respRefundedAmount = js_request.transaction_amount_refunded.Value;
+                decimal respReceivedAmount = Convert.ToDecimal(js_request.transaction_amount.Value);
+                decimal respRefundedAmount = Convert.ToDecimal(js_request.transaction_amount_refunded.Value);
                 long respMerchantAccountId = Convert.ToInt64(js_request.merchant_account_id.Value);
 
                 // Generar Operation ID
@@ -83,11 +83,11 @@ namespace PriraLia.Controllers
                                 Balance b = Balance.Load((short)PlayerAccount.enAccountsType.PLAYERS, m.IdClient, ds);
 
                                 m.Balance = (decimal)b.Amount;
-                                b.Amount = -Convert.ToInt32(respRefundedAmount);
+                                b.Amount = -respRefundedAmount;
                                 b.TSMvt = DateTime.Now;
                                 b.UpdateNonBlock(ds);
 
-                                m.Amount = Convert.ToInt32(respRefundedAmount);
+                                m.Amount = respRefundedAmount;
                                 m.IdOperation = (short)IdOperation.REFUND_MERCADOPAGOATR;
                                 m.ProviderSessionId = respId.ToString();
 
@@ -104,7 +104,9 @@ namespace PriraLia.Controllers
                             }
                             catch (Exception ex)
                             {
+                                ds.AbortTransaccion();
                                 AddLog(ex.ToString());
+                                throw new HttpResponseException(HttpStatusCode.InternalServerError);
                             }
                         }
                     }

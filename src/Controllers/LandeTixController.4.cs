@@ -90,15 +90,15 @@ namespace PriraLia.Controllers
                     {
                         case "payment":
                             PaymentClient payment_client = new PaymentClient();
-                            var payment = payment_client.Get(id);
+                            var payment = payment_client.Get(id, oRequestOptions);
 
-                            merchantOrder = client.Get(payment.Order.Id.Value);
+                            merchantOrder = client.Get(payment.Order.Id.Value, oRequestOptions);
 
                             break;
 
                         case "merchant_order":
 
-                            merchantOrder = client.Get(id);
+                            merchantOrder = client.Get(id, oRequestOptions);
 
                             break;
 
@@ -113,6 +113,8 @@ namespace PriraLia.Controllers
                     throw ex;
                 }
 
+                if (merchantOrder.ExternalReference != NoMvtGame.ToString() || MvtGame.Load(NoMvtGame).IdClient != IdClient)
+                    return;
 
 
                 decimal SumApprovedAmounts = 0.00M;

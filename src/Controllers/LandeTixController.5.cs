@@ -63,9 +63,6 @@ namespace PriraLia.Controllers
 
             }
 
-            oMvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Error;
-            oMvtGame.Update(iServer);
-
             Estatus = oMvtGame.ProviderTransaccionId;
             amount = (int)(oMvtGame.Amount * 100);
 
@@ -93,7 +90,7 @@ namespace PriraLia.Controllers
                 }
                 catch (WebException ex)
                 {
-                    httpResponse = (HttpWebResponse)ex.Response;
+                    httpResponse = (HttpWebResponse)ex.Response ?? throw ex;
                 }
 
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
@@ -151,7 +148,8 @@ namespace PriraLia.Controllers
 
                     if (jsonObject.status.Value == "approved")
                     {
-
+                        oMvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Error;
+                        oMvtGame.Update(iServer);
 
                         oBalance = Balance.Load((short)1, Client.IdClient, iServer);
                         oMvtGame = new MvtGame();
@@ -194,15 +192,17 @@ namespace PriraLia.Controllers
                 catch (Exception e)
                 {
                     iServer.AbortTransaccion();
+                    AddErrorLog(e);
                     oRet.ResponseCode = 2;
-                    oRet.ResponseDesc = "Errror en refund " + e.ToString();
+                    oRet.ResponseDesc = "Errror en refund ";
                     return oRet;
                 }
             }
             catch (Exception e)
             {
+                AddErrorLog(e);
                 oRet.ResponseCode = 1;
-                oRet.ResponseDesc = e.ToString() + " - " + e.Message;
+                oRet.ResponseDesc = "Errror en refund ";
                 return oRet;
             }
         }

@@ -122,7 +122,7 @@ namespace PriraLia.Controllers
                 IdCategory = Convert.ToInt32(Like);
                 Like = ((dynamic)jsonData).Like.Value;
             }
-            catch { }
+            catch { return; }
 
             if (Like == "1")
                 ClientFavorites.Insert(IdClient, IdCategory);
@@ -196,7 +196,7 @@ namespace PriraLia.Controllers
                         break;
                 }
 
-                using (Stream fs = new FileStream(Path + name, FileMode.Create))
+                using (Stream fs = new FileStream(Path + System.IO.Path.GetFileName(name), FileMode.Create))
                 {
                     fs.Write(image, 0, image.Length);
                 }

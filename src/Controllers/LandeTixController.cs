@@ -41,7 +41,9 @@ namespace PriraLia.Controllers
             objmail.Body = pTxt;
             objmail.IsBodyHtml = true;
             objmail.BodyEncoding = System.Text.Encoding.UTF8;
-            SMail.Send(objmail);
+            using (SMail)
+            using (objmail)
+                SMail.Send(objmail);
 
         }
 

@@ -1,7 +1,7 @@
 // Stand-in for the mercadopago-sdk package, which this machine's NuGet does not serve.
 // Only the types and members the controllers use. The clients make real HTTP calls with
 // MercadoPago's JSON field names to the base address of the appSettings key
-// "MercadoPagoBaseUrl", authorised with MercadoPagoConfig.AccessToken.
+// "MercadoPagoBaseUrl", authorised with the call's RequestOptions.AccessToken, else MercadoPagoConfig.AccessToken.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -40,12 +40,12 @@ namespace MercadoPago.Client
             NullValueHandling = NullValueHandling.Ignore
         };
 
-        internal static async Task<T> SendAsync<T>(HttpMethod method, string path, object body)
+        internal static async Task<T> SendAsync<T>(HttpMethod method, string path, object body, RequestOptions options)
         {
             using (var http = new HttpClient())
             {
                 var request = new HttpRequestMessage(method, MercadoPagoConfig.BaseUrl + path);
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", MercadoPagoConfig.AccessToken);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", options?.AccessToken ?? MercadoPagoConfig.AccessToken);
                 if (body != null)
                     request.Content = new StringContent(JsonConvert.SerializeObject(body, Settings), Encoding.UTF8, "application/json");
                 HttpResponseMessage response = await http.SendAsync(request).ConfigureAwait(false);
@@ -56,9 +56,9 @@ namespace MercadoPago.Client
             }
         }
 
-        internal static T Send<T>(HttpMethod method, string path, object body)
+        internal static T Send<T>(HttpMethod method, string path, object body, RequestOptions options)
         {
-            return Task.Run(() => SendAsync<T>(method, path, body)).GetAwaiter().GetResult();
+            return Task.Run(() => SendAsync<T>(method, path, body, options)).GetAwaiter().GetResult();
         }
     }
 }
@@ -128,9 +128,9 @@ namespace MercadoPago.Client.Preference
 
     public class PreferenceClient
     {
-        public Task<Preference> CreateAsync(PreferenceRequest request)
+        public Task<Preference> CreateAsync(PreferenceRequest request, RequestOptions requestOptions = null)
         {
-            return Http.SendAsync<Preference>(HttpMethod.Post, "/checkout/preferences", request);
+            return Http.SendAsync<Preference>(HttpMethod.Post, "/checkout/preferences", request, requestOptions);
         }
     }
 }
@@ -180,14 +180,14 @@ namespace MercadoPago.Client.Payment
 
     public class PaymentClient
     {
-        public Payment Get(long id)
+        public Payment Get(long id, RequestOptions requestOptions = null)
         {
-            return Http.Send<Payment>(HttpMethod.Get, "/v1/payments/" + id, null);
+            return Http.Send<Payment>(HttpMethod.Get, "/v1/payments/" + id, null, requestOptions);
         }
 
-        public Task<Payment> CreateAsync(PaymentCreateRequest request)
+        public Task<Payment> CreateAsync(PaymentCreateRequest request, RequestOptions requestOptions = null)
         {
-            return Http.SendAsync<Payment>(HttpMethod.Post, "/v1/payments", request);
+            return Http.SendAsync<Payment>(HttpMethod.Post, "/v1/payments", request, requestOptions);
         }
     }
 }
@@ -204,6 +204,7 @@ namespace MercadoPago.Resource.MerchantOrder
     public class MerchantOrder
     {
         public long? Id { get; set; }
+        public string ExternalReference { get; set; }
         public decimal? TotalAmount { get; set; }
         public List<MerchantOrderPayment> Payments { get; set; }
     }
@@ -215,9 +216,9 @@ namespace MercadoPago.Client.MerchantOrder
 
     public class MerchantOrderClient
     {
-        public MerchantOrder Get(long id)
+        public MerchantOrder Get(long id, RequestOptions requestOptions = null)
         {
-            return Http.Send<MerchantOrder>(HttpMethod.Get, "/merchant_orders/" + id, null);
+            return Http.Send<MerchantOrder>(HttpMethod.Get, "/merchant_orders/" + id, null, requestOptions);
         }
     }
 }

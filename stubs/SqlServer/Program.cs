@@ -364,7 +364,7 @@ sealed class Session(TcpClient client, string postgresConnectionString, ushort s
     }
 }
 
-/// <summary>The only rewriting of T-SQL into PostgreSQL: procedure calls, SCOPE_IDENTITY() and GETDATE().</summary>
+/// <summary>The only rewriting of T-SQL into PostgreSQL: procedure calls, SCOPE_IDENTITY(), GETDATE() and binary constants.</summary>
 static class Rewrite
 {
     const string Value = @"N?'(?:[^']|'')*'|[-+]?\d+(?:\.\d*)?|NULL";
@@ -376,6 +376,9 @@ static class Rewrite
 
     static readonly Regex ScopeIdentity = new(@"\bSCOPE_IDENTITY\s*\(\s*\)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     static readonly Regex GetDate = new(@"\bGETDATE\s*\(\s*\)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+    /// <summary>A string literal, kept as it is, or a binary constant (0x and hex digits), which becomes a bytea.</summary>
+    static readonly Regex StringOrBinary = new(@"N?'(?:[^']|'')*'|\b0x(?<hex>[0-9A-Fa-f]*)\b", RegexOptions.CultureInvariant);
 
     /// <summary>Words that begin a statement: a batch led by one of them is not a procedure call.</summary>
     static readonly HashSet<string> Keywords = new(StringComparer.OrdinalIgnoreCase)
@@ -397,6 +400,7 @@ static class Rewrite
                 ? c.Value[1..] : c.Value);
             sql = $"SELECT * FROM {name}({string.Join(", ", arguments)})";
         }
+        sql = StringOrBinary.Replace(sql, m => m.Groups["hex"].Success ? $"'\\x{m.Groups["hex"].Value}'::bytea" : m.Value);
         return GetDate.Replace(ScopeIdentity.Replace(sql, "lastval()"), "now()");
     }
 }

@@ -27,6 +27,8 @@ namespace PriraLia.Controllers
             ResponseBonos b = new ResponseBonos();
             List<ResponseBonos> lB = new List<ResponseBonos>();
             long idclient = Convert.ToInt64((string)((dynamic)jsonData).IdClient.Value);
+            if (!IsRequestOfClient(jsonData, idclient, ds))
+                return lB;
             List<MvtBonus> lMB = MvtBonus.LoadAll(idclient, ds);
             foreach (MvtBonus mvt in lMB)
             {
@@ -116,6 +118,8 @@ namespace PriraLia.Controllers
                 if (noMvt != 0)
                 {
                     MvtBonus mvt = MvtBonus.LoadMvt(noMvt, ds);
+                    if (!IsRequestOfClient(jsonData, mvt.IdClient, ds))
+                        throw new UnauthorizedAccessException();
                     if (mvt.Status == MvtBonus.enStatus.InProgress)
                     {
                         MvtBonus.Confirm(noMvt);
@@ -127,6 +131,8 @@ namespace PriraLia.Controllers
                         return responsehelper;
                     }
                 }
+                else
+                    throw new ArgumentException("NoMvt");
             }
             catch
             {
@@ -152,6 +158,8 @@ namespace PriraLia.Controllers
                 if (noMvt != 0)
                 {
                     MvtBonus mvt = MvtBonus.LoadMvt(noMvt, ds);
+                    if (!IsRequestOfClient(jsonData, mvt.IdClient, ds))
+                        throw new UnauthorizedAccessException();
                     if (mvt.Status == MvtBonus.enStatus.Assigned || mvt.Status == MvtBonus.enStatus.InProgress)
                     {
                         MvtBonus.Cancel(noMvt);
@@ -163,6 +171,8 @@ namespace PriraLia.Controllers
                         return responsehelper;
                     }
                 }
+                else
+                    throw new ArgumentException("NoMvt");
             }
             catch
             {

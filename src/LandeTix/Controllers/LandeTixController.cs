@@ -62,7 +62,7 @@ namespace PriraLia.Controllers
                     },
                     BinaryMode = false,
                     AutoReturn = "approved" , // if the back_url.success is not null it also needs to be specified in the preference.auto_return.
-                    NotificationUrl = string.Format("{0}/api/LandeTix/MercadoPagoNotificationPay/{1}/{2}?source_news=ipn{3}", Configure.MPCheckoutproNotificationUrlBase , oClient.IdClient , oMvtGame.NoMvtGame , (!string.IsNullOrEmpty(bonusCode) ? "&bonuscode=" + bonusCode : "") ) ,
+                    NotificationUrl = string.Format("{0}/api/LandeTix/MercadoPagoNotificationPay/{1}/{2}?source_news=ipn{3}", Configure.MPCheckoutproNotificationUrlBase , oClient.IdClient , oMvtGame.NoMvtGame , (!string.IsNullOrEmpty(bonusCode) ? "&bonuscode=" + Uri.EscapeDataString(bonusCode) : "") ) ,
                     StatementDescriptor = "Depósito " + Configure.MPCheckoutproName,
                     Purpose = "wallet_purchase",
                     Payer = new PreferencePayerRequest
@@ -82,11 +82,11 @@ namespace PriraLia.Controllers
 
                 PreferenceClient client = new PreferenceClient();
 
-                jsonTransac = "{\"Request\":{\"NoMvtGame\":" + oMvtGame.NoMvtGame.ToString() + ",\"Amount\":" + amount.ToString() + "}";
+                jsonTransac = "{\"Request\":{\"NoMvtGame\":" + oMvtGame.NoMvtGame.ToString() + ",\"Amount\":" + amount.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
 
                 Logger.AddMP("MercadoPagoCreatePreference Request:" + JsonConvert.SerializeObject(request).ToString());
 
-                Preference preference = await client.CreateAsync(request);
+                Preference preference = await client.CreateAsync(request, new RequestOptions { AccessToken = Configure.MPCheckoutproAccessToken });
 
                 oMercadoPagoResponse.PreferenceId = preference.Id;
                 oMercadoPagoResponse.Url = preference.InitPoint;
@@ -223,7 +223,7 @@ namespace PriraLia.Controllers
                     },
                     BinaryMode = false,
                     AutoReturn = "approved" , // if the back_url.success is not null it also needs to be specified in the preference.auto_return.
-                    NotificationUrl = string.Format("{0}/api/LandeTix/MercadoPagoNotificationPayNew/{1}/{2}?source_news=ipn{3}", Configure.MPCheckoutproNotificationUrlBase , oClient.IdClient , oMvtGame.NoMvtGame , (!string.IsNullOrEmpty(bonusCode) ? "&bonuscode=" + bonusCode : "") ) ,
+                    NotificationUrl = string.Format("{0}/api/LandeTix/MercadoPagoNotificationPayNew/{1}/{2}?source_news=ipn{3}", Configure.MPCheckoutproNotificationUrlBase , oClient.IdClient , oMvtGame.NoMvtGame , (!string.IsNullOrEmpty(bonusCode) ? "&bonuscode=" + Uri.EscapeDataString(bonusCode) : "") ) ,
                     StatementDescriptor = "Depósito " + Configure.MPCheckoutproName,
                     Purpose = "wallet_purchase",
                     Payer = new PreferencePayerRequest
@@ -243,11 +243,11 @@ namespace PriraLia.Controllers
 
                 PreferenceClient client = new PreferenceClient();
 
-                jsonTransac = "{\"Request\":{\"NoMvtGame\":" + oMvtGame.NoMvtGame.ToString() + ",\"Amount\":" + amount.ToString() + "}";
+                jsonTransac = "{\"Request\":{\"NoMvtGame\":" + oMvtGame.NoMvtGame.ToString() + ",\"Amount\":" + amount.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}";
 
                 Logger.AddMP("MercadoPagoCreatePreference Request:" + JsonConvert.SerializeObject(request).ToString());
 
-                Preference preference = await client.CreateAsync(request);
+                Preference preference = await client.CreateAsync(request, new RequestOptions { AccessToken = Configure.MPCheckoutproAccessTokenNew });
 
                 oMercadoPagoResponse.PreferenceId = preference.Id;
                 oMercadoPagoResponse.Url = preference.InitPoint;
@@ -422,11 +422,11 @@ namespace PriraLia.Controllers
                     {
                         case "payment":
                             var paymentClient = new PaymentClient();
-                            Payment payment = paymentClient.Get(id);
-                            oOrder = orderClient.Get(payment.Order.Id.Value);
+                            Payment payment = paymentClient.Get(id, requestOptions);
+                            oOrder = orderClient.Get(payment.Order.Id.Value, requestOptions);
                             break;
                         case "merchant_order":
-                            oOrder = orderClient.Get(id);
+                            oOrder = orderClient.Get(id, requestOptions);
                             break;
                         default:
                             return;
@@ -437,6 +437,9 @@ namespace PriraLia.Controllers
                     Logger.AddMP("MercadoPagoNotificationPay Error:" + e.Message);
                     throw e;
                 }
+
+                if (oOrder.ExternalReference != NoMvtGame.ToString() || MvtGame.Load(NoMvtGame).IdClient != IdClient)
+                    return;
 
                 decimal paidAmount = 0;
                 bool approved = false;

@@ -58,7 +58,6 @@ namespace PriraLia.Controllers
             }
             catch { }
 
-            MyServer.BeginTransaction();
             GST.Core.Security.Client MyClient;
 
 
@@ -113,6 +112,7 @@ namespace PriraLia.Controllers
 
 
 
+            MyServer.BeginTransaction();
                 try
                 {
                     MyClient.Update(MyServer, null, null);
@@ -124,6 +124,7 @@ namespace PriraLia.Controllers
                 MyServer.AbortTransaccion();
                 return myResponse;
             }
+            MyServer.EndTransaction();
 
 
             ClientOptions UpdatedClientOptions = new ClientOptions(MyClient.IdClient);
@@ -156,7 +157,6 @@ namespace PriraLia.Controllers
             myResponse.AddIdCountry = MyClient.Address.CountryAddress.IdCountry;
             myResponse.AddCountry = MyClient.Address.CountryAddress.Name;
             myResponse.AddCP = MyClient.Address.AddPC;
-            MyServer.EndTransaction();
             return myResponse;
         }
     }

@@ -153,10 +153,17 @@ namespace PriraLia.Controllers
                 AuxSt += " El código de retiro es " + oMvtGame.NoMvtGame.ToString() + ".";
 
 
-                GST.Core.CasinoOnline.ClientNotes.Insert(oClient.IdClient, AuxSt, GST.Core.CasinoOnline.Configure.UserCreate);
+                try
+                {
+                    GST.Core.CasinoOnline.ClientNotes.Insert(oClient.IdClient, AuxSt, GST.Core.CasinoOnline.Configure.UserCreate);
 
 
-                SendMail(oClient.ContactDate.Email, "Solicitud de Retiro", AuxSt);
+                    SendMail(oClient.ContactDate.Email, "Solicitud de Retiro", AuxSt);
+                }
+                catch (System.Exception ex)
+                {
+                    AddErrorLog(ex);
+                }
 
 
                 oResultG.ResponseCode = 0;

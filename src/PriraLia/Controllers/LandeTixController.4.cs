@@ -39,7 +39,7 @@ namespace PriraLia.Controllers
 
             string sIdClient = Convert.ToString(((dynamic)jsonData).IdClient.Value);
             long lIdClient;
-            if (!long.TryParse(sIdClient, out lIdClient))
+            if (!long.TryParse(sIdClient, out lIdClient) || !IsRequestOfClient(jsonData, lIdClient, fServer))
                 return lsRes;
 
             using (SqlDataReader dr = fServer.GetReaderSQL(" EXEC Report_LANDETIX_Sport_Mvt_Detail null , null, " + lIdClient.ToString()))
@@ -95,7 +95,7 @@ namespace PriraLia.Controllers
 
             string sIdClient = Convert.ToString(((dynamic)jsonData).IdClient.Value);
             long lIdClient;
-            if (!long.TryParse(sIdClient, out lIdClient))
+            if (!long.TryParse(sIdClient, out lIdClient) || !IsRequestOfClient(jsonData, lIdClient, fServer))
                 return lsRes;
 
             using (SqlDataReader dr = fServer.GetReaderSQL(" EXEC LANDETIX_ClientMVt " + lIdClient.ToString()))
@@ -189,7 +189,7 @@ namespace PriraLia.Controllers
             string sWhereF = "|" + Configure.ShowState + "|";
             try
             {
-                sCountry = ((dynamic)jsonData).IdCountry.Value;
+                sCountry = Convert.ToString(((dynamic)jsonData).IdCountry.Value);
             }
             catch { }
             if (sCountry == string.Empty)
@@ -227,7 +227,7 @@ namespace PriraLia.Controllers
 
             try
             {
-                sState = ((dynamic)jsonData).IdState.Value;
+                sState = Convert.ToString(((dynamic)jsonData).IdState.Value);
             }
             catch { }
             if (sState == string.Empty) sState = "1";

@@ -158,7 +158,10 @@ namespace PriraLia.Controllers
                     httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 
                 }
-                catch { }
+                catch (WebException e)
+                {
+                    Logger.AddLogPrisma(e.Response == null ? e.Message : new StreamReader(e.Response.GetResponseStream()).ReadToEnd());
+                }
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
                     responseServer = streamReader.ReadToEnd();
@@ -258,7 +261,7 @@ namespace PriraLia.Controllers
                 }
                 catch (WebException e)
                 {
-                    httpResponse = (HttpWebResponse)e.Response;
+                    httpResponse = (HttpWebResponse)e.Response ?? throw e;
                 }
 
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
@@ -386,9 +389,12 @@ namespace PriraLia.Controllers
 
 
                 }
-                catch (Exception)
+                catch (Exception err)
                 {
                     dSrv.AbortTransaccion();
+                    Logger.AddLogPrisma(err.ToString());
+                    mvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Error;
+                    mvtGame.Update(dSrv);
                     resp.ResponseCode = 2;
                     resp.ResponseDesc = "Errror en proceso de pago ";
                     return resp;
@@ -401,7 +407,8 @@ namespace PriraLia.Controllers
                 mvtGame.Update(dSrv);
 
                 resp.ResponseCode = 1;
-                resp.ResponseDesc = err.ToString();
+                Logger.AddLogPrisma(err.ToString());
+                resp.ResponseDesc = "Error al procesar el pago";
             }
             return resp;
         }

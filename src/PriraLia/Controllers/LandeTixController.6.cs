@@ -251,6 +251,7 @@ namespace PriraLia.Controllers
             }
             catch
             {
+                CancelMovementWithoutPreference(oMvtGame, ds);
                 oResponseMPHelper.ResponseCode = 1;
                 oResponseMPHelper.ResponseDesc = "Error en la generación de la Preferencia";
                 return oResponseMPHelper;
@@ -260,6 +261,16 @@ namespace PriraLia.Controllers
             oResponseMPHelper.ResponseDesc = "Preferencia de Pago iniciada";
             return oResponseMPHelper;
 
+        }
+
+        /// <summary>A deposit whose payment preference could not be made is never paid: its game and teller movements are cancelled.</summary>
+        private static void CancelMovementWithoutPreference(GST.Core.CasinoOnline.MvtGame oMvtGame, DataServer ds)
+        {
+            oMvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Cancelado;
+            oMvtGame.oMvtGameAccount.Update(ds);
+            GST.Core.Teller.MvtTeller oMvtTeller = GST.Core.Teller.MvtTeller.Load(ds, oMvtGame.oMvtGameAccount.NoMvtTeller);
+            oMvtTeller.Status = GST.Core.Teller.enStatus.Anulado;
+            oMvtTeller.UpdateQR(ds);
         }
 
     }

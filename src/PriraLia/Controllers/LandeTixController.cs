@@ -250,8 +250,15 @@ namespace PriraLia.Controllers
           GST.Core.CasinoOnline.ClientPointSale.Create(Convert.ToInt32(pointsale), _c.IdClient);
 
         _dts.EndTransaction();
-        GST.Core.CasinoOnline.ClientNotes.Insert(_c.IdClient, "Alta por Plataforma Web", Configure.UserCreate);
-        GST.Core.CasinoOnline.ClientNotes.Insert(_c.IdClient, "Se aceptaron los terminos y condiciones por Plataforma Web", Configure.UserCreate);
+        try
+        {
+          GST.Core.CasinoOnline.ClientNotes.Insert(_c.IdClient, "Alta por Plataforma Web", Configure.UserCreate);
+          GST.Core.CasinoOnline.ClientNotes.Insert(_c.IdClient, "Se aceptaron los terminos y condiciones por Plataforma Web", Configure.UserCreate);
+        }
+        catch (Exception ne)
+        {
+          AddErrorLog(ne);
+        }
 
         if (_c.Status == EnStatusClient.Activate)
         {

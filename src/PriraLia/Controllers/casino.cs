@@ -219,8 +219,8 @@ namespace PriraLia.Controllers
             catch (Exception)
             {
                 _ds.AbortTransaccion();
-                Response.response_code = "ok";
-                Response.response_message = "ok";
+                Response.response_code = "error";
+                Response.response_message = "Error en transaccion";
                 Response.totalbalance = 0;
                 Response.currency = "ARS";
                 Response.cash_amount_spent_cents = 0;
@@ -309,8 +309,8 @@ namespace PriraLia.Controllers
             catch (Exception)
             {
                 _ds.AbortTransaccion();
-                Response.response_code = "ok";
-                Response.response_message = "ok";
+                Response.response_code = "error";
+                Response.response_message = "Error en transaccion";
                 Response.totalbalance = 0;
                 Response.currency = "ARS";
                 Response.cash_amount_spent_cents = 0;
@@ -382,8 +382,8 @@ namespace PriraLia.Controllers
             catch (Exception)
             {
                 _ds.AbortTransaccion();
-                Response.response_code = "ok";
-                Response.response_message = "ok";
+                Response.response_code = "error";
+                Response.response_message = "Error en transaccion";
                 Response.totalbalance = 0;
                 Response.currency = "ARS";
                 Response.cash_amount_spent_cents = 0;
@@ -440,8 +440,8 @@ namespace PriraLia.Controllers
             catch (Exception)
             {
                 _ds.AbortTransaccion();
-                Response.response_code = "ok";
-                Response.response_message = "ok";
+                Response.response_code = "error";
+                Response.response_message = "Error en transaccion";
                 Response.totalbalance = 0;
                 Response.currency = "ARS";
 
@@ -802,6 +802,7 @@ namespace PriraLia.Controllers
                                         new XElement("alreadyProcessed", new XAttribute("value", "false")))));
                         return oXML_closeRound;
                 }
+                _ds.AbortTransaccion();
 
             } // nodes
             return null;
@@ -912,11 +913,11 @@ namespace PriraLia.Controllers
                 EntriesGame = "";
                 if (cookie!="")
                 {
-                    EntriesGame = string.Format("{{\"uuid\": \"{0}\",\"player\": {{ \"id\": \"{1}\", \"update\": true,\"firstName\": \"{2}\", \"lastName\": \"{3}\", \"country\": \"UK\", \"language\": \"en\", \"currency\": \"EUR\", \r\n            \"session\": {{ \"id\": \"{0}\", \"ip\": \"203.0.113.10\"  }}  }}, \"config\": {{ \"brand\": {{\"id\": \"1\", \"skin\": \"1\"  }},\r\n             \"game\":{{ \"category\": \"{4}\",  \"table\": {{ \"id\": \"{5}\" }} }}, \"channel\": {{\"wrapped\": true,\"mobile\": false }} }} }}", sessionid,  accountid, client.Name, client.LastName, Channel, cookie);
+                    EntriesGame = string.Format("{{\"uuid\": \"{0}\",\"player\": {{ \"id\": \"{1}\", \"update\": true,\"firstName\": \"{2}\", \"lastName\": \"{3}\", \"country\": \"UK\", \"language\": \"en\", \"currency\": \"EUR\", \r\n            \"session\": {{ \"id\": \"{0}\", \"ip\": \"203.0.113.10\"  }}  }}, \"config\": {{ \"brand\": {{\"id\": \"1\", \"skin\": \"1\"  }},\r\n             \"game\":{{ \"category\": \"{4}\",  \"table\": {{ \"id\": \"{5}\" }} }}, \"channel\": {{\"wrapped\": true,\"mobile\": false }} }} }}", HttpUtility.JavaScriptStringEncode(sessionid), HttpUtility.JavaScriptStringEncode(accountid), HttpUtility.JavaScriptStringEncode(client.Name), HttpUtility.JavaScriptStringEncode(client.LastName), HttpUtility.JavaScriptStringEncode(Channel), HttpUtility.JavaScriptStringEncode(cookie));
                 }
                 else
                 {
-                    EntriesGame = string.Format("{{\"uuid\": \"{0}\",\"player\": {{ \"id\": \"{1}\", \"update\": true,\"firstName\": \"{2}\", \"lastName\": \"{3}\", \"country\": \"UK\", \"language\": \"en\", \"currency\": \"EUR\", \r\n            \"session\": {{ \"id\": \"{0}\", \"ip\": \"203.0.113.10\"  }}  }}, \"config\": {{ \"brand\": {{\"id\": \"1\", \"skin\": \"1\"  }},\r\n             \"game\":{{ \"category\": \"{4}\" }}, \"channel\": {{\"wrapped\": true,\"mobile\": false }} }} }}", sessionid, accountid, client.Name, client.LastName, Channel);
+                    EntriesGame = string.Format("{{\"uuid\": \"{0}\",\"player\": {{ \"id\": \"{1}\", \"update\": true,\"firstName\": \"{2}\", \"lastName\": \"{3}\", \"country\": \"UK\", \"language\": \"en\", \"currency\": \"EUR\", \r\n            \"session\": {{ \"id\": \"{0}\", \"ip\": \"203.0.113.10\"  }}  }}, \"config\": {{ \"brand\": {{\"id\": \"1\", \"skin\": \"1\"  }},\r\n             \"game\":{{ \"category\": \"{4}\" }}, \"channel\": {{\"wrapped\": true,\"mobile\": false }} }} }}", HttpUtility.JavaScriptStringEncode(sessionid), HttpUtility.JavaScriptStringEncode(accountid), HttpUtility.JavaScriptStringEncode(client.Name), HttpUtility.JavaScriptStringEncode(client.LastName), HttpUtility.JavaScriptStringEncode(Channel));
                 }
 
                 streamWriter.Write(EntriesGame);
@@ -1080,7 +1081,7 @@ namespace PriraLia.Controllers
         public HttpResponseMessage VibraWalletupdateBalance(HttpRequestMessage request)
         {
             string message = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("operation");
-            HttpResponseMessage response= new HttpResponseMessage();
+            HttpResponseMessage response= new HttpResponseMessage(HttpStatusCode.InternalServerError);
             long IdCallTime = oLock.StartLock();
             try
             {
@@ -1106,7 +1107,7 @@ namespace PriraLia.Controllers
         public HttpResponseMessage VibraWalletupdateBalanceForced(HttpRequestMessage request)
         {
             string message = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("operation");
-            HttpResponseMessage response = new HttpResponseMessage(); ;
+            HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.InternalServerError); ;
             long IdCallTime = oLock.StartLock();
             try
             {
@@ -1132,7 +1133,7 @@ namespace PriraLia.Controllers
         public HttpResponseMessage VibraWalletrequestBalancee(HttpRequestMessage request)
         {
             long IdCallTime = oLock.StartLock();
-            var response = new HttpResponseMessage();
+            var response = new HttpResponseMessage(HttpStatusCode.InternalServerError);
             try
             {
                 response = Request.CreateResponse(HttpStatusCode.OK, GST.Core.CasinoOnline.InterfazVibra.ProcessBalance(request, IdCallTime));
@@ -1149,7 +1150,7 @@ namespace PriraLia.Controllers
         public HttpResponseMessage VibraWalletvoidTransaction(HttpRequestMessage request)
         {
             long IdCallTime = oLock.StartLock();
-            var response = new HttpResponseMessage();
+            var response = new HttpResponseMessage(HttpStatusCode.InternalServerError);
             try
             {
                 response = Request.CreateResponse(HttpStatusCode.OK, GST.Core.CasinoOnline.InterfazVibra.ProcessVoid(request, IdCallTime));
@@ -1283,6 +1284,8 @@ namespace PriraLia.Controllers
 
 
             string ret = "";
+            if (RealMoney == "1" && !LandeTixController.IsRequestOfClient(jsonData, Convert.ToInt64(Dato), _ds))
+                return ret;
 
             GST.Core.CasinoOnline.Games Game = GST.Core.CasinoOnline.Games.Load(Convert.ToInt32(ID), _ds);
             Integrators Integrator = Integrators.Load((int)Game.IdIntegrator, _ds);

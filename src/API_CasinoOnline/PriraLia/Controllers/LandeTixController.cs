@@ -56,7 +56,7 @@ namespace PriraLia.Controllers
             try
             {
                 oMvtGame = MvtGame.Load(Convert.ToInt32(pNoMvtGame));
-                if (oMvtGame.NoMvtGame == Convert.ToInt32(pNoMvtGame) )
+                if (oMvtGame.NoMvtGame == Convert.ToInt32(pNoMvtGame) && oMvtGame.IdClient == oClient.IdClient)
                 {
                     if (oMvtGame.TSMvt < DateTime.Now.AddHours(-Configure.HourMaxCancelPay))
                     {
@@ -107,6 +107,8 @@ namespace PriraLia.Controllers
             List<ResponseClientMvt> oRet = new List<ResponseClientMvt>();
             DataServer myConnection = new MsSQLServer(DataAccess.DSN);
             String pIDClient = Convert.ToString(((dynamic)jsonData).IdClient.Value);
+            if (!IsRequestOfClient(jsonData, Convert.ToInt64(pIDClient), myConnection))
+                return oRet;
             using (SqlDataReader reader = myConnection.GetReaderSQL(" EXEC LANDETIX_ClientMVt2 '" + pIDClient.Replace("'", "''") + "'"))
             {
                 while (reader.Read())

@@ -130,14 +130,16 @@ namespace GST.Core.AccessControl
             return value == null ? "NULL" : "'" + value.Value.ToString("yyyy-MM-dd HH:mm:ss.fff") + "'";
         }
 
+        /// <summary>A binary constant of T-SQL: 0x and the hex of the bytes.</summary>
         public static string Bytes(byte[] value)
         {
-            return value == null ? "NULL" : "'\\x" + BitConverter.ToString(value).Replace("-", "") + "'";
+            return value == null ? "NULL" : "0x" + BitConverter.ToString(value).Replace("-", "");
         }
 
+        /// <summary>A bit as T-SQL converts it from text: 'true' or 'false'.</summary>
         public static string Bool(bool value)
         {
-            return value ? "true" : "false";
+            return value ? "'true'" : "'false'";
         }
     }
 }

@@ -71,6 +71,7 @@ namespace GST.Core.CasinoOnline
         }
 
         public int NoMvt { get; set; }
+        public long IdClient { get; set; }
         public string Name { get; set; }
         public DateTime DateAssign { get; set; }
         public decimal Amount { get; set; }
@@ -145,6 +146,7 @@ namespace GST.Core.CasinoOnline
                     MvtBonus m = new MvtBonus
                     {
                         NoMvt = Convert.ToInt32(r["NoMvt"]),
+                        IdClient = Convert.ToInt64(r["IdClient"]),
                         Name = r["Name"] as string,
                         DateAssign = Convert.ToDateTime(r["DateAssign"]),
                         Amount = Convert.ToDecimal(r["Amount"]),

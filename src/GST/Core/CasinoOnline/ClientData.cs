@@ -41,7 +41,7 @@ namespace GST.Core.CasinoOnline
         public static List<ClientProfile> LoadAllDefault()
         {
             List<ClientProfile> list = new List<ClientProfile>();
-            using (SqlDataReader r = new MsSQLServer(DataAccess.DSN).GetReaderSQL("SELECT IdProfile FROM dbo.Profiles WHERE IsDefault = true ORDER BY IdProfile"))
+            using (SqlDataReader r = new MsSQLServer(DataAccess.DSN).GetReaderSQL("SELECT IdProfile FROM dbo.Profiles WHERE IsDefault = 'true' ORDER BY IdProfile"))
                 while (r.Read())
                     list.Add(new ClientProfile { IdProfile = Convert.ToInt32(r["IdProfile"]) });
             return list;

@@ -89,17 +89,14 @@ namespace GST.Core.Security
             return parts.Length == 2 && Hash(Convert.FromBase64String(parts[0]), plainPassword) == parts[1];
         }
 
+        /// <summary>PBKDF2 with HMAC-SHA256, stretched by HashIterations rounds.</summary>
         private static string Hash(byte[] salt, string password)
         {
-            using (SHA256 sha = SHA256.Create())
-            {
-                byte[] text = Encoding.UTF8.GetBytes(password ?? string.Empty);
-                byte[] all = new byte[salt.Length + text.Length];
-                Buffer.BlockCopy(salt, 0, all, 0, salt.Length);
-                Buffer.BlockCopy(text, 0, all, salt.Length, text.Length);
-                return Convert.ToBase64String(sha.ComputeHash(all));
-            }
+            using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(password ?? string.Empty, salt, HashIterations, HashAlgorithmName.SHA256))
+                return Convert.ToBase64String(pbkdf2.GetBytes(32));
         }
+
+        private const int HashIterations = 10000;
 
         private static byte[] ImageBytes(System.Drawing.Image image)
         {

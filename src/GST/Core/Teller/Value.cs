@@ -27,7 +27,7 @@ namespace GST.Core.Teller
         /// <summary>Becomes the cash value of the primary currency.</summary>
         public void LoadPrimaryCurrency()
         {
-            Read("SELECT * FROM dbo.TellerValues WHERE IsPrimaryCurrency = true ORDER BY IdValue", this);
+            Read("SELECT * FROM dbo.TellerValues WHERE IsPrimaryCurrency = 'true' ORDER BY IdValue", this);
         }
 
         internal static Value Load(int idValue, DataServer ds)

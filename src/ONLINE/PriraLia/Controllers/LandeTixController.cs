@@ -36,7 +36,7 @@ namespace PriraLia.Controllers
                 {
                     tEvolutionTables = DateTime.Now.AddMinutes(15);
                     var x = EvolutionTables.LoadAll();
-                    if (x.Count > 1) lEvolutionTables = x;
+                    if (x.Count > 0) lEvolutionTables = x;
                 }
                 Thread.Sleep(60000);
             }

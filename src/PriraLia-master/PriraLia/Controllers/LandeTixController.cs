@@ -226,6 +226,8 @@ namespace PriraLia.Controllers
             {
                 string sIdClient = ((dynamic)jsonData).IdClient.Value;
                 long idclient = Convert.ToInt64(sIdClient);
+                if (!IsRequestOfClient(jsonData, idclient, oDataServer))
+                    throw new UnauthorizedAccessException();
                 System.Globalization.CultureInfo oCultureInfo = new System.Globalization.CultureInfo("eu-ES");
                 GST.Core.CasinoOnline.Balance oBalance = GST.Core.CasinoOnline.Balance.Load(1, idclient, oDataServer);
                 GST.Core.CasinoOnline.MvtBonus oMvtBonus = GST.Core.CasinoOnline.MvtBonus.LoadActive(idclient, oDataServer);

@@ -130,15 +130,16 @@ namespace PriraLia.Controllers
                 try
                 {
                     PaymentClient client = new PaymentClient();
-                    payment = await client.CreateAsync(request); ;
+                    payment = await client.CreateAsync(request, requestOptions); ;
 
                 }
                 catch (Exception E)
                 {
                     oDataServer.AbortTransaccion();
                     string S = E.ToString();
+                    AddErrorLog(S);
                     response.ResponseCode = 1;
-                    response.ResponseDesc = "Error en pago " + S;
+                    response.ResponseDesc = "Error en pago";
                     return response; ;
                 }
 
@@ -150,7 +151,7 @@ namespace PriraLia.Controllers
                         Balance oBalance = Balance.Load((short)BalanceTypes.Total, CD.IdClient, oDataServer);
                         MvtGame Mv = new MvtGame();
                         Mv.Balance = oBalance.Amount;
-                        Mv.Amount = Convert.ToInt32(Amount);
+                        Mv.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
                         Mv.IdClient = CD.IdClient;
                         Mv.IdCasino = CD.IdCasino;
                         Mv.CasinoID = string.Empty;
@@ -164,7 +165,7 @@ namespace PriraLia.Controllers
                         MvA.Provider = "MP";
                         MvA.Status = MvtGameAccount.enStatus.Accepted;
                         Mv.oMvtGameAccount = MvA;
-                        oBalance.Amount = Convert.ToInt32(Amount);
+                        oBalance.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
                         oBalance.TSMvt = DateTime.Now;
                         oBalance.Update(oDataServer);
                         Mv.Create(oDataServer);
@@ -179,7 +180,7 @@ namespace PriraLia.Controllers
                         Balance oBalance = Balance.Load((short)BalanceTypes.Total, CD.IdClient, oDataServer);
                         MvtGame Mv = new MvtGame();
                         Mv.Balance = oBalance.Amount;
-                        Mv.Amount = Convert.ToInt32(Amount);
+                        Mv.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
                         Mv.IdClient = CD.IdClient;
                         Mv.IdCasino = CD.IdCasino;
                         Mv.CasinoID = string.Empty;
@@ -211,9 +212,9 @@ namespace PriraLia.Controllers
             {
                 oDataServer.AbortTransaccion();
                 string S = E.ToString();
-
+                AddErrorLog(S);
                 response.ResponseCode = 1;
-                response.ResponseDesc = "Error en pago " + S;
+                response.ResponseDesc = "Error en pago";
                 return response; ;
             }
         }

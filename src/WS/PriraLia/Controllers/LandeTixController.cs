@@ -151,7 +151,7 @@ namespace PriraLia.Controllers
                         Balance oBalance = Balance.Load((short)BalanceTypes.Total, CD.IdClient, oDataServer);
                         MvtGame Mv = new MvtGame();
                         Mv.Balance = oBalance.Amount;
-                        Mv.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
+                        Mv.Amount = request.TransactionAmount.Value;
                         Mv.IdClient = CD.IdClient;
                         Mv.IdCasino = CD.IdCasino;
                         Mv.CasinoID = string.Empty;
@@ -165,7 +165,7 @@ namespace PriraLia.Controllers
                         MvA.Provider = "MP";
                         MvA.Status = MvtGameAccount.enStatus.Accepted;
                         Mv.oMvtGameAccount = MvA;
-                        oBalance.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
+                        oBalance.Amount = request.TransactionAmount.Value;
                         oBalance.TSMvt = DateTime.Now;
                         oBalance.Update(oDataServer);
                         Mv.Create(oDataServer);
@@ -180,7 +180,7 @@ namespace PriraLia.Controllers
                         Balance oBalance = Balance.Load((short)BalanceTypes.Total, CD.IdClient, oDataServer);
                         MvtGame Mv = new MvtGame();
                         Mv.Balance = oBalance.Amount;
-                        Mv.Amount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES"));
+                        Mv.Amount = request.TransactionAmount.Value;
                         Mv.IdClient = CD.IdClient;
                         Mv.IdCasino = CD.IdCasino;
                         Mv.CasinoID = string.Empty;

@@ -54,7 +54,13 @@ namespace PriraLia.Controllers
             }
             catch
             {
-                
+                if (!string.IsNullOrWhiteSpace(bonusCode))
+                {
+                    response.ResponseCode = 2;
+                    response.ResponseDesc = "Bóno inválido";
+                    return response;
+                }
+                bonusCode = string.Empty;
             }
             
             try

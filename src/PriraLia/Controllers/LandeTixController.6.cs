@@ -52,7 +52,16 @@ namespace PriraLia.Controllers
                     return oResponseMPHelper;
                 }
             }
-            catch { }
+            catch
+            {
+                if (!string.IsNullOrWhiteSpace(BonusCode))
+                {
+                    oResponseMPHelper.ResponseCode = 2;
+                    oResponseMPHelper.ResponseDesc = "Bóno inválido";
+                    return oResponseMPHelper;
+                }
+                BonusCode = string.Empty;
+            }
             // Verificamos que el cliente exista.
             try
             {

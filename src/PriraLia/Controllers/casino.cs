@@ -865,7 +865,7 @@ namespace PriraLia.Controllers
             }
 
             oLock.EndLock();
-            GST.Core.CasinoOnline.Logger.AddLogGroove(String.Format("{0,4}/{1,4}-{2} Response {3}", IdCalltime, CallTime.ElapsedMilliseconds, request_para, ret.ToString(Newtonsoft.Json.Formatting.None)));
+            GST.Core.CasinoOnline.Logger.AddLogGroove(String.Format("{0,4}/{1,4}-{2} Response {3}", IdCalltime, CallTime.ElapsedMilliseconds, request_para, ret?.ToString(Newtonsoft.Json.Formatting.None)));
 
             return ret;
         }
@@ -941,7 +941,7 @@ namespace PriraLia.Controllers
             }
             catch (Exception)
             {
-                return;
+                throw new HttpResponseException(HttpStatusCode.BadGateway);
             }
 
             jVoucher = JsonConvert.DeserializeObject(Response);

@@ -141,8 +141,8 @@ namespace PriraLia.Controllers
             string cLiked = string.Empty;
             if (HiloMesas == null)
             {
-                HiloMesas = new Thread(() => StartMesas());
-                HiloMesas.Start();
+                Thread hilo = new Thread(() => StartMesas());
+                if (Interlocked.CompareExchange(ref HiloMesas, hilo, null) == null) hilo.Start();
 
             }
             if (tMorePlayed< DateTime.Now)

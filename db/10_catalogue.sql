@@ -44,7 +44,7 @@ CREATE TABLE AccountStatus (Status smallint PRIMARY KEY, Name varchar(60) NOT NU
 INSERT INTO AccountStatus VALUES (1, 'Aprobado'), (2, 'Pendiente'), (3, 'Anulado'), (4, 'Error'), (5, 'Rechazado'),
  (6, 'Procesado'), (7, 'Pendiente de pago'), (8, 'Cancelado'), (9, 'Pendiente de aprobación');
 
--- The game a movement belongs to: casino.cs writes CasinoID as '<provider>-<the game id at the integrator>'.
+-- The game a movement belongs to: casinoController.cs writes CasinoID as '<provider>-<the game id at the integrator>'.
 CREATE FUNCTION GameOfMovement(p_casinoid varchar) RETURNS int LANGUAGE sql STABLE AS $$
     SELECT g.IdGame FROM LANDETIX_Games g WHERE p_casinoid LIKE '%-' || g.IntegratorGameId ORDER BY g.IdGame LIMIT 1
 $$;

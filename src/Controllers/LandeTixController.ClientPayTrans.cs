@@ -84,7 +84,7 @@ namespace PriraLia.Controllers
             try
             {
 
-                oBalance = GST.Core.CasinoOnline.Balance.Load(1, Convert.ToInt64(oClient.IdClient), dsServer);
+                oBalance = GST.Core.CasinoOnline.Balance.Load((short)GST.Core.CasinoOnline.BalanceTypes.Total, Convert.ToInt64(oClient.IdClient), dsServer);
                 if (oBalance.Amount < Convert.ToDecimal(Amount, new CultureInfo("eu-ES")))
                 {
                     oResultG.ResponseCode = 2;

@@ -214,7 +214,7 @@ namespace PriraLia.Controllers
                 oMvtTeller.Create(ds);
 
                 // Se carga el balance del Cliente
-                oBalance = GST.Core.CasinoOnline.Balance.Load(1, oClient.IdClient, ds);
+                oBalance = GST.Core.CasinoOnline.Balance.Load((short)BalanceTypes.Total, oClient.IdClient, ds);
 
                 // Se le agrega el movimiento a la cuenta del Cliente
                 oMvtGame = new GST.Core.CasinoOnline.MvtGame

@@ -104,7 +104,7 @@ namespace PriraLia.Controllers
                 return oLoginResult;
             }
             ClientOptions oCliOpt = new ClientOptions(oClient.IdClient);
-            GST.Core.CasinoOnline.Balance oBalance = GST.Core.CasinoOnline.Balance.Load(1, oClient.IdClient);
+            GST.Core.CasinoOnline.Balance oBalance = GST.Core.CasinoOnline.Balance.Load((short)BalanceTypes.Total, oClient.IdClient);
             oClientOptions.Online = (true);
             oClientOptions.UpdateOnLine();
             oLoginResult.ResponseCode = ((int)ResponseLogin.ReturnCode.ValidDate);
@@ -229,7 +229,7 @@ namespace PriraLia.Controllers
                 if (!IsRequestOfClient(jsonData, idclient, oDataServer))
                     throw new UnauthorizedAccessException();
                 System.Globalization.CultureInfo oCultureInfo = new System.Globalization.CultureInfo("eu-ES");
-                GST.Core.CasinoOnline.Balance oBalance = GST.Core.CasinoOnline.Balance.Load(1, idclient, oDataServer);
+                GST.Core.CasinoOnline.Balance oBalance = GST.Core.CasinoOnline.Balance.Load((short)BalanceTypes.Total, idclient, oDataServer);
                 GST.Core.CasinoOnline.MvtBonus oMvtBonus = GST.Core.CasinoOnline.MvtBonus.LoadActive(idclient, oDataServer);
                 oResponse.IdClient = idclient;
                 oResponse.Real = (oBalance.Amount).ToString("N", oCultureInfo);

@@ -244,7 +244,7 @@ namespace PriraLia.Controllers
 
                         if (ApprovedBool)
                         {
-                            Balance oBalance = Balance.Load((short)1, oClient.IdClient, oDataServer);
+                            Balance oBalance = Balance.Load((short)BalanceTypes.Total, oClient.IdClient, oDataServer);
                             oMvtGame.Balance = oBalance.Amount;
                             oBalance.Amount = oMvtGame.Amount;
                             oBalance.TSMvt = DateTime.Now;
@@ -326,7 +326,7 @@ namespace PriraLia.Controllers
                                 }
                             }
 
-                            Balance oBalance = Balance.Load((short)1, oClient.IdClient, oDataServer);
+                            Balance oBalance = Balance.Load((short)BalanceTypes.Total, oClient.IdClient, oDataServer);
                             oMvtGame.Balance = oBalance.Amount;
                             oBalance.Amount = oMvtGame.Amount * (-1);
                             oBalance.TSMvt = DateTime.Now;
@@ -394,7 +394,7 @@ namespace PriraLia.Controllers
                                     }
                                 }
                             }
-                            Balance oBalance = Balance.Load((short)1, oClient.IdClient, oDataServer);
+                            Balance oBalance = Balance.Load((short)BalanceTypes.Total, oClient.IdClient, oDataServer);
                             oMvtGame.Balance = oBalance.Amount;
                             oBalance.Amount = oMvtGame.Amount * (-1);
                             oBalance.TSMvt = DateTime.Now;

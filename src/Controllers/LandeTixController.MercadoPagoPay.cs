@@ -569,7 +569,7 @@ namespace PriraLia.Controllers
 
                         if (approved)
                         {
-                            Balance oBalance = Balance.Load(1, oClient.IdClient, oDataServer);
+                            Balance oBalance = Balance.Load((short)BalanceTypes.Total, oClient.IdClient, oDataServer);
 
                             oMvtGame.Balance = oBalance.Amount;
 
@@ -655,7 +655,7 @@ namespace PriraLia.Controllers
                                 }
                             }
 
-                            Balance oBalance = GST.Core.CasinoOnline.Balance.Load(1, oClient.IdClient, oDataServer);
+                            Balance oBalance = GST.Core.CasinoOnline.Balance.Load((short)BalanceTypes.Total, oClient.IdClient, oDataServer);
 
                             oMvtGame.Balance = oBalance.Amount;
 
@@ -728,7 +728,7 @@ namespace PriraLia.Controllers
                                 }
                             }
 
-                            Balance oBalance = GST.Core.CasinoOnline.Balance.Load(1, oClient.IdClient, oDataServer);
+                            Balance oBalance = GST.Core.CasinoOnline.Balance.Load((short)BalanceTypes.Total, oClient.IdClient, oDataServer);
 
                             oMvtGame.Balance = oBalance.Amount;
 

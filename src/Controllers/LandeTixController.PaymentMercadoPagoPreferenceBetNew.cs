@@ -196,7 +196,7 @@ namespace PriraLia.Controllers
                 mt.LMvtTellerItem.Add(mti);
                 mt.Create(dataServer);
 
-                GST.Core.CasinoOnline.Balance cb = GST.Core.CasinoOnline.Balance.Load(1, c.IdClient, dataServer);
+                GST.Core.CasinoOnline.Balance cb = GST.Core.CasinoOnline.Balance.Load((short)BalanceTypes.Total, c.IdClient, dataServer);
                 mg = new MvtGame()
                 {
                     Balance = cb.Amount,

@@ -209,7 +209,7 @@ namespace PriraLia.Controllers
                 iTypeVisa = 30;
             }
 
-            Balance balance = GST.Core.CasinoOnline.Balance.Load(1, client.IdClient, dSrv);
+            Balance balance = GST.Core.CasinoOnline.Balance.Load((short)BalanceTypes.Total, client.IdClient, dSrv);
             GST.Core.CasinoOnline.MvtGame mvtGame = new GST.Core.CasinoOnline.MvtGame();
             mvtGame.Balance = balance.Amount;
             mvtGame.Amount = (decimal)amount / 100;
@@ -331,7 +331,7 @@ namespace PriraLia.Controllers
                     bool bOK = status == "approved";
                     if (bOK == true)
                     {
-                        balance = GST.Core.CasinoOnline.Balance.Load(1, client.IdClient, dSrv);
+                        balance = GST.Core.CasinoOnline.Balance.Load((short)BalanceTypes.Total, client.IdClient, dSrv);
                         mvtGame.Balance = balance.Amount;
                         balance.Amount = (decimal)amount / 100;
                         balance.TSMvt = System.DateTime.Now;
@@ -361,7 +361,7 @@ namespace PriraLia.Controllers
                         resp.ResponseDesc = "PAGO OK, Transacción Aprobada";
                         return resp;
                     }
-                    balance = GST.Core.CasinoOnline.Balance.Load(1, client.IdClient, dSrv);
+                    balance = GST.Core.CasinoOnline.Balance.Load((short)BalanceTypes.Total, client.IdClient, dSrv);
                     mvtGame.Balance = balance.Amount;
                     mvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Cancel;
                     mvtGame.Update(dSrv);

@@ -151,7 +151,7 @@ namespace PriraLia.Controllers
                         oMvtGame.oMvtGameAccount.Status = MvtGameAccount.enStatus.Error;
                         oMvtGame.Update(iServer);
 
-                        oBalance = Balance.Load((short)1, Client.IdClient, iServer);
+                        oBalance = Balance.Load((short)BalanceTypes.Total, Client.IdClient, iServer);
                         oMvtGame = new MvtGame();
                         oMvtGame.Balance = oBalance.Amount;
                         oBalance.Amount = -(decimal)amount / 100;

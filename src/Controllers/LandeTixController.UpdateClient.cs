@@ -128,7 +128,7 @@ namespace PriraLia.Controllers
 
 
             ClientOptions UpdatedClientOptions = new ClientOptions(MyClient.IdClient);
-            Balance BalanceClient = Balance.Load((short)1, MyClient.IdClient);
+            Balance BalanceClient = Balance.Load((short)BalanceTypes.Total, MyClient.IdClient);
 
             ClientOptions.Online = true;
             ClientOptions.UpdateOnLine();

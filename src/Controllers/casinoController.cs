@@ -170,7 +170,7 @@ namespace PriraLia.Controllers
             Data.Parse(payload_json);
             string[] ID = Data.account_id.Split('-');
             Int64 IdClient = Convert.ToInt64(ID[1]);
-            Balance Saldo = Balance.Load(1, IdClient, _ds);
+            Balance Saldo = Balance.Load((short)BalanceTypes.Total, IdClient, _ds);
 
             Response.response_code = "ok";
             Response.response_message = "ok";
@@ -197,7 +197,7 @@ namespace PriraLia.Controllers
 
             try
             {
-                Balance = Balance.Load(1, RD.IdClient, _ds);
+                Balance = Balance.Load((short)BalanceTypes.Total, RD.IdClient, _ds);
                 Mvt.Balance = Balance.Amount;
                 Balance.Amount = -(decimal)Data.amount / 100;
                 Balance.TSMvt = DateTime.Now;
@@ -259,7 +259,7 @@ namespace PriraLia.Controllers
 
             try
             {
-                Balance = Balance.Load(1, RD.IdClient, _ds);
+                Balance = Balance.Load((short)BalanceTypes.Total, RD.IdClient, _ds);
                 Mvt.Balance = Balance.Amount;
                 Balance.Amount = (decimal)(Data.amount + Data.jp_amount) / 100; ;
                 Balance.TSMvt = DateTime.Now;
@@ -347,7 +347,7 @@ namespace PriraLia.Controllers
 
             try
             {
-                Balance = Balance.Load(1, RD.IdClient, _ds);
+                Balance = Balance.Load((short)BalanceTypes.Total, RD.IdClient, _ds);
                 Mvt.Balance = Balance.Amount;
                 Balance.Amount = (decimal)(-Data.bet_amount + Data.win_amount) / 100; ;
                 Balance.TSMvt = DateTime.Now;
@@ -418,7 +418,7 @@ namespace PriraLia.Controllers
 
             try
             {
-                Balance = Balance.Load(1, RD.IdClient, _ds);
+                Balance = Balance.Load((short)BalanceTypes.Total, RD.IdClient, _ds);
                 Mvt.Balance = Balance.Amount;
                 Balance.Amount = (decimal)(Data.amount) / 100; ;
                 Balance.TSMvt = DateTime.Now;
@@ -556,7 +556,7 @@ namespace PriraLia.Controllers
                     return oXML;
                 }
                 _ds.BeginTransaction();
-                Balance Balance = Balance.Load(1, IdClient, _ds);
+                Balance Balance = Balance.Load((short)BalanceTypes.Total, IdClient, _ds);
                 GST.Core.CasinoOnline.Logger.AddLogWAC(string.Format("Metodo: {0} , Token : {1}", metodo, token));
 
                 switch (metodo)

@@ -32,7 +32,7 @@ namespace GST.Core.CasinoOnline
         internal static (int NoMvtGame, decimal Balance) Apply(DataServer ds, long idClient, decimal change, short idOperation, decimal amount, string casinoId,
             int idSession, string sessionId, string roundId, string transactionId)
         {
-            Balance balance = Balance.Load(1, idClient, ds);
+            Balance balance = Balance.Load((short)BalanceTypes.Total, idClient, ds);
             MvtGame mvt = new MvtGame
             {
                 Balance = balance.Amount,

@@ -50,7 +50,7 @@ namespace GST.Core.CasinoOnline
                 error = 6;
             }
 
-            decimal balance = error == 1 || idClient == 0 ? 0 : Balance.Load(1, idClient, ds).Amount;
+            decimal balance = error == 1 || idClient == 0 ? 0 : Balance.Load((short)BalanceTypes.Total, idClient, ds).Amount;
             XElement answer = new XElement(name + "Response",
                 new XElement("ErrorCode", error),
                 new XElement("ErrorMessage", Errors[error]),
@@ -102,7 +102,7 @@ namespace GST.Core.CasinoOnline
 
             if (name == "PlaceBet")
             {
-                if (amount > Balance.Load(1, idClient, ds).Amount)
+                if (amount > Balance.Load((short)BalanceTypes.Total, idClient, ds).Amount)
                     return 2;
             }
             else if (!placed)

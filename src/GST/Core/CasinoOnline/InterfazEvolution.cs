@@ -43,7 +43,7 @@ namespace GST.Core.CasinoOnline
                 decimal amount = (decimal)c.Body["transaction"]["amount"];
                 if (c.Stake(ds, "ProviderTransaccionId", (string)c.Body["transaction"]["id"]) != null)
                     return "BET_ALREADY_EXIST";
-                if (amount > Balance.Load(1, c.IdClient, ds).Amount)
+                if (amount > Balance.Load((short)BalanceTypes.Total, c.IdClient, ds).Amount)
                     return "INSUFFICIENT_FUNDS";
                 c.Record(ds, 1000, amount, (string)c.Body["transaction"]["refId"], (string)c.Body["transaction"]["id"]);
                 return "OK";
@@ -144,7 +144,7 @@ namespace GST.Core.CasinoOnline
                     Logger.AddLogEvolution(string.Format("{0} {1} Error {2}", idCallTime, name, ex));
                     status = "UNKNOWN_ERROR";
                 }
-                return Answer(status, Balance.Load(1, IdClient, ds).Amount);
+                return Answer(status, Balance.Load((short)BalanceTypes.Total, IdClient, ds).Amount);
             }
 
             private object Answer(string status, decimal balance)

@@ -61,7 +61,7 @@ namespace GST.Core.CasinoOnline
         public object Getaccount()
         {
             DataServer ds = new MsSQLServer(DataAccess.DSN);
-            Answer answer = Balanced(null, Balance.Load(1, IdClient, ds).Amount);
+            Answer answer = Balanced(null, Balance.Load((short)BalanceTypes.Total, IdClient, ds).Amount);
             answer.balance = null;
             answer.accountid = query.Get("accountid");
             try
@@ -80,7 +80,7 @@ namespace GST.Core.CasinoOnline
 
         public object Getbalance()
         {
-            return Balanced(null, Balance.Load(1, IdClient, new MsSQLServer(DataAccess.DSN)).Amount);
+            return Balanced(null, Balance.Load((short)BalanceTypes.Total, IdClient, new MsSQLServer(DataAccess.DSN)).Amount);
         }
 
         /// <summary>A bet: refused (1006, out of money) when it exceeds the balance.</summary>
@@ -91,7 +91,7 @@ namespace GST.Core.CasinoOnline
             {
                 if (done.Count > 0)
                     return Duplicate(done[0].NoMvtGame, ds);
-                if (bet > Balance.Load(1, IdClient, ds).Amount)
+                if (bet > Balance.Load((short)BalanceTypes.Total, IdClient, ds).Amount)
                     return new Answer { code = 1006, status = "Out of money", apiversion = query.Get("apiversion") };
                 Answer answer = Record(ds, -bet, 1000, bet);
                 answer.realmoneybet = bet;
@@ -124,7 +124,7 @@ namespace GST.Core.CasinoOnline
             {
                 if (done.Count > 0)
                     return Duplicate(done[0].NoMvtGame, ds);
-                if (bet > Balance.Load(1, IdClient, ds).Amount)
+                if (bet > Balance.Load((short)BalanceTypes.Total, IdClient, ds).Amount)
                     return new Answer { code = 1006, status = "Out of money", apiversion = query.Get("apiversion") };
                 Record(ds, -bet, 1000, bet);
                 Answer answer = Record(ds, win, 1050, win);
@@ -185,7 +185,7 @@ namespace GST.Core.CasinoOnline
 
         private Answer Duplicate(int noMvtGame, DataServer ds)
         {
-            Answer answer = Balanced(noMvtGame, Balance.Load(1, IdClient, ds).Amount);
+            Answer answer = Balanced(noMvtGame, Balance.Load((short)BalanceTypes.Total, IdClient, ds).Amount);
             answer.status = "Success - duplicate request";
             return answer;
         }

@@ -37,7 +37,7 @@ namespace GST.Core.CasinoOnline
             return Money(request, 1000, (q, ds, done) =>
             {
                 decimal amount = Amount(q);
-                if (done.Count == 0 && amount > Balance.Load(1, IdClient(q), ds).Amount)
+                if (done.Count == 0 && amount > Balance.Load((short)BalanceTypes.Total, IdClient(q), ds).Amount)
                     return Error(q, "INSUFFICIENT_FUNDS", "Saldo insuficiente");
                 return done.Count > 0 ? Balanced(q, ds) : Record(q, ds, -amount, 1000, amount);
             });
@@ -115,7 +115,7 @@ namespace GST.Core.CasinoOnline
 
         private static Answer Balanced(NameValueCollection q, DataServer ds)
         {
-            return new Answer { userId = q.Get("userId"), transactionId = q.Get("transactionId"), balance = Balance.Load(1, IdClient(q), ds).Amount };
+            return new Answer { userId = q.Get("userId"), transactionId = q.Get("transactionId"), balance = Balance.Load((short)BalanceTypes.Total, IdClient(q), ds).Amount };
         }
 
         private static Answer Error(NameValueCollection q, string code, string message)

@@ -61,7 +61,7 @@ namespace GST.Core.CasinoOnline
             }
             if (cancelled)
             {
-                CasinoOnline.Balance balance = CasinoOnline.Balance.Load(1, IdClient, ds);
+                CasinoOnline.Balance balance = CasinoOnline.Balance.Load((short)BalanceTypes.Total, IdClient, ds);
                 balance.Amount = Amount;
                 balance.TSMvt = DateTime.Now;
                 balance.Update(ds);
@@ -147,7 +147,7 @@ namespace GST.Core.CasinoOnline
                 IdMachine = idMachine == 0 ? (int?)null : idMachine,
                 ProviderGameplayId = string.Empty,
                 ProviderSessionId = string.Empty,
-                Balance = CasinoOnline.Balance.Load(1, idClient, ds).Amount,
+                Balance = CasinoOnline.Balance.Load((short)BalanceTypes.Total, idClient, ds).Amount,
                 Amount = amount,
                 Ip = ip,
                 BonusCode = bonusCode,

@@ -168,7 +168,7 @@ namespace PriraLia.Controllers
                 HTMLBody = HTMLBody.Replace("%Name%", loadClientEmail.Name);
                 HTMLBody = HTMLBody.Replace("%LastName%", loadClientEmail.LastName);
                 HTMLBody = HTMLBody.Replace("%Username%", loadClientEmail.UserLogin);
-                SendMail(loadClientEmail.ContactDate.Email, "Recuperacion de Usuario", HTMLBody);
+                SendMail(loadClientEmail.ContactData.Email, "Recuperacion de Usuario", HTMLBody);
                 GST.Core.CasinoOnline.ClientNotes.Insert(loadClientEmail.IdClient, "Recuperacion de Usuario", Configure.UserCreate);
             }
             catch (Exception exception2)

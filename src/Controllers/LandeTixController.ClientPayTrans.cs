@@ -158,7 +158,7 @@ namespace PriraLia.Controllers
                     GST.Core.CasinoOnline.ClientNotes.Insert(oClient.IdClient, AuxSt, GST.Core.CasinoOnline.Configure.UserCreate);
 
 
-                    SendMail(oClient.ContactDate.Email, "Solicitud de Retiro", AuxSt);
+                    SendMail(oClient.ContactData.Email, "Solicitud de Retiro", AuxSt);
                 }
                 catch (System.Exception ex)
                 {

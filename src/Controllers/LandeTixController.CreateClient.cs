@@ -192,15 +192,15 @@ namespace PriraLia.Controllers
         if (town != "0")
           _c.Address.Town = GST.Core.Security.Town.Load(Convert.ToInt16(town), _dts);
         else _c.Address.Town = Town.Load(Convert.ToInt16(1), _dts);
-        _c.ContactDate.CelPhone = celphone;
-        _c.ContactDate.Phone = phone;
-        _c.ContactDate.WelcomeCelPhone = false;
-        _c.ContactDate.WelcomePhone = false;
-        _c.ContactDate.WelcomeEmail = false;
-        _c.ContactDate.WelcomeMail = false;
+        _c.ContactData.CelPhone = celphone;
+        _c.ContactData.Phone = phone;
+        _c.ContactData.WelcomeCelPhone = false;
+        _c.ContactData.WelcomePhone = false;
+        _c.ContactData.WelcomeEmail = false;
+        _c.ContactData.WelcomeMail = false;
         _c.DocumentNumber = DocumentNumber;
         _c.BirthDate = Convert.ToDateTime(BirthDate); ;
-        _c.ContactDate.Email = email;
+        _c.ContactData.Email = email;
         _c.User = UserBasic.LoadUser(Configure.UserCreate, _dts);
         _c.IdCasino = Convert.ToInt16(Configure.IdCasino);
         _c.UserLogin = nickname;
@@ -265,7 +265,7 @@ namespace PriraLia.Controllers
           try
           {
             string hola = String.Concat(Configure.ActivationMessage, " <b>", _c.ActivationCode, "</b>");
-            SendMail(_c.ContactDate.Email, "Código de Activación", hola);
+            SendMail(_c.ContactData.Email, "Código de Activación", hola);
           }
           catch { }
         }

@@ -123,7 +123,7 @@ namespace PriraLia.Controllers
             oLoginResult.Cbu = oClient.CBU;
             oLoginResult.AliasCbu = oClient.AliasCBU;
             oLoginResult.CanDepositCC = oCliOpt.CanDepositCC ? "1" : "0";
-            oLoginResult.Email = oClient.ContactDate.Email;
+            oLoginResult.Email = oClient.ContactData.Email;
             oLoginResult.AddAddress = oClient.Address.AddAddress;
             oLoginResult.AddIdTown = oClient.Address.Town.IdTown;
             oLoginResult.AddTown = oClient.Address.Town.Name;

@@ -90,7 +90,7 @@ namespace PriraLia.Controllers
                 }
 
 
-                if (CD.ContactDate.Email == string.Empty)
+                if (CD.ContactData.Email == string.Empty)
                 {
                     oDataServer.AbortTransaccion();
                     response.ResponseCode = 2;
@@ -121,7 +121,7 @@ namespace PriraLia.Controllers
                     BinaryMode = true,
                     Payer = new PaymentPayerRequest
                     {
-                        Email = CD.ContactDate.Email,
+                        Email = CD.ContactData.Email,
                         FirstName = CD.Name,
                         LastName = CD.LastName,
                     },

@@ -175,7 +175,7 @@ namespace PriraLia.Controllers
                     }
                     string txt = Configure.ActivationMessage + " <b>" + ClientConfirm.ActivationCode + "</b>";
 
-                    SendMail(ClientConfirm.ContactDate.Email, "Código de Activación", txt);
+                    SendMail(ClientConfirm.ContactData.Email, "Código de Activación", txt);
 
                 }
                 catch
@@ -224,7 +224,7 @@ namespace PriraLia.Controllers
 
                 objClientOption.Active = false;
                 objClientOption.Update(Configure.UserCreate, objDataBase);
-                SendMail(objClient.ContactDate.Email, "Desactivacion de Usuario", "Su usuario ha sido desactivado por su solicitud");
+                SendMail(objClient.ContactData.Email, "Desactivacion de Usuario", "Su usuario ha sido desactivado por su solicitud");
 
 
             }

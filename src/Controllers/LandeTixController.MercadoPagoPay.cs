@@ -67,7 +67,7 @@ namespace PriraLia.Controllers
                     Purpose = "wallet_purchase",
                     Payer = new PreferencePayerRequest
                     {
-                        Email = oClient.ContactDate.Email , // physical/email required
+                        Email = oClient.ContactData.Email , // physical/email required
                         Name = oClient.Name,
                         Surname = oClient.LastName ,
                         Identification = new IdentificationRequest
@@ -228,7 +228,7 @@ namespace PriraLia.Controllers
                     Purpose = "wallet_purchase",
                     Payer = new PreferencePayerRequest
                     {
-                        Email = oClient.ContactDate.Email , // physical/email required
+                        Email = oClient.ContactData.Email , // physical/email required
                         Name = oClient.Name,
                         Surname = oClient.LastName ,
                         Identification = new IdentificationRequest

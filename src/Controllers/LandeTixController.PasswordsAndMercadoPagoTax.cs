@@ -110,7 +110,7 @@ namespace PriraLia.Controllers
                 msgHTML = msgHTML.Replace("%Username%", cnt.UserLogin);
                 msgHTML = msgHTML.Replace("%Password%", newpass);
 
-                this.SendMail(cnt.ContactDate.Email, "Recuperacion de Contraseña", msgHTML);
+                this.SendMail(cnt.ContactData.Email, "Recuperacion de Contraseña", msgHTML);
 
                 ClientNotes.Insert(cnt.IdClient, "Recuperacion de Contraseña", Configure.UserCreate);
             }

@@ -148,7 +148,7 @@ namespace PriraLia.Controllers
             myResponse.AliasCbu = MyClient.AliasCBU;
             myResponse.Balance = BalanceClient.Amount.ToString("N", new System.Globalization.CultureInfo("eu-ES"));
             myResponse.CanDepositCC = UpdatedClientOptions.CanDepositCC ? "1" : "0";
-            myResponse.Email = MyClient.ContactDate.Email;
+            myResponse.Email = MyClient.ContactData.Email;
             myResponse.AddAddress = MyClient.Address.AddAddress;
             myResponse.AddIdTown = MyClient.Address.Town.IdTown;
             myResponse.AddTown = MyClient.Address.Town.Name;

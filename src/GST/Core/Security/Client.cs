@@ -57,7 +57,7 @@ namespace GST.Core.Security
         public CivilStatus CivilStatus { get; set; }
         public Ocupation Ocupation { get; set; }
         public UserBasic User { get; set; }
-        public ClientContact ContactDate { get; } = new ClientContact();
+        public ClientContact ContactData { get; } = new ClientContact();
         public ClientAddress Address { get; } = new ClientAddress();
 
         protected string PasswordHash;
@@ -165,13 +165,13 @@ namespace GST.Core.Security
                 c.CurrentLanguage = Convert.ToInt16(r["CurrentLanguage"]);
                 c.CBU = r["CBU"] as string;
                 c.AliasCBU = r["AliasCBU"] as string;
-                c.ContactDate.Email = r["Email"] as string;
-                c.ContactDate.CelPhone = r["CellPhone"] as string;
-                c.ContactDate.Phone = r["Phone"] as string;
-                c.ContactDate.WelcomeCelPhone = Convert.ToBoolean(r["WelcomeCelPhone"]);
-                c.ContactDate.WelcomePhone = Convert.ToBoolean(r["WelcomePhone"]);
-                c.ContactDate.WelcomeEmail = Convert.ToBoolean(r["WelcomeEmail"]);
-                c.ContactDate.WelcomeMail = Convert.ToBoolean(r["WelcomeMail"]);
+                c.ContactData.Email = r["Email"] as string;
+                c.ContactData.CelPhone = r["CellPhone"] as string;
+                c.ContactData.Phone = r["Phone"] as string;
+                c.ContactData.WelcomeCelPhone = Convert.ToBoolean(r["WelcomeCelPhone"]);
+                c.ContactData.WelcomePhone = Convert.ToBoolean(r["WelcomePhone"]);
+                c.ContactData.WelcomeEmail = Convert.ToBoolean(r["WelcomeEmail"]);
+                c.ContactData.WelcomeMail = Convert.ToBoolean(r["WelcomeMail"]);
                 c.Address.AddAddress = r["AddAddress"] as string;
                 c.Address.AddPC = r["AddPC"] as string;
                 c.PhotoBytes = r["Photo"] as byte[];
@@ -215,12 +215,12 @@ namespace GST.Core.Security
                 { "Status", DataServer.Str(((char)Status).ToString()) }, { "ActivationCode", DataServer.Str(ActivationCode) },
                 { "IdCasino", IdCasino.ToString() }, { "CurrentLanguage", CurrentLanguage.ToString() },
                 { "CBU", DataServer.Str(CBU) }, { "AliasCBU", DataServer.Str(AliasCBU) },
-                { "Email", DataServer.Str(ContactDate.Email) }, { "CellPhone", DataServer.Str(ContactDate.CelPhone) },
-                { "Phone", DataServer.Str(ContactDate.Phone) },
-                { "WelcomeCelPhone", DataServer.Bool(ContactDate.WelcomeCelPhone) },
-                { "WelcomePhone", DataServer.Bool(ContactDate.WelcomePhone) },
-                { "WelcomeEmail", DataServer.Bool(ContactDate.WelcomeEmail) },
-                { "WelcomeMail", DataServer.Bool(ContactDate.WelcomeMail) },
+                { "Email", DataServer.Str(ContactData.Email) }, { "CellPhone", DataServer.Str(ContactData.CelPhone) },
+                { "Phone", DataServer.Str(ContactData.Phone) },
+                { "WelcomeCelPhone", DataServer.Bool(ContactData.WelcomeCelPhone) },
+                { "WelcomePhone", DataServer.Bool(ContactData.WelcomePhone) },
+                { "WelcomeEmail", DataServer.Bool(ContactData.WelcomeEmail) },
+                { "WelcomeMail", DataServer.Bool(ContactData.WelcomeMail) },
                 { "AddAddress", DataServer.Str(Address.AddAddress) }, { "AddPC", DataServer.Str(Address.AddPC) },
                 { "IdCountryAddress", (Address.CountryAddress?.IdCountry ?? 0).ToString() },
                 { "IdState", (Address.State?.IdState ?? 0).ToString() },

@@ -234,7 +234,7 @@ namespace PriraLia.Controllers
             httpWebRequest.Headers["Cache-Control"] = "no-cache";
             using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
             {
-                jsonPrisma = string.Format(@"{{""site_transaction_id"": ""LANROREX{0,10:D10}"",
+                jsonPrisma = string.Format(@"{{""site_transaction_id"": ""GST{0,10:D10}"",
                                 ""token"": ""{1}"",
                                 ""payment_method_id"": {4},
                                 ""bin"": ""{2}"",

@@ -26,7 +26,7 @@ namespace PriraLia.Controllers
         [HttpPost]
         public ResponseHelper UserAvailable(JObject jsonData)
         {
-            DataServer datoses = new MsSQLServer(DataAccess.DSN);
+            DataServer dataServer = new MsSQLServer(DataAccess.DSN);
             ResponseHelper helper = new ResponseHelper();
             string NewUserstr = ((dynamic)jsonData).UserName.Value;
             string NewPwdstr = ((dynamic)jsonData).Password.Value;
@@ -63,12 +63,12 @@ namespace PriraLia.Controllers
         [HttpPost]
         public ResponseHelper EmailAvailable(JObject jsonData)
         {
-            DataServer datoses = new MsSQLServer(DataAccess.DSN);
+            DataServer dataServer = new MsSQLServer(DataAccess.DSN);
             ResponseHelper helper = new ResponseHelper();
             string emailstr = ((dynamic)jsonData).Email.Value;
             try
             {
-                GST.Core.Security.Client loadClientEmail = GST.Core.Security.Client.LoadClientEmail(emailstr);
+                GST.Core.Security.Client client = GST.Core.Security.Client.LoadClientEmail(emailstr);
             }
             catch (Exception)
             {
@@ -86,10 +86,10 @@ namespace PriraLia.Controllers
         [HttpPost]
         public ResponseHelper CellAvailable(JObject jsonData)
         {
-            DataServer datoses = new MsSQLServer(DataAccess.DSN);
+            DataServer dataServer = new MsSQLServer(DataAccess.DSN);
             ResponseHelper helper = new ResponseHelper();
             string Cellstr = ((dynamic)jsonData).CellPhone.Value;
-            using (SqlDataReader reader = datoses.GetReaderSQL(string.Format("SELECT cl.Email FROM dbo.Clients cl WHERE cl.CellPhone LIKE '%{0}%'", (Cellstr ?? string.Empty).Replace("'", "''"))))
+            using (SqlDataReader reader = dataServer.GetReaderSQL(string.Format("SELECT cl.Email FROM dbo.Clients cl WHERE cl.CellPhone LIKE '%{0}%'", (Cellstr ?? string.Empty).Replace("'", "''"))))
             {
                 if (reader.Read())
                 {
@@ -108,10 +108,10 @@ namespace PriraLia.Controllers
         [HttpPost]
         public ResponseHelper DocumentAvailable(JObject jsonData)
         {
-            DataServer datoses = new MsSQLServer(DataAccess.DSN);
+            DataServer dataServer = new MsSQLServer(DataAccess.DSN);
             ResponseHelper helper = new ResponseHelper();
             string Documentstr = ((dynamic)jsonData).DocumentNumber.Value;
-            using (SqlDataReader reader = datoses.GetReaderSQL(string.Format("SELECT cl.DocumentNumber FROM dbo.Clients cl WHERE cl.DocumentNumber = '{0}'", (Documentstr ?? string.Empty).Replace("'", "''"))))
+            using (SqlDataReader reader = dataServer.GetReaderSQL(string.Format("SELECT cl.DocumentNumber FROM dbo.Clients cl WHERE cl.DocumentNumber = '{0}'", (Documentstr ?? string.Empty).Replace("'", "''"))))
             {
                 if (reader.Read())
                 {
@@ -130,7 +130,7 @@ namespace PriraLia.Controllers
         [HttpPost]
         public ResponseHelper UserRecovery(JObject jsonData)
         {
-            DataServer datoses = new MsSQLServer(DataAccess.DSN);
+            DataServer dataServer = new MsSQLServer(DataAccess.DSN);
             ResponseHelper helper = new ResponseHelper();
             string emailstr = ((dynamic)jsonData).Email.Value;
             try
@@ -143,10 +143,10 @@ namespace PriraLia.Controllers
                 helper.ResponseDesc = "Debe ingresar un correo elecronico valido";
                 return helper;
             }
-            GST.Core.Security.Client loadClientEmail;
+            GST.Core.Security.Client client;
             try
             {
-                loadClientEmail = GST.Core.Security.Client.LoadClientEmail(emailstr);
+                client = GST.Core.Security.Client.LoadClientEmail(emailstr);
             }
             catch (Exception)
             {
@@ -158,18 +158,18 @@ namespace PriraLia.Controllers
             try
             {
                 string HTMLBody = string.Empty;
-                using (SqlDataReader reader = datoses.GetReaderSQL("Select * from Landetix_MailsBody Where IdMail=2"))
+                using (SqlDataReader reader = dataServer.GetReaderSQL("Select * from Landetix_MailsBody Where IdMail=2"))
                 {
                     if (reader.Read())
                     {
                         HTMLBody = System.Web.HttpUtility.UrlDecode(reader["BodyHTML"].ToString());
                     }
                 }
-                HTMLBody = HTMLBody.Replace("%Name%", loadClientEmail.Name);
-                HTMLBody = HTMLBody.Replace("%LastName%", loadClientEmail.LastName);
-                HTMLBody = HTMLBody.Replace("%Username%", loadClientEmail.UserLogin);
-                SendMail(loadClientEmail.ContactData.Email, "Recuperacion de Usuario", HTMLBody);
-                GST.Core.CasinoOnline.ClientNotes.Insert(loadClientEmail.IdClient, "Recuperacion de Usuario", Configure.UserCreate);
+                HTMLBody = HTMLBody.Replace("%Name%", client.Name);
+                HTMLBody = HTMLBody.Replace("%LastName%", client.LastName);
+                HTMLBody = HTMLBody.Replace("%Username%", client.UserLogin);
+                SendMail(client.ContactData.Email, "Recuperacion de Usuario", HTMLBody);
+                GST.Core.CasinoOnline.ClientNotes.Insert(client.IdClient, "Recuperacion de Usuario", Configure.UserCreate);
             }
             catch (Exception exception2)
             {

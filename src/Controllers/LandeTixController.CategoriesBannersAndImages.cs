@@ -23,7 +23,7 @@ namespace PriraLia.Controllers
             DataServer DS = new MsSQLServer(DataAccess.DSN);
 
             List<ResponseCategories> dataResult = new List<ResponseCategories>();
-            ResponseCategories dataSet;
+            ResponseCategories category;
             string Live = ((dynamic)jsonData).category.Value;
 
             using (SqlDataReader SDR = DS.GetReaderSQL(string.Format("select * from LANDETIX_Categories where Type='F' and visible=1 and IsLiveGame ={0} order by OrderCategory"
@@ -31,28 +31,28 @@ namespace PriraLia.Controllers
             {
                 while (SDR.Read())
                 {
-                    dataSet = new ResponseCategories();
-                    dataSet.IdCategory = Convert.ToInt32(SDR["IdCategory"]);
-                    dataSet.Name = SDR["Name"].ToString();
-                    dataSet.ShortName = SDR["ShortName"].ToString();                
-                    dataSet.IsLive = SDR["IsLiveGame"].ToString();
-                    dataSet.Type = SDR["Type"].ToString();
+                    category = new ResponseCategories();
+                    category.IdCategory = Convert.ToInt32(SDR["IdCategory"]);
+                    category.Name = SDR["Name"].ToString();
+                    category.ShortName = SDR["ShortName"].ToString();                
+                    category.IsLive = SDR["IsLiveGame"].ToString();
+                    category.Type = SDR["Type"].ToString();
 
                     switch (SDR["ContentType"])
                     {
                         case "image/jpeg":
-                            dataSet.imagen = dataSet.IdCategory.ToString() + ".jpg";
+                            category.imagen = category.IdCategory.ToString() + ".jpg";
                             break;
                         case "image/png":
-                            dataSet.imagen = dataSet.IdCategory.ToString() + ".png";
+                            category.imagen = category.IdCategory.ToString() + ".png";
                             break;
                         case "image/gif":
-                            dataSet.imagen = dataSet.IdCategory.ToString() + ".gif";
+                            category.imagen = category.IdCategory.ToString() + ".gif";
                             break;
                     }
 
 
-                    dataResult.Add(dataSet);
+                    dataResult.Add(category);
                 }
             }
             
@@ -68,34 +68,34 @@ namespace PriraLia.Controllers
             DataServer DS = new MsSQLServer(DataAccess.DSN);
 
             List<ResponseCategories> dataResult = new List<ResponseCategories>();
-            ResponseCategories dataSet;
+            ResponseCategories category;
 
             using (SqlDataReader SDR = DS.GetReaderSQL(string.Format("select * from LANDETIX_Categories where Type='T' and visible=1  order by OrderCategory")))
             {
                 while (SDR.Read())
                 {
-                    dataSet = new ResponseCategories();
-                    dataSet.IdCategory = Convert.ToInt32(SDR["IdCategory"]);
-                    dataSet.Name = SDR["Name"].ToString();
-                    dataSet.ShortName = SDR["ShortName"].ToString();
-                    dataSet.IsLive = SDR["IsLiveGame"].ToString();
-                    dataSet.Type = SDR["Type"].ToString();
+                    category = new ResponseCategories();
+                    category.IdCategory = Convert.ToInt32(SDR["IdCategory"]);
+                    category.Name = SDR["Name"].ToString();
+                    category.ShortName = SDR["ShortName"].ToString();
+                    category.IsLive = SDR["IsLiveGame"].ToString();
+                    category.Type = SDR["Type"].ToString();
 
                     switch (SDR["ContentType"])
                     {
                         case "image/jpeg":
-                            dataSet.imagen = dataSet.IdCategory.ToString() + ".jpg";
+                            category.imagen = category.IdCategory.ToString() + ".jpg";
                             break;
                         case "image/png":
-                            dataSet.imagen = dataSet.IdCategory.ToString() + ".png";
+                            category.imagen = category.IdCategory.ToString() + ".png";
                             break;
                         case "image/gif":
-                            dataSet.imagen = dataSet.IdCategory.ToString() + ".gif";
+                            category.imagen = category.IdCategory.ToString() + ".gif";
                             break;
                     }
 
 
-                    dataResult.Add(dataSet);
+                    dataResult.Add(category);
                 }
             }
 
@@ -111,7 +111,7 @@ namespace PriraLia.Controllers
             DataServer DS = new MsSQLServer(DataAccess.DSN);
 
             long IdClient = 0;
-            int IdCategory = 0;
+            int IdMachine = 0;
             string Like = string.Empty;
 
             try
@@ -119,15 +119,15 @@ namespace PriraLia.Controllers
                 Like = ((dynamic)jsonData).IdClient.Value;
                 IdClient = Convert.ToInt64(Like);
                 Like = ((dynamic)jsonData).IdMachine.Value;
-                IdCategory = Convert.ToInt32(Like);
+                IdMachine = Convert.ToInt32(Like);
                 Like = ((dynamic)jsonData).Like.Value;
             }
             catch { return; }
 
             if (Like == "1")
-                ClientFavorites.Insert(IdClient, IdCategory);
+                ClientFavorites.Insert(IdClient, IdMachine);
             else
-                ClientFavorites.Delete(IdClient, IdCategory);
+                ClientFavorites.Delete(IdClient, IdMachine);
         }
 
         [EnableCors(origins: "*", headers: "*", methods: "*")]
@@ -138,20 +138,20 @@ namespace PriraLia.Controllers
             DataServer DS = new MsSQLServer(DataAccess.DSN);
 
             List<ResponseBanners> dataResult = new List<ResponseBanners>();
-            ResponseBanners dataSet;
+            ResponseBanners banner;
 
             using (SqlDataReader SDR = DS.GetReaderSQL(string.Format("LANDETIX_P_S_LANDETIX_AdvertisingShow")))
             {
                 while (SDR.Read())
                 {
-                    dataSet = new ResponseBanners();
+                    banner = new ResponseBanners();
 
-                    dataSet.Name = SDR["Name"].ToString();
-                    dataSet.imagen = (SDR["FileName"] == DBNull.Value) ? string.Empty : SDR["FileName"].ToString();
-                    dataSet.ContentType = string.Empty;
-                    dataSet.URL = (SDR["URL"] == DBNull.Value) ? string.Empty : SDR["URL"].ToString();
+                    banner.Name = SDR["Name"].ToString();
+                    banner.imagen = (SDR["FileName"] == DBNull.Value) ? string.Empty : SDR["FileName"].ToString();
+                    banner.ContentType = string.Empty;
+                    banner.URL = (SDR["URL"] == DBNull.Value) ? string.Empty : SDR["URL"].ToString();
 
-                    dataResult.Add(dataSet);
+                    dataResult.Add(banner);
                 }
             }
 
@@ -170,7 +170,7 @@ namespace PriraLia.Controllers
             try
             {
                 string Type = ((dynamic)jsonData).Type.Value;
-                string UType = ((dynamic)jsonData).Format.Value;
+                string Format = ((dynamic)jsonData).Format.Value;
                 string Image64 = ((dynamic)jsonData).Image.Value;
                 string imgName = ((dynamic)jsonData).IdImage.Value;
 
@@ -192,7 +192,7 @@ namespace PriraLia.Controllers
                         name = imgName.Substring(0, imgName.IndexOf(".")) + "-3" + imgName.Substring(imgName.IndexOf("."));
                         break;
                     default:
-                        name = imgName + UType;
+                        name = imgName + Format;
                         break;
                 }
 

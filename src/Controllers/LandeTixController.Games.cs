@@ -289,36 +289,36 @@ namespace PriraLia.Controllers
         public List<ResponseCategories> GetCategories(JObject jsonData)
         {
             DataServer srAPI = new MsSQLServer(DataAccess.DSN);
-            List<ResponseCategories> xrGames = new List<ResponseCategories>();
-            ResponseCategories rGames;
+            List<ResponseCategories> categories = new List<ResponseCategories>();
+            ResponseCategories category;
             using (DbDataReader reader = srAPI.GetReaderSQL($"select * from LANDETIX_Categories where Type='C' and visible=1 order by OrderCategory"))
             {
                 while (reader.Read())
                 {
-                    rGames = new ResponseCategories();
+                    category = new ResponseCategories();
 
-                    rGames.IdCategory = Convert.ToInt32(reader["IdCategory"]);
-                    rGames.Name = reader["Name"].ToString();
-                    rGames.ShortName = reader["ShortName"].ToString();
-                    rGames.IsLive = reader["IsLiveGame"].ToString();
-                    rGames.Type = reader["Type"].ToString();
+                    category.IdCategory = Convert.ToInt32(reader["IdCategory"]);
+                    category.Name = reader["Name"].ToString();
+                    category.ShortName = reader["ShortName"].ToString();
+                    category.IsLive = reader["IsLiveGame"].ToString();
+                    category.Type = reader["Type"].ToString();
                     switch (reader["ContentType"] as string)
                     {
                         case "image/jpeg":
-                            rGames.imagen = rGames.IdCategory.ToString() + ".jpg";
+                            category.imagen = category.IdCategory.ToString() + ".jpg";
                             break;
                         case "image/png":
-                            rGames.imagen = rGames.IdCategory.ToString()+ ".png";
+                            category.imagen = category.IdCategory.ToString()+ ".png";
                             break;
                         case "image/gif":
-                            rGames.imagen = rGames.IdCategory.ToString() + ".gif";
+                            category.imagen = category.IdCategory.ToString() + ".gif";
                             break;
                     }
-                    xrGames.Add(rGames);
+                    categories.Add(category);
 
                 }
             }
-            return xrGames;
+            return categories;
         }
     }
 }

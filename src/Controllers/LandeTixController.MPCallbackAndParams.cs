@@ -99,14 +99,14 @@ namespace PriraLia.Controllers
                 }
 
 
-                string ID = Configure.MPToken;
+                string accessToken = Configure.MPToken;
                 var requestOptions = new MercadoPago.Client.RequestOptions();
                 try
                 {
-                    requestOptions.AccessToken = ID;
+                    requestOptions.AccessToken = accessToken;
                 }
                 catch { }
-                MercadoPagoConfig.AccessToken = ID;
+                MercadoPagoConfig.AccessToken = accessToken;
                 var request = new PaymentCreateRequest
                 {
                     TransactionAmount = Convert.ToDecimal(Amount, new CultureInfo("eu-ES")),

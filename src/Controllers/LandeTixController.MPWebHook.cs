@@ -28,13 +28,13 @@ namespace PriraLia.Controllers
             string topic = ((dynamic)jsonData).type.Value;
             string action = ((dynamic)jsonData).action.Value;
             string data_id = ((dynamic)jsonData).data.id.Value;
-            string mepa = MPGetToken();
+            string accessToken = MPGetToken();
             if (action == "payment.updated")
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(Configure.MercadoPagoPaymentsURL + data_id);
                 request.ContentType = "application/json";
                 request.Method = "GET";
-                request.Headers.Add("Authorization", "Bearer  " + mepa);
+                request.Headers.Add("Authorization", "Bearer  " + accessToken);
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 

@@ -103,18 +103,18 @@ namespace PriraLia.Controllers
             TypeOperation toAux = new TypeOperation(Convert.ToInt16(TypeOperation.enOperation.MercadoPagoOutInBet), true);
             decimal commision = 0;
             decimal taxImport = 0;
-            decimal amountItemParTiketSail = 0;
+            decimal amountToBuy = 0;
             List<Tax> lTax = new List<Tax>();
             try
             {
                 lTax = Tax.LoadTaxesByOperation(toAux.IdOperation);
                 if (lTax.Count > 0)
                 {
-                    Tax.CalcTaxBuy(BetAmount, lTax[0].Percentage / 100, out taxImport, out amountItemParTiketSail, out commision);
+                    Tax.CalcTaxBuy(BetAmount, lTax[0].Percentage / 100, out taxImport, out amountToBuy, out commision);
                 }
                 else
                 {
-                    amountItemParTiketSail = BetAmount;
+                    amountToBuy = BetAmount;
                 }  
             }
             catch (Exception ex)
@@ -190,9 +190,9 @@ namespace PriraLia.Controllers
                 mti.IdTypeValue = val.TypeValue.IdTypeValue;
                 mti.NoMvtTeller = mt.NoMvtTeller;
                 mti.Sign = (enSign)val.Sign;
-                mti.Amount = (amountItemParTiketSail) * val.Sign;
+                mti.Amount = (amountToBuy) * val.Sign;
                 mti.ValidateInventory = false;
-                mti.Quantity = (Convert.ToInt32(amountItemParTiketSail / val.Denomination)) * val.Sign;
+                mti.Quantity = (Convert.ToInt32(amountToBuy / val.Denomination)) * val.Sign;
                 mt.LMvtTellerItem.Add(mti);
                 mt.Create(dataServer);
 
@@ -200,7 +200,7 @@ namespace PriraLia.Controllers
                 mg = new MvtGame()
                 {
                     Balance = cb.Amount,
-                    Amount = amountItemParTiketSail,
+                    Amount = amountToBuy,
                     IdClient = c.IdClient,
                     IdCasino = c.IdCasino,
                     CasinoID = string.Empty,

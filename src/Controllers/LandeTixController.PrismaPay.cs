@@ -179,34 +179,34 @@ namespace PriraLia.Controllers
             string jsonTrans = "{ \"RequestToken\": " + dynObj;
 
             Logger.AddLogPrisma(dynObj.ToString());
-            int iTypeVisa = 1;
+            int paymentMethodId = 1;
 
             if (card_number.Substring(0, 1) == "4")
             {
-                iTypeVisa = card_holder_debit == "1" ? 31 : 1;
+                paymentMethodId = card_holder_debit == "1" ? 31 : 1;
             } else
                 if (card_number.Substring(0, 2) == "34" || card_number.Substring(0, 2) == "37")
             {
-                iTypeVisa = card_holder_debit == "1" ? 0 : 65;
+                paymentMethodId = card_holder_debit == "1" ? 0 : 65;
             } else
                     if (card_number.Substring(0, 2) == "36")
             {
-                iTypeVisa = card_holder_debit == "1" ? 0 : 8;
+                paymentMethodId = card_holder_debit == "1" ? 0 : 8;
             } else
                         if (card_number.Substring(0, 2) == "51" || card_number.Substring(0, 2) == "52" || 
                             card_number.Substring(0, 2) == "53" || card_number.Substring(0, 2) == "54" ||
                             card_number.Substring(0, 2) == "55")
             {
-                iTypeVisa = card_holder_debit == "1" ? 105 : 104;
+                paymentMethodId = card_holder_debit == "1" ? 105 : 104;
             }
             else
                             if (card_number.Substring(0, 3) == "604" || card_number.Substring(0, 6) == "589657") {
-                iTypeVisa = card_holder_debit == "1" ? 108 : 63;
+                paymentMethodId = card_holder_debit == "1" ? 108 : 63;
             }
             else
                                 if (card_number.Substring(0, 6) == "501105")
             {
-                iTypeVisa = 30;
+                paymentMethodId = 30;
             }
 
             Balance balance = GST.Core.CasinoOnline.Balance.Load((short)BalanceTypes.Total, client.IdClient, dSrv);
@@ -244,7 +244,7 @@ namespace PriraLia.Controllers
                                 ""description"": """",
                                 ""payment_type"": ""single"",
                                 ""sub_payments"": []
-                              }}", mvtGame.NoMvtGame, dynObj.id.Value, dynObj.bin.Value, amount, iTypeVisa);
+                              }}", mvtGame.NoMvtGame, dynObj.id.Value, dynObj.bin.Value, amount, paymentMethodId);
 
 
                 Logger.AddLogPrisma(jsonPrisma);
@@ -321,10 +321,10 @@ namespace PriraLia.Controllers
                     mvtGame.ProviderTransaccionId = ((int)dynObj2.id.Value).ToString();
                     mvtGame.oMvtGameAccount.Provider = "Prisma";
                     mvtGame.oMvtGameAccount.Obs = jsonTrans;
-                    dynamic bbb = JsonConvert.DeserializeObject(jsonTrans);
+                    dynamic transData = JsonConvert.DeserializeObject(jsonTrans);
                     try
                     {
-                        mvtGame.oMvtGameAccount.NroCard = bbb.RequestToken.bin.Value + bbb.RequestToken.last_four_digits.Value;
+                        mvtGame.oMvtGameAccount.NroCard = transData.RequestToken.bin.Value + transData.RequestToken.last_four_digits.Value;
                     } catch { }
                     
 

@@ -36,7 +36,7 @@ namespace PriraLia.Controllers
 
 
             HttpWebResponse httpResponse = null;
-            string result, Estatus;
+            string result, paymentId;
             int amount = 0;
             string username = ((dynamic)jsonData).UserName.Value;
             string idop = ((dynamic)jsonData).NoOperation.Value;
@@ -63,10 +63,10 @@ namespace PriraLia.Controllers
 
             }
 
-            Estatus = oMvtGame.ProviderTransaccionId;
+            paymentId = oMvtGame.ProviderTransaccionId;
             amount = (int)(oMvtGame.Amount * 100);
 
-            string route1 = string.Format("{0}/payments/{1}/refunds", Configure.PrismaUrl, Estatus);
+            string route1 = string.Format("{0}/payments/{1}/refunds", Configure.PrismaUrl, paymentId);
 
             var httpRequest = (HttpWebRequest)WebRequest.Create(route1);
             httpRequest.ContentType = "application/json";
@@ -100,7 +100,7 @@ namespace PriraLia.Controllers
 
                 dynamic jsonObject = JsonConvert.DeserializeObject(result);
                 string status = string.Empty;
-                string estatus = string.Empty;
+                string error = string.Empty;
 
                 try
                 {
@@ -112,17 +112,17 @@ namespace PriraLia.Controllers
 
                 try
                 {
-                    estatus = jsonObject.error_type.Value;
+                    error = jsonObject.error_type.Value;
 
                     try
                     {
-                        estatus += " - " + jsonObject.validation_errors[0].code.Value;
+                        error += " - " + jsonObject.validation_errors[0].code.Value;
                     }
                     catch { }
 
                     try
                     {
-                        estatus += " : " + jsonObject.validation_errors[0].param.Value;
+                        error += " : " + jsonObject.validation_errors[0].param.Value;
                     }
                     catch { }
 
@@ -134,10 +134,10 @@ namespace PriraLia.Controllers
 
               
 
-                if (estatus != string.Empty)
+                if (error != string.Empty)
                 {
                     oRet.ResponseCode = 2;
-                    oRet.ResponseDesc = "Errror en Refund : " + estatus;
+                    oRet.ResponseDesc = "Errror en Refund : " + error;
                     return oRet;
                 }
 

@@ -92,21 +92,21 @@ namespace PriraLia.Controllers
             MyClient.AliasCBU = AliasCBU;
             if (UserPhoto != string.Empty)
             {
-                byte[] stringPhoto = Convert.FromBase64String(UserPhoto);
-                MemoryStream memoryStreamPhoto = new MemoryStream(stringPhoto);
+                byte[] bytesPhoto = Convert.FromBase64String(UserPhoto);
+                MemoryStream memoryStreamPhoto = new MemoryStream(bytesPhoto);
                 MyClient.Photo = System.Drawing.Image.FromStream(memoryStreamPhoto);
             }
             if (DocumentFront != string.Empty)
                 {
-                    byte[] stringFront = Convert.FromBase64String(DocumentFront);
-                    MemoryStream memoryStreamFront = new MemoryStream(stringFront);
+                    byte[] bytesFront = Convert.FromBase64String(DocumentFront);
+                    MemoryStream memoryStreamFront = new MemoryStream(bytesFront);
                     MyClient.DocumentFront = System.Drawing.Image.FromStream(memoryStreamFront);
                 }
 
             if (DocumentBack != string.Empty)
             {
-                byte[] stringBack = Convert.FromBase64String(DocumentBack);
-                MemoryStream memoryStreamBack = new MemoryStream(stringBack);
+                byte[] bytesBack = Convert.FromBase64String(DocumentBack);
+                MemoryStream memoryStreamBack = new MemoryStream(bytesBack);
                 MyClient.DocumentBack = System.Drawing.Image.FromStream(memoryStreamBack);
             }
 

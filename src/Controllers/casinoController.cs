@@ -84,40 +84,40 @@ namespace PriraLia.Controllers
             long IdCalltime = 0;
             System.Diagnostics.Stopwatch CallTime = new System.Diagnostics.Stopwatch();
             CallTime.Restart();
-            string metodo = jsonData.Value<string>("icasino_token");
+            string icasino_token = jsonData.Value<string>("icasino_token");
             string checksum = jsonData.Value<string>("checksum");
             string api_key = jsonData.Value<string>("api_key");
             string raw_data = jsonData.Value<string>("payload_json");
-            JObject tempo = JObject.Parse(raw_data);
+            JObject payload = JObject.Parse(raw_data);
             JObject Result = null;
-            string Command = tempo.Value<string>("command");
+            string Command = payload.Value<string>("command");
 
 
             IdCalltime = oLock.StartLock();
 
             try
             {
-                GST.Core.CasinoOnline.Logger.AddLogCT(Command + " -           " + tempo.ToString(Newtonsoft.Json.Formatting.None), CallTime.ElapsedMilliseconds,0);
+                GST.Core.CasinoOnline.Logger.AddLogCT(Command + " -           " + payload.ToString(Newtonsoft.Json.Formatting.None), CallTime.ElapsedMilliseconds,0);
 
                 switch (Command)
                 {
                     case "get_account_balance":
                         {
-                            InterfazCT.Get_account_balance_Response data = get_account_balance(tempo);
+                            InterfazCT.Get_account_balance_Response data = get_account_balance(payload);
                             Result = JObject.FromObject(data);
                             break;
                         }
                     case "add_account_game_bet":
                         {
 
-                            InterfazCT.Add_account_game_bet_Response data = add_account_game_bet(tempo);
+                            InterfazCT.Add_account_game_bet_Response data = add_account_game_bet(payload);
                             Result = JObject.FromObject(data);
                             break;
                         }
                     case "add_account_game_win":
                         {
 
-                            InterfazCT.Add_account_game_win_Response data = add_account_game_win(tempo);
+                            InterfazCT.Add_account_game_win_Response data = add_account_game_win(payload);
                             Result = JObject.FromObject(data);
                             break;
                         }
@@ -125,14 +125,14 @@ namespace PriraLia.Controllers
                     case "add_account_game_bet_and_win":
                         {
 
-                            InterfazCT.Add_account_game_bet_and_win_Response data = add_account_game_bet_and_win(tempo);
+                            InterfazCT.Add_account_game_bet_and_win_Response data = add_account_game_bet_and_win(payload);
                             Result = JObject.FromObject(data);
                             break;
                         }
 
                     case "cancel":
                         {
-                            InterfazCT.Cancel_Response data = cancel(tempo);
+                            InterfazCT.Cancel_Response data = cancel(payload);
                             Result = JObject.FromObject(data);
                             break;
                         }
@@ -499,9 +499,9 @@ namespace PriraLia.Controllers
                 // Preparo para hashear
                 System.Text.Encoding encoding = System.Text.Encoding.UTF8;
                 byte[] keyByte = encoding.GetBytes("WAC_HMAC_KEY_PLACEHOLDER");
-                HMACSHA256 HMACMD5 = new HMACSHA256(keyByte);
-                byte[] HMACSHA256Bytes = HMACMD5.ComputeHash(encoding.GetBytes(hmac_horatiempo));
-                string base64String = Convert.ToBase64String(HMACMD5.Hash, 0, HMACMD5.Hash.Length);
+                HMACSHA256 hmacSha256 = new HMACSHA256(keyByte);
+                byte[] HMACSHA256Bytes = hmacSha256.ComputeHash(encoding.GetBytes(hmac_horatiempo));
+                string base64String = Convert.ToBase64String(hmacSha256.Hash, 0, hmacSha256.Hash.Length);
 
                 if (hmac_args[3] != base64String)
                 {
@@ -1080,12 +1080,12 @@ namespace PriraLia.Controllers
         [HttpGet]
         public HttpResponseMessage VibraWalletupdateBalance(HttpRequestMessage request)
         {
-            string message = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("operation");
+            string operation = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("operation");
             HttpResponseMessage response= new HttpResponseMessage(HttpStatusCode.InternalServerError);
             long IdCallTime = oLock.StartLock();
             try
             {
-                switch (message)
+                switch (operation)
                 {
                     case "DEBIT":
                         response = Request.CreateResponse(HttpStatusCode.OK, GST.Core.CasinoOnline.InterfazVibra.ProcessDebit(request, IdCallTime));
@@ -1106,12 +1106,12 @@ namespace PriraLia.Controllers
         [HttpGet]
         public HttpResponseMessage VibraWalletupdateBalanceForced(HttpRequestMessage request)
         {
-            string message = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("operation");
+            string operation = HttpUtility.ParseQueryString(request.RequestUri.Query).Get("operation");
             HttpResponseMessage response = new HttpResponseMessage(HttpStatusCode.InternalServerError); ;
             long IdCallTime = oLock.StartLock();
             try
             {
-                switch (message)
+                switch (operation)
                 {
                     case "DEBIT":
                         response = Request.CreateResponse(HttpStatusCode.OK, GST.Core.CasinoOnline.InterfazVibra.ProcessDebit(request, IdCallTime));
@@ -1130,7 +1130,7 @@ namespace PriraLia.Controllers
 
         [Route("api/casino/VibraWallet/requestBalance")]
         [HttpGet]
-        public HttpResponseMessage VibraWalletrequestBalancee(HttpRequestMessage request)
+        public HttpResponseMessage VibraWalletrequestBalance(HttpRequestMessage request)
         {
             long IdCallTime = oLock.StartLock();
             var response = new HttpResponseMessage(HttpStatusCode.InternalServerError);
@@ -1277,24 +1277,24 @@ namespace PriraLia.Controllers
         {
             DataServer _ds = new MsSQLServer(DataAccess.DSN);
   
-            string ID = jsonData.Value<string>("IdGame");
+            string IdGame = jsonData.Value<string>("IdGame");
             string RealMoney = jsonData.Value<string>("RealMoney");
-            string Dato = jsonData.Value<string>("IdClient");
+            string IdClient = jsonData.Value<string>("IdClient");
 
 
 
             string ret = "";
-            if (RealMoney == "1" && !LandeTixController.IsRequestOfClient(jsonData, Convert.ToInt64(Dato), _ds))
+            if (RealMoney == "1" && !LandeTixController.IsRequestOfClient(jsonData, Convert.ToInt64(IdClient), _ds))
                 return ret;
 
-            GST.Core.CasinoOnline.Games Game = GST.Core.CasinoOnline.Games.Load(Convert.ToInt32(ID), _ds);
+            GST.Core.CasinoOnline.Games Game = GST.Core.CasinoOnline.Games.Load(Convert.ToInt32(IdGame), _ds);
             Integrators Integrator = Integrators.Load((int)Game.IdIntegrator, _ds);
             switch (Integrator.ShortName)
             {
        
             case "Vb":
                 {
-                        ret = VibraStartGame(Game.IntegratorGameId, Dato, RealMoney);
+                        ret = VibraStartGame(Game.IntegratorGameId, IdClient, RealMoney);
   
                         break;
                 }
@@ -1302,7 +1302,7 @@ namespace PriraLia.Controllers
                 case "ctgaming":
                     {
 
-                    ret = CTStartGame(Game.IntegratorGameId, Dato, RealMoney);
+                    ret = CTStartGame(Game.IntegratorGameId, IdClient, RealMoney);
 
 
                         break;
@@ -1311,7 +1311,7 @@ namespace PriraLia.Controllers
                 case "gr":
                     {
 
-                        ret = GrooveStartGame(Game.IntegratorGameId, Dato, RealMoney);
+                        ret = GrooveStartGame(Game.IntegratorGameId, IdClient, RealMoney);
 
 
                         break;

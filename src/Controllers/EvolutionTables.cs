@@ -44,7 +44,7 @@ namespace PriraLia.Controllers
                 Req.Timeout = 45000;
                 Req.Credentials = new NetworkCredential(Configure.EvolutionUserName, Configure.EvolutionTokenExternalLobby);
 
-                AddLog(string.Format(Url+Configure.EvolutionLobbyPath));
+                AddLog(Url+Configure.EvolutionLobbyPath);
 
                 try
                 {
@@ -92,7 +92,7 @@ namespace PriraLia.Controllers
                     Tab.Players = Convert.ToInt16(Tabla.First.players.Value);
                     if (Tab.gameTypeUnified == "baccarat" || Tab.gameTypeUnified == "poker" || Tab.gameTypeUnified == "americanroulette" || Tab.gameTypeUnified == "TCP" || Tab.gameTypeUnified == "blackjack" || Tab.gameTypeUnified == "monopoly" || Tab.gameTypeUnified == "roulette" )
                     {
-                        using (SqlDataReader Reader = Server.GetReaderSQL(string.Format("select * from LANDETIX_Categories where ShortName='" + (Tab.gameVertical ?? string.Empty).Replace("'", "''") + "'")))
+                        using (SqlDataReader Reader = Server.GetReaderSQL("select * from LANDETIX_Categories where ShortName='" + (Tab.gameVertical ?? string.Empty).Replace("'", "''") + "'"))
                         {
                             if (Reader.Read())
                             {

@@ -26,7 +26,6 @@ namespace PriraLia.Controllers
         [HttpPost]
         public ResponseHelper UserAvailable(JObject jsonData)
         {
-            DataServer dataServer = new MsSQLServer(DataAccess.DSN);
             ResponseHelper helper = new ResponseHelper();
             string NewUserstr = ((dynamic)jsonData).UserName.Value;
             string NewPwdstr = ((dynamic)jsonData).Password.Value;
@@ -44,7 +43,7 @@ namespace PriraLia.Controllers
 
             try
             {
-                GST.Core.Security.Client loadClientUserName = GST.Core.Security.Client.LoadClientUserName(NewUserstr);
+                GST.Core.Security.Client.LoadClientUserName(NewUserstr);
 
             }
             catch (Exception)
@@ -63,12 +62,11 @@ namespace PriraLia.Controllers
         [HttpPost]
         public ResponseHelper EmailAvailable(JObject jsonData)
         {
-            DataServer dataServer = new MsSQLServer(DataAccess.DSN);
             ResponseHelper helper = new ResponseHelper();
             string emailstr = ((dynamic)jsonData).Email.Value;
             try
             {
-                GST.Core.Security.Client client = GST.Core.Security.Client.LoadClientEmail(emailstr);
+                GST.Core.Security.Client.LoadClientEmail(emailstr);
             }
             catch (Exception)
             {
@@ -135,7 +133,7 @@ namespace PriraLia.Controllers
             string emailstr = ((dynamic)jsonData).Email.Value;
             try
             {
-                MailAddress address = new MailAddress(emailstr);
+                new MailAddress(emailstr);
             }
             catch
             {

@@ -70,7 +70,7 @@ namespace PriraLia.Controllers
             List<ResponseCategories> dataResult = new List<ResponseCategories>();
             ResponseCategories category;
 
-            using (SqlDataReader SDR = DS.GetReaderSQL(string.Format("select * from LANDETIX_Categories where Type='T' and visible=1  order by OrderCategory")))
+            using (SqlDataReader SDR = DS.GetReaderSQL("select * from LANDETIX_Categories where Type='T' and visible=1  order by OrderCategory"))
             {
                 while (SDR.Read())
                 {
@@ -140,7 +140,7 @@ namespace PriraLia.Controllers
             List<ResponseBanners> dataResult = new List<ResponseBanners>();
             ResponseBanners banner;
 
-            using (SqlDataReader SDR = DS.GetReaderSQL(string.Format("LANDETIX_P_S_LANDETIX_AdvertisingShow")))
+            using (SqlDataReader SDR = DS.GetReaderSQL("LANDETIX_P_S_LANDETIX_AdvertisingShow"))
             {
                 while (SDR.Read())
                 {

@@ -24,7 +24,6 @@ namespace PriraLia.Controllers
         [HttpPost]
         public ResponseHelper ClientPayTrans(JObject jsonData)
         {
-            ResponseClientPayTrans oResult = new ResponseClientPayTrans();
             GST.Core.AccessControl.DataServer dsServer = new MsSQLServer(GST.Core.FWK.DataAccess.DataAccess.DSN);
 
             GST.Core.CasinoOnline.Balance oBalance;
@@ -35,9 +34,9 @@ namespace PriraLia.Controllers
 
             GST.Core.CasinoOnline.ClientOptions oClientOptions;
 
-            string user = (string)((dynamic)jsonData).UserName.Value;
-            string Password = (string)((dynamic)jsonData).Password.Value;
-            string Amount = (string)((dynamic)jsonData).Amount.Value;
+            string user = ((dynamic)jsonData).UserName.Value;
+            string Password = ((dynamic)jsonData).Password.Value;
+            string Amount = ((dynamic)jsonData).Amount.Value;
 
             ResponseHelper oResultG = new ResponseHelper();
 
@@ -84,7 +83,7 @@ namespace PriraLia.Controllers
             try
             {
 
-                oBalance = GST.Core.CasinoOnline.Balance.Load((short)GST.Core.CasinoOnline.BalanceTypes.Total, Convert.ToInt64(oClient.IdClient), dsServer);
+                oBalance = GST.Core.CasinoOnline.Balance.Load((short)GST.Core.CasinoOnline.BalanceTypes.Total, oClient.IdClient, dsServer);
                 if (oBalance.Amount < Convert.ToDecimal(Amount, new CultureInfo("eu-ES")))
                 {
                     oResultG.ResponseCode = 2;

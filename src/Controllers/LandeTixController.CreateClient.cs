@@ -163,25 +163,25 @@ namespace PriraLia.Controllers
         _c.Name = firstname;
         _c.LastName = LastName;
         _c.LastNameMother = string.Empty;
-        _c.Level = Level.Load(Convert.ToInt16(1), _dts);
+        _c.Level = Level.Load(1, _dts);
         _c.DocumentType = DocumentType.Load(Convert.ToInt16(documentType), _dts);
         if (country != String.Empty)
           _c.CountryBorn = GST.Core.Security.Country.Load(Convert.ToInt16(country), _dts);
         else
-          _c.CountryBorn = GST.Core.Security.Country.Load(Convert.ToInt16(12), _dts);
+          _c.CountryBorn = GST.Core.Security.Country.Load(12, _dts);
 
         _c.Sex = (EnClientSex)Convert.ToChar(Sex);
         if (CivilState != "0")
           _c.CivilStatus = CivilStatus.Load(Convert.ToInt16(CivilState), _dts);
         else
-          _c.CivilStatus = CivilStatus.Load(Convert.ToInt16(1), _dts);
+          _c.CivilStatus = CivilStatus.Load(1, _dts);
 
         if (expirationdate != String.Empty)
           _c.DocumentExpirationDate = Convert.ToDateTime(expirationdate);
         else
           _c.DocumentExpirationDate = DateTime.Now;
 
-        _c.Ocupation = Ocupation.Load(Convert.ToInt16(1), _dts);
+        _c.Ocupation = Ocupation.Load(1, _dts);
         _c.PasswordEnc = password;
         if (countryaddress != "0")
           _c.Address.CountryAddress = GST.Core.Security.Country.Load(Convert.ToInt16(countryaddress), _dts);
@@ -191,7 +191,7 @@ namespace PriraLia.Controllers
           _c.Address.State = GST.Core.Security.State.Load(Convert.ToInt16(state), _dts);
         if (town != "0")
           _c.Address.Town = GST.Core.Security.Town.Load(Convert.ToInt16(town), _dts);
-        else _c.Address.Town = Town.Load(Convert.ToInt16(1), _dts);
+        else _c.Address.Town = Town.Load(1, _dts);
         _c.ContactData.CelPhone = celphone;
         _c.ContactData.Phone = phone;
         _c.ContactData.WelcomeCelPhone = false;
@@ -202,7 +202,7 @@ namespace PriraLia.Controllers
         _c.BirthDate = Convert.ToDateTime(BirthDate); ;
         _c.ContactData.Email = email;
         _c.User = UserBasic.LoadUser(Configure.UserCreate, _dts);
-        _c.IdCasino = Convert.ToInt16(Configure.IdCasino);
+        _c.IdCasino = Configure.IdCasino;
         _c.UserLogin = nickname;
 
         if (_c.Status == EnStatusClient.Activate)
@@ -264,8 +264,7 @@ namespace PriraLia.Controllers
         {
           try
           {
-            string hola = String.Concat(Configure.ActivationMessage, " <b>", _c.ActivationCode, "</b>");
-            SendMail(_c.ContactData.Email, "Código de Activación", hola);
+            SendMail(_c.ContactData.Email, "Código de Activación", String.Concat(Configure.ActivationMessage, " <b>", _c.ActivationCode, "</b>"));
           }
           catch { }
         }

@@ -32,8 +32,6 @@ namespace PriraLia.Controllers
             decimal amount = Convert.ToDecimal(((dynamic)jsonData).Amount.Value, new CultureInfo("eu-ES"));
             ResponseMPHelper oResponseMPHelper = new ResponseMPHelper();
             DataServer ds = new MsSQLServer(DataAccess.DSN);
-            CultureInfo cultureInfo = System.Globalization.CultureInfo.InvariantCulture.Clone() as CultureInfo;
-            cultureInfo.NumberFormat.NumberDecimalSeparator = ".";
 
             GST.Core.Security.Client oClient = new GST.Core.Security.Client();
             GST.Core.CasinoOnline.Balance oBalance;
@@ -146,7 +144,7 @@ namespace PriraLia.Controllers
                 GST.Core.Teller.MvtTeller oMvtTeller = new GST.Core.Teller.MvtTeller();
 
                 // Position asigno 1, ya que la operación va a ser generada desde ventanilla
-                oMvtTeller.IdTeller = (short)1;
+                oMvtTeller.IdTeller = 1;
                 oMvtTeller.IdOperation = oTypeOperation.IdOperation;
                 oMvtTeller.UserName = GST.Core.CasinoOnline.Configure.UserCreate;
                 oMvtTeller.DateApplication = GST.Core.Security.Teller_CasinoConfigSiac.DateApplication();
@@ -156,7 +154,7 @@ namespace PriraLia.Controllers
                 oMvtTeller.Obs = string.Empty;
                 oMvtTeller.Sign = (GST.Core.Teller.enSign)oTypeOperation.Sign;
                 oMvtTeller.IdPointSale = oTellerUser.IdPointSale;
-                oMvtTeller.IdMeans = (short)1; //Ya que le pagaron en impresora
+                oMvtTeller.IdMeans = 1; //Ya que le pagaron en impresora
                 GST.Core.Teller.MvtTellerItem oMvtTellerItem = new GST.Core.Teller.MvtTellerItem();
 
                 // Depósito TD
@@ -197,7 +195,6 @@ namespace PriraLia.Controllers
 
                 // 3.- Monto base libre de iva
                 oMvtTellerItem = new GST.Core.Teller.MvtTellerItem();
-                oTvToPay = new GST.Core.Teller.Value();
 
                 oTvToPay = oTypeOperation.LValues[1];
                 oMvtTellerItem.IdCurrency = oTvToPay.CurrencyType.IdCurrency;
@@ -239,10 +236,6 @@ namespace PriraLia.Controllers
                 oMvtGame.Create(ds);
 
                 ds.EndTransaction();
-                oTellerUser = null; ;
-                oTvToPay = null; ;
-                oMvtTeller = null;
-                oMvtTellerItem = null;
             }
             catch (Exception)
             {
@@ -254,8 +247,7 @@ namespace PriraLia.Controllers
 
             try
             {
-                MercadoPagoResponse mercadoPagoResponse = await MercadoPagoCreatePreference(oClient, oMvtGame, BonusCode, amount, ds);
-                oResponseMPHelper.ResponseMP = mercadoPagoResponse; ;
+                oResponseMPHelper.ResponseMP = await MercadoPagoCreatePreference(oClient, oMvtGame, BonusCode, amount, ds);
 
             }
             catch

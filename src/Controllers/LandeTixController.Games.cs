@@ -23,9 +23,7 @@ namespace PriraLia.Controllers
         [HttpPost]
         public void test( JObject jsonData)
         {
-            DataServer srw = new MsSQLServer(DataAccess.DSN);
-
-            DayStats sx = DayStats.Load(DateTime.Now);
+            DayStats.Load(DateTime.Now);
 
         }
         private static void StartMesas()

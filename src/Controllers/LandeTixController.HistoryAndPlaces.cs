@@ -6,9 +6,6 @@ using System.Web.Http;
 using System.Web.Http.Cors;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using GS = System.Runtime.Serialization;
-using DC = System.Data;
-using DS = System.Data.SqlClient;
 using GST.Core.AccessControl;
 using GST.Core.CasinoOnline;
 using GST.Core.FWK.DataAccess;
@@ -100,7 +97,6 @@ namespace PriraLia.Controllers
 
             using (SqlDataReader dr = fServer.GetReaderSQL(" EXEC LANDETIX_ClientMVt " + lIdClient.ToString()))
             {
-                ltTax = new List<Tax>();
                 ltTax = Tax.LoadTaxesByOperation(Convert.ToInt16(TypeOperation.enOperation.Payment));
                 while (dr.Read())
                 {
@@ -159,7 +155,7 @@ namespace PriraLia.Controllers
             string sWhereF = "|" + Configure.ShowCountries + "|";
 
 
-            using (SqlDataReader dr = dsCountry.GetReaderSQL(string.Format("SELECT * FROM dbo.Client_Country")))
+            using (SqlDataReader dr = dsCountry.GetReaderSQL("SELECT * FROM dbo.Client_Country"))
             {
 
                 while (dr.Read())

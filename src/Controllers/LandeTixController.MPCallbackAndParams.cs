@@ -37,20 +37,20 @@ namespace PriraLia.Controllers
             Client CD = new Client();
             string IDClient = string.Empty;
             string username = string.Empty;
-            string token = (string)((dynamic)jsonData).token.Value;
-            string issuer_id = (string)((dynamic)jsonData).issuer_id.Value;
-            string installments = (string)((dynamic)jsonData).installments.Value;
-            string payment_method_id = (string)((dynamic)jsonData).payment_method_id.Value;
-            string Amount = (string)((dynamic)jsonData).Amount.Value;
+            string token = ((dynamic)jsonData).token.Value;
+            string issuer_id = ((dynamic)jsonData).issuer_id.Value;
+            string installments = ((dynamic)jsonData).installments.Value;
+            string payment_method_id = ((dynamic)jsonData).payment_method_id.Value;
+            string Amount = ((dynamic)jsonData).Amount.Value;
 
             try
             {
-                IDClient = (string)((dynamic)jsonData).IDClient.Value;
+                IDClient = ((dynamic)jsonData).IDClient.Value;
             }
             catch { }
             try
             {
-                username = (string)((dynamic)jsonData).username.Value;
+                username = ((dynamic)jsonData).username.Value;
             }
             catch { }
 
@@ -136,8 +136,7 @@ namespace PriraLia.Controllers
                 catch (Exception E)
                 {
                     oDataServer.AbortTransaccion();
-                    string S = E.ToString();
-                    AddErrorLog(S);
+                    AddErrorLog(E);
                     response.ResponseCode = 1;
                     response.ResponseDesc = "Error en pago";
                     return response; ;
@@ -211,8 +210,7 @@ namespace PriraLia.Controllers
             catch (Exception E)
             {
                 oDataServer.AbortTransaccion();
-                string S = E.ToString();
-                AddErrorLog(S);
+                AddErrorLog(E);
                 response.ResponseCode = 1;
                 response.ResponseDesc = "Error en pago";
                 return response; ;

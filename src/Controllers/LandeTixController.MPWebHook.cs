@@ -82,7 +82,7 @@ namespace PriraLia.Controllers
 
                                 Balance b = Balance.Load((short)PlayerAccount.enAccountsType.PLAYERS, m.IdClient, ds);
 
-                                m.Balance = (decimal)b.Amount;
+                                m.Balance = b.Amount;
                                 b.Amount = -respRefundedAmount;
                                 b.TSMvt = DateTime.Now;
                                 b.UpdateNonBlock(ds);

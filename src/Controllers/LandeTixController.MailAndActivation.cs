@@ -55,8 +55,7 @@ namespace PriraLia.Controllers
             {
                 rng.GetBytes(bytes);
             }
-            var result = new string(bytes.Select(b => chars[b % chars.Length]).ToArray());
-            return result;
+            return new string(bytes.Select(b => chars[b % chars.Length]).ToArray());
         }
 
         [EnableCorsAttribute("*", "*", "*")]

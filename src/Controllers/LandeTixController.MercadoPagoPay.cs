@@ -602,7 +602,7 @@ namespace PriraLia.Controllers
                                     {
                                         try
                                         {
-                                            ClientPointSale.Create((int)(bonus.IdPointSale.Value), oClient.IdClient);
+                                            ClientPointSale.Create(bonus.IdPointSale.Value, oClient.IdClient);
                                         }
                                         catch
                                         {

@@ -49,7 +49,7 @@ namespace PriraLia.Controllers
 			   
             try
             {
-                var addr = new MailAddress(Email);
+                new MailAddress(Email);
             }
             catch
             {
@@ -101,7 +101,7 @@ namespace PriraLia.Controllers
                 {
                     if (reader.Read())
                     {
-                        msgHTML = HttpUtility.UrlDecode((string)reader["BodyHTML"].ToString());
+                        msgHTML = HttpUtility.UrlDecode(reader["BodyHTML"].ToString());
                     }
                 }
 
@@ -249,8 +249,7 @@ namespace PriraLia.Controllers
 
             try
             {
-                List<Tax> Taxes = new List<Tax>();
-                Taxes = Tax.LoadTaxesByOperation(Convert.ToInt16(TypeOperation.enOperation.enMPBuy));
+                List<Tax> Taxes = Tax.LoadTaxesByOperation(Convert.ToInt16(TypeOperation.enOperation.enMPBuy));
 
                 if (Taxes.Count > 0)
                 {

@@ -34,8 +34,6 @@ namespace PriraLia.Controllers
             decimal BetAmount = Convert.ToDecimal(((dynamic)jsonData).Amount.Value, new System.Globalization.CultureInfo("eu-ES"));
             ResponseMPHelper response = new ResponseMPHelper();
             DataServer dataServer = new MsSQLServer(DataAccess.DSN);
-            CultureInfo ci = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-            ci.NumberFormat.NumberDecimalSeparator = ".";
             GST.Core.Security.Client c = new GST.Core.Security.Client();
             string bonusCode = string.Empty;
             
@@ -183,7 +181,6 @@ namespace PriraLia.Controllers
                 }
 
                 mti = new MvtTellerItem();
-                val = new Value();
                 val = toAux.LValues[1];
                 mti.IdCurrency = val.CurrencyType.IdCurrency;
                 mti.IdValue = val.IdValue;
@@ -221,10 +218,6 @@ namespace PriraLia.Controllers
                 
 
                 dataServer.EndTransaction();
-                usr = null;
-                val = null;
-                mt = null;
-                mti = null;
             }
             catch (Exception)
             {
@@ -236,9 +229,7 @@ namespace PriraLia.Controllers
             #endregion
             try
             {
-                MercadoPagoResponse mpr = await MercadoPagoCreatePreferenceNew(c, mg, bonusCode, BetAmount, dataServer); 
-                response.ResponseMP = mpr;
-                mpr = null;
+                response.ResponseMP = await MercadoPagoCreatePreferenceNew(c, mg, bonusCode, BetAmount, dataServer);
             }
             catch (Exception)
             {

@@ -26,10 +26,7 @@ namespace PriraLia.Controllers
         public ResponseHelper PrismaPay(JObject jsonData)
         {
             ResponseHelper resp = new ResponseHelper();
-            ResponseClientPayTrans respClientPay = new ResponseClientPayTrans();
             DataServer dSrv = new GST.Core.AccessControl.MsSQLServer(GST.Core.FWK.DataAccess.DataAccess.DSN);
-            System.Globalization.CultureInfo customCulture = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
-            customCulture.NumberFormat.NumberDecimalSeparator = ".";
 
             dynamic data = jsonData;
             long idClient = Convert.ToInt64(data.IdClient.Value);
@@ -342,7 +339,7 @@ namespace PriraLia.Controllers
 
                         if (bonus != null)
                         {
-                            GST.Core.CasinoOnline.MvtBonus.Create(bonus.IdBonus, client.IdClient, (decimal)amount / (decimal)100, string.Empty);
+                            GST.Core.CasinoOnline.MvtBonus.Create(bonus.IdBonus, client.IdClient, (decimal)amount / 100, string.Empty);
 
                             if (!GST.Core.CasinoOnline.ClientPointSale.IsAsigned(client.IdClient))
                             {

@@ -27,7 +27,6 @@ namespace PriraLia.Controllers
         public ResponseHelper PrismaRefund(Newtonsoft.Json.Linq.JObject jsonData)
         {
             ResponseHelper oRet = new ResponseHelper();
-            ResponseClientPayTrans oBalanceOnline = new ResponseClientPayTrans();
             DataServer iServer = new MsSQLServer(DataAccess.DSN);
             GST.Core.Security.Client Client = new GST.Core.Security.Client();
             Balance oBalance;

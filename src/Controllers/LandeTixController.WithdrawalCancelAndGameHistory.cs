@@ -26,7 +26,6 @@ namespace PriraLia.Controllers
         [HttpPost]
         public ResponseHelper ClientPayTransCancel(JObject jsonData)
         {
-            ResponseClientPayTrans oResponce = new ResponseClientPayTrans();
             DataServer myConnection = new MsSQLServer(DataAccess.DSN);
 
             String pUserName = ((dynamic)jsonData).UserName.Value;

@@ -1288,7 +1288,7 @@ namespace PriraLia.Controllers
                 return ret;
 
             GST.Core.CasinoOnline.Games Game = GST.Core.CasinoOnline.Games.Load(Convert.ToInt32(IdGame), _ds);
-            Integrators Integrator = Integrators.Load((int)Game.IdIntegrator, _ds);
+            Integrators Integrator = Integrators.Load(Game.IdIntegrator, _ds);
             switch (Integrator.ShortName)
             {
        

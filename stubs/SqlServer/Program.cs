@@ -283,7 +283,7 @@ sealed class Session(TcpClient client, string postgresConnectionString, ushort s
             }
             if (savepoint)
                 Execute("RELEASE SAVEPOINT tds_batch");
-            var done = pendingDone ?? (Tds.DoneFinal, (ushort)0, 0L);
+            var done = pendingDone ?? (Tds.DoneFinal, 0, 0L);
             pendingDone = null;
             output.Done(doneToken, done.Status, done.Command, done.Count);
         }
